@@ -1,0 +1,7 @@
+namespace DorlaLio.Domain.Enums;
+
+public enum FavoriteEntityType
+{
+    Tournament = 0,
+    Player = 1
+}

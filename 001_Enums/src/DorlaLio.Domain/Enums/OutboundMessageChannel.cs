@@ -1,0 +1,7 @@
+namespace DorlaLio.Domain.Enums;
+
+public enum OutboundMessageChannel
+{
+    WhatsApp = 0,
+    Email = 1,
+}

@@ -1,0 +1,18 @@
+using DorlaLio.Application.Interfaces;
+using DorlaLio.Infrastructure.Data;
+using DorlaLio.Infrastructure.Identity;
+using Microsoft.AspNetCore.Identity;
+
+namespace DorlaLio.Infrastructure.Services;
+
+public partial class ProfileService : IProfileService
+{
+    private readonly AppDbContext _db;
+    private readonly UserManager<ApplicationUser> _userManager;
+
+    public ProfileService(AppDbContext db, UserManager<ApplicationUser> userManager)
+    {
+        _db = db;
+        _userManager = userManager;
+    }
+}
