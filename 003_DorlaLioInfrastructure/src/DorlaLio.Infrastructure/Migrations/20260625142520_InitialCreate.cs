@@ -10,5 +10,8 @@ namespace DorlaLio.Infrastructure.Migrations
     [Migration("20260625142520_InitialCreate")]
     public partial class InitialCreate : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

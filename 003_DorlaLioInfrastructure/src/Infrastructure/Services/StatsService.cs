@@ -23,10 +23,10 @@ public class StatsService : IStatsService
             ActiveTournaments = await _db.Tournaments
                 .CountAsync(t => !t.IsExternalPrediction
                     && t.EndDate.Date >= DateTime.UtcNow.Date
-                    && (t.Status == TournamentStatus.Active || t.Status == TournamentStatus.Completed)),
+                    && (t.Status == TournamentStatus.InProgress || t.Status == TournamentStatus.Completed)),
             LiveMatches = await _db.Matches
-                .CountAsync(m => m.Status == MatchStatus.Live
-                    && m.Tournament.Status != TournamentStatus.Finished
+                .CountAsync(m => m.Status == MatchStatus.InProgress
+                    && m.Tournament.Status != TournamentStatus.Completed
                     && m.Tournament.Status != TournamentStatus.Cancelled
                     && !m.Tournament.IsExternalPrediction),
             // Se excluyen los usuarios "invitados" (@guest.welmera.local),

@@ -28,8 +28,12 @@ public static class DependencyInjection
         services.Configure<FileStorageSettings>(configuration.GetSection("FileStorage"));
         services.Configure<AppPublicSettings>(configuration.GetSection("App"));
 
+        var usePostgres = string.Equals(configuration["Database:Provider"], "PostgreSQL", StringComparison.OrdinalIgnoreCase);
+        if (usePostgres)
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+
         services.AddDbContext<AppDbContext>(options =>
-            options.UseSqlServer(connectionString).ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning)));
+            (usePostgres ? options.UseNpgsql(connectionString) : options.UseSqlServer(connectionString)).ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning)));
 
         services.AddIdentity<ApplicationUser, IdentityRole>(options =>
             {
@@ -80,43 +84,43 @@ public static class DependencyInjection
         services.AddAuthorization();
 
         services.AddHttpClient<IContentTranslationService, MyMemoryTranslationService>();
-        services.AddScoped<IAuthService, AuthService>();
+        // pending services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IAnalyticsService, AnalyticsService>();
-        services.AddScoped<IPasswordResetService, PasswordResetService>();
-        services.AddScoped<INewsService, NewsService>();
-        services.AddScoped<ITournamentService, TournamentService>();
-        services.AddScoped<ITournamentEventService, TournamentEventService>();
-        services.AddScoped<ITournamentSubscriptionService, TournamentSubscriptionService>();
-        services.AddScoped<IMatchService, MatchService>();
-        services.AddScoped<IPlayerService, PlayerService>();
-        services.AddScoped<IPredictionService, PredictionService>();
-        services.AddScoped<IBookingService, BookingService>();
-        services.AddScoped<IOrganizerService, OrganizerService>();
-        services.AddScoped<INotificationService, NotificationService>();
-        services.AddScoped<IAdminService, AdminService>();
-        services.AddScoped<IStaffRoleRequestService, StaffRoleRequestService>();
-        services.AddScoped<IStaffPortalService, StaffPortalService>();
+        // pending services.AddScoped<IPasswordResetService, PasswordResetService>();
+        // pending services.AddScoped<INewsService, NewsService>();
+        // pending services.AddScoped<ITournamentService, TournamentService>();
+        // pending services.AddScoped<ITournamentEventService, TournamentEventService>();
+        // pending services.AddScoped<ITournamentSubscriptionService, TournamentSubscriptionService>();
+        // pending services.AddScoped<IMatchService, MatchService>();
+        // pending services.AddScoped<IPlayerService, PlayerService>();
+        // pending services.AddScoped<IPredictionService, PredictionService>();
+        // pending services.AddScoped<IBookingService, BookingService>();
+        // pending services.AddScoped<IOrganizerService, OrganizerService>();
+        // pending services.AddScoped<INotificationService, NotificationService>();
+        // pending services.AddScoped<IAdminService, AdminService>();
+        // pending services.AddScoped<IStaffRoleRequestService, StaffRoleRequestService>();
+        // pending services.AddScoped<IStaffPortalService, StaffPortalService>();
         services.AddScoped<IStatsService, StatsService>();
-        services.AddScoped<IUserFollowService, UserFollowService>();
+        // pending services.AddScoped<IUserFollowService, UserFollowService>();
         services.AddScoped<IFollowerNotifyService, FollowerNotifyService>();
-        services.AddScoped<IProfileService, ProfileService>();
-        var fileProvider = configuration.GetSection("FileStorage")["Provider"] ?? "Local";
-        if (string.Equals(fileProvider, "Gcs", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(fileProvider, "GoogleCloudStorage", StringComparison.OrdinalIgnoreCase))
-        {
-            services.AddScoped<IFileStorageService, GcsFileStorageService>();
-        }
-        else if (string.Equals(fileProvider, "GoogleDrive", StringComparison.OrdinalIgnoreCase))
-            services.AddScoped<IFileStorageService, GoogleDriveFileStorageService>();
-        else
-            services.AddScoped<IFileStorageService, LocalFileStorageService>();
-        services.AddScoped<IAdBannerService, AdBannerService>();
-        services.AddScoped<IProductService, ProductService>();
-        services.AddScoped<IContentDisplayService, ContentDisplayService>();
-        services.AddHttpClient<ISmmControlClient, Integrations.SmmControlClient>();
+        // pending services.AddScoped<IProfileService, ProfileService>();
+        // pending var fileProvider = configuration.GetSection("FileStorage")["Provider"] ?? "Local";
+        // pending if (string.Equals(fileProvider, "Gcs", StringComparison.OrdinalIgnoreCase)
+        // pending     || string.Equals(fileProvider, "GoogleCloudStorage", StringComparison.OrdinalIgnoreCase))
+        // pending {
+        // pending     services.AddScoped<IFileStorageService, GcsFileStorageService>();
+        // pending }
+        // pending else if (string.Equals(fileProvider, "GoogleDrive", StringComparison.OrdinalIgnoreCase))
+        // pending     services.AddScoped<IFileStorageService, GoogleDriveFileStorageService>();
+        // pending else
+        // pending     services.AddScoped<IFileStorageService, LocalFileStorageService>();
+        // pending services.AddScoped<IAdBannerService, AdBannerService>();
+        // pending services.AddScoped<IProductService, ProductService>();
+        // pending services.AddScoped<IContentDisplayService, ContentDisplayService>();
+        // pending services.AddHttpClient<ISmmControlClient, Integrations.SmmControlClient>();
         services.AddScoped<IEmailSender, SmtpEmailSender>();
-        services.AddScoped<IWhatsAppMarketingService, WhatsAppMarketingService>();
-        services.AddScoped<IContentBackfillService, ContentBackfillService>();
+        // pending services.AddScoped<IWhatsAppMarketingService, WhatsAppMarketingService>();
+        // pending services.AddScoped<IContentBackfillService, ContentBackfillService>();
 
         return services;
     }

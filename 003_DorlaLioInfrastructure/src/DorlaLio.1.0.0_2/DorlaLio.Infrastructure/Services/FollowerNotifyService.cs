@@ -71,7 +71,7 @@ public class FollowerNotifyService : IFollowerNotifyService
                 {
                     Id = Guid.NewGuid(),
                     UserId = link.UserId,
-                    Type = NotificationType.Info,
+                    Type = NotificationType.MatchUpdate,
                     Title = title,
                     Message = body,
                     IsRead = false,

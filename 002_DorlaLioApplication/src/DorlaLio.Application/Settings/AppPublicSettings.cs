@@ -1,0 +1,6 @@
+namespace DorlaLio.Application.Settings;
+
+public class AppPublicSettings
+{
+    public string? PublicWebUrl { get; set; }
+}

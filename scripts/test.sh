@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds the solution and runs every test against the local PostgreSQL.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+bash scripts/postgres.sh
+dotnet test DorlaLio.sln
