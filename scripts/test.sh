@@ -3,4 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/postgres.sh
+bash scripts/stubs.sh
 dotnet test DorlaLio.sln

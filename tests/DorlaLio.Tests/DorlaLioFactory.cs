@@ -11,12 +11,13 @@ public class DorlaLioFactory : WebApplicationFactory<Program>
     public const string AdminEmail = "admin@welmera.com";
     public const string AdminPassword = "Admin-Test-Pass1";
 
+    public static readonly string RepositoryRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+
     private readonly string _database = $"dorlalio_test_{Guid.NewGuid():N}";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        var apiFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../004_DorlaLioAPI/src/DorlaLio.API"));
-        builder.UseContentRoot(apiFolder);
+        builder.UseContentRoot(Path.Combine(RepositoryRoot, "004_DorlaLioAPI/src/DorlaLio.API"));
         builder.UseSetting("ConnectionStrings:DefaultConnection",
             $"Host=127.0.0.1;Port=5432;Database={_database};Username=dorlalio;Password=dorlalio");
         builder.UseSetting("Admin:Password", AdminPassword);

@@ -45,6 +45,7 @@ public class AppDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<WhatsAppOutboundMessage> WhatsAppOutboundMessages => Set<WhatsAppOutboundMessage>();
     public DbSet<WhatsAppSettings> WhatsAppSettings => Set<WhatsAppSettings>();
     public DbSet<EmailSettings> EmailSettings => Set<EmailSettings>();
+    public DbSet<RefreshToken> RefreshTokens => Set<RefreshToken>();
 
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
     {
@@ -56,5 +57,6 @@ public class AppDbContext : IdentityDbContext<ApplicationUser>
         base.OnModelCreating(builder);
 
         builder.Entity<Match>().HasOne(m => m.Result).WithOne().HasForeignKey<MatchResult>(r => r.MatchId);
+        builder.Entity<ShopOrder>().HasMany(o => o.Items).WithOne().HasForeignKey(i => i.OrderId);
     }
 }

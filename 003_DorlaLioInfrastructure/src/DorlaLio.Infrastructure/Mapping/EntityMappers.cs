@@ -11,7 +11,6 @@ using DorlaLio.Application.DTOs.News;
 using DorlaLio.Application.DTOs.Notifications;
 using DorlaLio.Application.DTOs.Organizers;
 using DorlaLio.Application.DTOs.Players;
-using DorlaLio.Application.DTOs.Polls;
 using DorlaLio.Application.DTOs.Predictions;
 using DorlaLio.Application.DTOs.Products;
 using DorlaLio.Application.DTOs.Tournaments;

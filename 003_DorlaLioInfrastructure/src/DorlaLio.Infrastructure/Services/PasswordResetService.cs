@@ -179,6 +179,7 @@ public class PasswordResetService : IPasswordResetService
             return ApiResponse<bool>.Fail("رابط إعادة التعيين غير صالح أو منتهي.", identityResult.Errors.Select(e => e.Description));
         }
 
+        await _db.RefreshTokens.Where(t => t.UserId == user.Id && t.RevokedAt == null).ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAt, DateTime.UtcNow));
         return ApiResponse<bool>.Ok(true);
     }
 
@@ -247,6 +248,7 @@ public class PasswordResetService : IPasswordResetService
             other.ConsumedAt = now;
         }
 
+        await _db.RefreshTokens.Where(t => t.UserId == user.Id && t.RevokedAt == null).ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAt, DateTime.UtcNow), cancellationToken);
         await _db.SaveChangesAsync(cancellationToken);
         return ApiResponse<bool>.Ok(true);
     }

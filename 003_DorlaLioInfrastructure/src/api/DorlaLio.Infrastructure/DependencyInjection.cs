@@ -84,9 +84,9 @@ public static class DependencyInjection
         services.AddAuthorization();
 
         services.AddHttpClient<IContentTranslationService, MyMemoryTranslationService>();
-        // pending services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IAnalyticsService, AnalyticsService>();
-        // pending services.AddScoped<IPasswordResetService, PasswordResetService>();
+        services.AddScoped<IPasswordResetService, PasswordResetService>();
         // pending services.AddScoped<INewsService, NewsService>();
         // pending services.AddScoped<ITournamentService, TournamentService>();
         // pending services.AddScoped<ITournamentEventService, TournamentEventService>();
@@ -113,11 +113,11 @@ public static class DependencyInjection
         // pending else if (string.Equals(fileProvider, "GoogleDrive", StringComparison.OrdinalIgnoreCase))
         // pending     services.AddScoped<IFileStorageService, GoogleDriveFileStorageService>();
         // pending else
-        // pending     services.AddScoped<IFileStorageService, LocalFileStorageService>();
+            services.AddScoped<IFileStorageService, LocalFileStorageService>();
         // pending services.AddScoped<IAdBannerService, AdBannerService>();
         // pending services.AddScoped<IProductService, ProductService>();
         // pending services.AddScoped<IContentDisplayService, ContentDisplayService>();
-        // pending services.AddHttpClient<ISmmControlClient, Integrations.SmmControlClient>();
+        services.AddHttpClient<ISmmControlClient, Integrations.SmmControlClient>();
         services.AddScoped<IEmailSender, SmtpEmailSender>();
         // pending services.AddScoped<IWhatsAppMarketingService, WhatsAppMarketingService>();
         // pending services.AddScoped<IContentBackfillService, ContentBackfillService>();

@@ -1,0 +1,14 @@
+using DorlaLio.Domain.Enums;
+
+namespace DorlaLio.Application.DTOs.Notifications;
+
+public class NotificationDto
+{
+    public Guid Id { get; set; }
+    public NotificationType Type { get; set; }
+    public string Title { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+    public bool IsRead { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public Guid? RelatedEntityId { get; set; }
+}

@@ -1,0 +1,24 @@
+namespace DorlaLio.Application.DTOs.Products;
+
+public class ProductDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string? NameEn { get; set; }
+    public string? Description { get; set; }
+    public string? DescriptionEn { get; set; }
+    public decimal Price { get; set; }
+    public decimal? SalePrice { get; set; }
+    public decimal? DiscountPercent { get; set; }
+    public decimal FinalPrice { get; set; }
+    public bool HasDiscount { get; set; }
+    public int BadgePercent { get; set; }
+    public string Currency { get; set; } = string.Empty;
+    public string? ImageUrl { get; set; }
+    public string Category { get; set; } = string.Empty;
+    public int Stock { get; set; }
+    public bool IsPublished { get; set; }
+    public int SortOrder { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime UpdatedAt { get; set; }
+}
