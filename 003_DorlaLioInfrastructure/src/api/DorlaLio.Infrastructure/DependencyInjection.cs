@@ -114,7 +114,7 @@ public static class DependencyInjection
         // pending     services.AddScoped<IFileStorageService, GoogleDriveFileStorageService>();
         // pending else
             services.AddScoped<IFileStorageService, LocalFileStorageService>();
-        // pending services.AddScoped<IAdBannerService, AdBannerService>();
+        services.AddScoped<IAdBannerService, AdBannerService>();
         // pending services.AddScoped<IProductService, ProductService>();
         // pending services.AddScoped<IContentDisplayService, ContentDisplayService>();
         services.AddHttpClient<ISmmControlClient, Integrations.SmmControlClient>();

@@ -21,3 +21,22 @@ public class AdBannerDto
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
 }
+
+public class CreateAdBannerRequest
+{
+    public string Name { get; set; } = string.Empty;
+    public AdBannerPlacement Placement { get; set; }
+    public string ImageUrl { get; set; } = string.Empty;
+    public string? VideoUrl { get; set; }
+    public string? LinkUrl { get; set; }
+    public string? AltText { get; set; }
+    public DateTime? StartDate { get; set; }
+    public DateTime? EndDate { get; set; }
+    public AdSchedulePreset SchedulePreset { get; set; }
+    public bool IsActive { get; set; } = true;
+    public int SortOrder { get; set; }
+}
+
+public class UpdateAdBannerRequest : CreateAdBannerRequest
+{
+}

@@ -137,9 +137,9 @@ public class AdBannerService : IAdBannerService
 
         var duration = preset switch
         {
-            AdSchedulePreset.Day1 => TimeSpan.FromDays(1),
-            AdSchedulePreset.Day7 => TimeSpan.FromDays(7),
-            AdSchedulePreset.Day30 => TimeSpan.FromDays(30),
+            AdSchedulePreset.OneDay => TimeSpan.FromDays(1),
+            AdSchedulePreset.OneWeek => TimeSpan.FromDays(7),
+            AdSchedulePreset.OneMonth => TimeSpan.FromDays(30),
             _ => TimeSpan.FromDays(7)
         };
 
