@@ -4,7 +4,7 @@ Answers the four calls DorlaLio's SmmControlClient makes, under any path prefix
 (so ApiBaseUrl may be http://127.0.0.1:5101 or http://127.0.0.1:5101/api):
 
   GET  {base}/create_instance?access_token=T            -> {"status":"success","instance_id":"<new id>"}
-  GET  {base}/get_qrcode?instance_id=I&access_token=T   -> unlinked: {"status":"success","base64":"data:image/png;base64,...","message":...}
+  GET  {base}/get_qrcode?instance_id=I&access_token=T   -> unlinked: {"status":"success","base64":"<QR content, base64>","message":...}
                                                            linked:   {"status":"error","message":"Instance already logged in"}
   GET  {base}/reconnect?instance_id=I&access_token=T    -> linked: {"status":"success",...}; else {"status":"error",...}
   POST {base}/send  JSON {"number","type":"text","message","instance_id","access_token"}
@@ -15,11 +15,9 @@ an unreadable request body is HTTP 400 with the same shape.
 
 Its own routes (the client never calls them):
   POST /stub/instances/{id}/link   mark an instance linked (as if its QR had been scanned)
-  GET  /stub/instances             list instances {instance_id, linked, created_at, linked_at}
   GET  /stub/messages              list received sends {id, number, type, message, instance_id, time}
 
-Tokens: with --token (repeatable) or SMM_STUB_TOKENS=a,b only those are accepted by
-create_instance; without, any non-empty token is. Every instance belongs to the token that
+Tokens: any non-empty token creates an instance; every instance belongs to the token that
 created it, and later calls for it must carry that token. State lives in memory only.
 
 Run: python3 stubs/smm-control/server.py --port 5101   (standard library only)
@@ -28,21 +26,17 @@ Run: python3 stubs/smm-control/server.py --port 5101   (standard library only)
 import argparse
 import base64
 import json
-import os
 import re
 import secrets
-import struct
 import sys
 import threading
-import zlib
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
 LOCK = threading.Lock()
-INSTANCES = {}  # id -> {"token", "linked", "created_at", "linked_at"}
+INSTANCES = {}  # id -> {"token", "linked"}
 MESSAGES = []  # recorded sends
-ACCEPTED_TOKENS = set()  # empty: any non-empty token
 
 
 def now_iso():
@@ -51,43 +45,6 @@ def now_iso():
 
 def error(message):
     return {"status": "error", "message": message}
-
-
-def qr_png(text):
-    """A small PNG whose module pattern is derived from `text`, carrying `text` in a tEXt chunk.
-    (It looks like a QR code and is distinct per instance and call; it is not a decodable QR.)"""
-    modules, scale, quiet = 25, 6, 2
-    bits = []
-    seed = text.encode()
-    while len(bits) < modules * modules:
-        seed = zlib.crc32(seed).to_bytes(4, "big") + seed[:60]
-        bits.extend((seed[0] >> i) & 1 for i in range(8))
-
-    def dark(x, y):
-        for fx, fy in ((0, 0), (modules - 7, 0), (0, modules - 7)):  # finder squares
-            if fx <= x < fx + 7 and fy <= y < fy + 7:
-                dx, dy = x - fx, y - fy
-                return dx in (0, 6) or dy in (0, 6) or (2 <= dx <= 4 and 2 <= dy <= 4)
-        return bool(bits[y * modules + x])
-
-    size = (modules + 2 * quiet) * scale
-    rows = bytearray()
-    for py in range(size):
-        rows.append(0)  # filter: none
-        my = py // scale - quiet
-        for px in range(size):
-            mx = px // scale - quiet
-            on = 0 <= mx < modules and 0 <= my < modules and dark(mx, my)
-            rows.append(0 if on else 255)
-
-    def chunk(kind, data):
-        return struct.pack(">I", len(data)) + kind + data + struct.pack(">I", zlib.crc32(kind + data))
-
-    return (b"\x89PNG\r\n\x1a\n"
-            + chunk(b"IHDR", struct.pack(">IIBBBBB", size, size, 8, 0, 0, 0, 0))
-            + chunk(b"tEXt", b"Comment\x00" + text.encode())
-            + chunk(b"IDAT", zlib.compress(bytes(rows), 9))
-            + chunk(b"IEND", b""))
 
 
 def find_instance(params):
@@ -104,11 +61,11 @@ def find_instance(params):
 
 def create_instance(params):
     token = str(params.get("access_token") or "")
-    if not token or (ACCEPTED_TOKENS and token not in ACCEPTED_TOKENS):
+    if not token:
         return error("Invalid access token")
     with LOCK:
         instance_id = secrets.token_hex(6).upper()
-        INSTANCES[instance_id] = {"token": token, "linked": False, "created_at": now_iso(), "linked_at": None}
+        INSTANCES[instance_id] = {"token": token, "linked": False}
     return {"status": "success", "message": "Instance created", "instance_id": instance_id}
 
 
@@ -120,10 +77,10 @@ def get_qrcode(params):
         if inst["linked"]:
             return error("Instance already logged in")
         instance_id = str(params["instance_id"]).strip()
+    # The QR's content (not an image): what scanning it would link, new on every call.
     payload = f"smm-stub-link:{instance_id}:{secrets.token_hex(8)}"
-    b64 = base64.b64encode(qr_png(payload)).decode()
     return {"status": "success", "message": "Scan this QR code with WhatsApp to link the instance",
-            "base64": "data:image/png;base64," + b64}
+            "base64": base64.b64encode(payload.encode()).decode()}
 
 
 def reconnect(params):
@@ -164,7 +121,6 @@ def link(instance_id):
         if inst is None:
             return 404, error("Invalid instance ID")
         inst["linked"] = True
-        inst["linked_at"] = inst["linked_at"] or now_iso()
     return 200, {"status": "success", "message": "Instance linked", "instance_id": instance_id}
 
 
@@ -222,10 +178,6 @@ class Handler(BaseHTTPRequestHandler):
         if path == "/stub/messages" and method == "GET":
             with LOCK:
                 return self.reply(200, list(MESSAGES))
-        if path == "/stub/instances" and method == "GET":
-            with LOCK:
-                return self.reply(200, [{"instance_id": k, "linked": v["linked"], "created_at": v["created_at"],
-                                         "linked_at": v["linked_at"]} for k, v in INSTANCES.items()])
         route = GATEWAY_ROUTES.get((method, path.rsplit("/", 1)[-1]))
         if route is None:
             return self.reply(404, error(f"No route {method} {url.path}"))
@@ -248,9 +200,7 @@ def main():
     ap = argparse.ArgumentParser(description="Stand-in for the SMM Control WhatsApp gateway.")
     ap.add_argument("--host", default="127.0.0.1")
     ap.add_argument("--port", type=int, default=5101)
-    ap.add_argument("--token", action="append", default=[], help="accepted access token (repeatable)")
     args = ap.parse_args()
-    ACCEPTED_TOKENS.update(t for t in args.token + os.environ.get("SMM_STUB_TOKENS", "").split(",") if t)
     ThreadingHTTPServer.request_queue_size = 64
     server = ThreadingHTTPServer((args.host, args.port), Handler)
     server.daemon_threads = True

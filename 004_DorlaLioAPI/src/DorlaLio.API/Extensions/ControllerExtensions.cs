@@ -29,8 +29,7 @@ public static class ControllerExtensions
 public static class RequestClientInfo
 {
     public static string? GetIp(HttpContext context)
-        => context.Request.Headers["X-Forwarded-For"].FirstOrDefault()?.Split(',')[0].Trim()
-            ?? context.Connection.RemoteIpAddress?.ToString();
+        => context.Connection.RemoteIpAddress?.ToString();
 
     public static string? GetUserAgent(HttpContext context)
     {
