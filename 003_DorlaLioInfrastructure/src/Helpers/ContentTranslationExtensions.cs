@@ -9,7 +9,7 @@ namespace DorlaLio.Infrastructure.Helpers;
 /// </summary>
 public static class ContentTranslationExtensions
 {
-    public static async Task TranslateNewsArticleAsync(IContentTranslationService translator, NewsArticle article)
+    public static async Task TranslateNewsArticleAsync(this IContentTranslationService translator, NewsArticle article)
     {
         article.TitleEn = await translator.TranslateToEnglishAsync(article.Title);
         if (!string.IsNullOrWhiteSpace(article.Summary))
@@ -18,14 +18,14 @@ public static class ContentTranslationExtensions
             article.ContentEn = await translator.TranslateToEnglishAsync(article.Content);
     }
 
-    public static async Task TranslateNewsCategoryAsync(IContentTranslationService translator, NewsCategory category)
+    public static async Task TranslateNewsCategoryAsync(this IContentTranslationService translator, NewsCategory category)
     {
         category.NameEn = await translator.TranslateToEnglishAsync(category.Name);
         if (!string.IsNullOrWhiteSpace(category.Description))
             category.DescriptionEn = await translator.TranslateToEnglishAsync(category.Description);
     }
 
-    public static async Task TranslateTournamentAsync(IContentTranslationService translator, Tournament tournament)
+    public static async Task TranslateTournamentAsync(this IContentTranslationService translator, Tournament tournament)
     {
         if (LocalizationHelper.NeedsEnglishFill(tournament.Name, tournament.NameEn))
             tournament.NameEn = await translator.TranslateToEnglishAsync(tournament.Name);
@@ -49,7 +49,7 @@ public static class ContentTranslationExtensions
         await TranslateTournamentExtrasAsync(translator, tournament);
     }
 
-    public static async Task TranslateTournamentExtrasAsync(IContentTranslationService translator, Tournament tournament)
+    public static async Task TranslateTournamentExtrasAsync(this IContentTranslationService translator, Tournament tournament)
     {
         var extras = TournamentExtrasHelper.Deserialize(tournament.ExtrasJson);
         if (extras is null)
@@ -172,7 +172,7 @@ public static class ContentTranslationExtensions
             tournament.ExtrasJson = TournamentExtrasHelper.Serialize(extras);
     }
 
-    public static async Task TranslateCourtAsync(IContentTranslationService translator, Court court)
+    public static async Task TranslateCourtAsync(this IContentTranslationService translator, Court court)
     {
         court.NameEn = await translator.TranslateToEnglishAsync(court.Name);
         court.LocationEn = await translator.TranslateToEnglishAsync(court.Location);
@@ -180,10 +180,10 @@ public static class ContentTranslationExtensions
             court.FeaturesEn = await translator.TranslateToEnglishAsync(court.Features);
     }
 
-    public static bool NeedsNewsTranslation(NewsArticle article)
+    public static bool NeedsNewsTranslation(this NewsArticle article)
         => LocalizationHelper.NeedsEnglishFill(article.Title, article.TitleEn);
 
-    public static bool NeedsTournamentTranslation(Tournament tournament)
+    public static bool NeedsTournamentTranslation(this Tournament tournament)
         => LocalizationHelper.NeedsEnglishFill(tournament.Name, tournament.NameEn)
            || LocalizationHelper.NeedsEnglishFill(tournament.Description, tournament.DescriptionEn)
            || LocalizationHelper.NeedsEnglishFill(tournament.Location, tournament.LocationEn)
@@ -237,6 +237,6 @@ public static class ContentTranslationExtensions
         return false;
     }
 
-    public static bool NeedsCourtTranslation(Court court)
+    public static bool NeedsCourtTranslation(this Court court)
         => LocalizationHelper.NeedsEnglishFill(court.Name, court.NameEn);
 }

@@ -8,7 +8,6 @@ public class TournamentAgeCategory
     public string? NameEn { get; set; }
     public int? MinAge { get; set; }
     public int? MaxAge { get; set; }
-    public string? Gender { get; set; }
     public string? TargetGender { get; set; }
     public int MaxPlayers { get; set; }
     public bool IsMatchEligible { get; set; }

@@ -12,7 +12,6 @@ public class TournamentSubscription
     public bool IsGuest { get; set; }
     public Guid? AgeCategoryId { get; set; }
     public string? CompetitionCategory { get; set; }
-    public string? Subdivision { get; set; }
     public string? TeamName { get; set; }
     public Guid? PartnerPlayerProfileId { get; set; }
     public string? PartnerGuestName { get; set; }

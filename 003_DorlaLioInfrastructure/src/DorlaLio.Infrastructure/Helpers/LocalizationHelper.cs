@@ -8,9 +8,16 @@ internal static class LocalizationHelper
     /// text exists; otherwise the Arabic text.
     /// </summary>
     public static string Pick(string ar, string? en, string? lang)
-    {
-        var wantsEnglish = !string.IsNullOrWhiteSpace(lang)
-            && lang.Trim().StartsWith("en", StringComparison.OrdinalIgnoreCase);
-        return wantsEnglish && !string.IsNullOrWhiteSpace(en) ? en : ar;
-    }
+        => UseEnglish(lang) && !string.IsNullOrWhiteSpace(en) ? en : ar;
+
+    /// <summary>Whether <paramref name="lang"/> asks for English ("en", "en-US", ...).</summary>
+    public static bool UseEnglish(string? lang)
+        => !string.IsNullOrWhiteSpace(lang) && lang.Trim().StartsWith("en", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>An Arabic text is present but its English field is empty or still holds Arabic.</summary>
+    public static bool NeedsEnglishFill(string source, string? en)
+        => !string.IsNullOrWhiteSpace(source) && (string.IsNullOrWhiteSpace(en) || ContainsArabic(en));
+
+    public static bool ContainsArabic(string text)
+        => text.Any(c => c >= '\u0600' && c <= '\u06FF');
 }

@@ -21,4 +21,18 @@ internal static class MediaFilesHelper
             return [];
         }
     }
+
+    /// <summary>The list as stored JSON; null when there is no file with a URL.</summary>
+    public static string? Serialize(this IEnumerable<MediaFileDto>? files)
+    {
+        var list = files?.Where(f => !string.IsNullOrWhiteSpace(f.Url)).ToList();
+        return list is null || list.Count == 0 ? null : JsonSerializer.Serialize(list, JsonSerializerOptions.Web);
+    }
+
+    public static string? FirstImageUrl(this IEnumerable<MediaFileDto>? files) => FirstUrl(files, "image");
+
+    public static string? FirstVideoUrl(this IEnumerable<MediaFileDto>? files) => FirstUrl(files, "video");
+
+    private static string? FirstUrl(IEnumerable<MediaFileDto>? files, string type)
+        => files?.FirstOrDefault(f => !string.IsNullOrWhiteSpace(f.Url) && string.Equals(f.Type, type, StringComparison.OrdinalIgnoreCase))?.Url;
 }

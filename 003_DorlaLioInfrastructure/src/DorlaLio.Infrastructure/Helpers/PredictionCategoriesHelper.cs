@@ -25,4 +25,15 @@ internal static class PredictionCategoriesHelper
             return [];
         }
     }
+
+    /// <summary>The categories as stored JSON (trimmed, without blanks or repeats); null when none are given.</summary>
+    public static string? Serialize(IEnumerable<string>? categories)
+    {
+        var list = categories?
+            .Where(c => !string.IsNullOrWhiteSpace(c))
+            .Select(c => c.Trim())
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        return list is null || list.Count == 0 ? null : JsonSerializer.Serialize(list);
+    }
 }

@@ -21,4 +21,7 @@ internal static class TournamentExtrasHelper
             return null;
         }
     }
+
+    public static string? Serialize(TournamentExtrasDto? extras)
+        => extras is null ? null : JsonSerializer.Serialize(extras, JsonSerializerOptions.Web);
 }

@@ -32,6 +32,9 @@ internal static class TournamentPredictionResultsHelper
         }
     }
 
+    public static string Serialize(TournamentPredictionResultsSnapshot snapshot)
+        => JsonSerializer.Serialize(snapshot, JsonOpts);
+
     public static TournamentPredictionResultsDto ToDto(TournamentPredictionResultsSnapshot snapshot) => new()
     {
         ChampionPlayerProfileId = snapshot.ChampionPlayerProfileId,

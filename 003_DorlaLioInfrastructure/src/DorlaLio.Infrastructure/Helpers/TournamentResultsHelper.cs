@@ -27,4 +27,11 @@ internal static class TournamentResultsHelper
     public static bool HasResults(Tournament tournament)
         => !string.IsNullOrWhiteSpace(tournament.ResultsText)
            || DeserializeFiles(tournament.ResultsFilesJson).Count > 0;
+
+    /// <summary>The documents as stored JSON; null when there is no document with a URL.</summary>
+    public static string? SerializeFiles(IEnumerable<TournamentResultFileDto>? files)
+    {
+        var list = files?.Where(f => !string.IsNullOrWhiteSpace(f.Url)).ToList();
+        return list is null || list.Count == 0 ? null : JsonSerializer.Serialize(list, JsonSerializerOptions.Web);
+    }
 }

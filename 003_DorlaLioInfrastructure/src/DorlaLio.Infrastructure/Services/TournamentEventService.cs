@@ -10,7 +10,7 @@ namespace DorlaLio.Infrastructure.Services;
 
 public class TournamentEventService(AppDbContext db) : ITournamentEventService
 {
-    public static readonly (string, string)[] DefaultEvents =
+    public static readonly (string Category, string CategoryEn)[] DefaultEvents =
     [
         ("فردى سيدات", "Women's Singles"),
         ("فردى رجال مفتوح", "Men's Open Singles"),

@@ -61,8 +61,8 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
     }
 
     public async Task<ApiResponse<IEnumerable<MergeTargetDto>>> SearchMergeTargetsAsync(
-        string userRole,
-        string? search)
+        string? search,
+        string userRole)
     {
         if (!OrganizerAuthorization.IsAdmin(userRole))
             return ApiResponse<IEnumerable<MergeTargetDto>>.Fail("Access denied.");

@@ -36,7 +36,7 @@ public class PredictionService : IPredictionService
         var records = await _db.Tournaments
             .AsNoTracking()
             .Where(t =>
-                (t.Status == TournamentStatus.Open || t.Status == TournamentStatus.InProgress)
+                (t.Status == TournamentStatus.Published || t.Status == TournamentStatus.InProgress)
                 && (t.PredictionClosesAt != null 
                     ? t.PredictionClosesAt > now
                     : t.EndDate.Date >= today))
@@ -466,7 +466,7 @@ public class PredictionService : IPredictionService
             EndDate = end,
             Location = location,
             LocationEn = location,
-            Status = TournamentStatus.Open,
+            Status = TournamentStatus.Published,
             OrganizerProfileId = organizer.Id,
             TournamentType = "توقع خارجي",
             TournamentTypeEn = "External prediction",
@@ -545,7 +545,7 @@ public class PredictionService : IPredictionService
     /// and before its prediction close date (or its end date when none is set).</summary>
     private static bool IsPredictionOpen(Tournament tournament)
     {
-        if (tournament.Status is not TournamentStatus.Open
+        if (tournament.Status is not TournamentStatus.Published
             and not TournamentStatus.InProgress)
             return false;
 

@@ -142,7 +142,7 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
             }
 
             return new TournamentSubscriberDto(
-                PlayerProfileId:      Guid.Empty,
+                PlayerProfileId:      prof?.Id,
                 UserId:               r.UserId,
                 FullNameAr:           fullName,
                 AvatarUrl:            avatar,

@@ -2,10 +2,7 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using DorlaLio.Application.Common;
-using DorlaLio.Application.DTOs.PlayerProfiles;
 using DorlaLio.Application.DTOs.Tournaments;
-using DorlaLio.Application.Features.PlayerProfiles;
-using DorlaLio.Application.Features.Players;
 using DorlaLio.Application.Interfaces;
 using DorlaLio.Domain.Entities;
 using DorlaLio.Domain.Enums;
@@ -91,7 +88,7 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
                              join u in _userManager.Users on pp.UserId equals u.Id into us
                              from u in us.DefaultIfEmpty()
                              where partnerIds.Contains(pp.Id)
-                             select new { pp.Id, pp.FullNameAr, pp.FullNameEn, pp.AvatarUrl, u!.IsGuest }).ToListAsync(ct);
+                             select new { pp.Id, pp.FullNameAr, pp.FullNameEn, pp.AvatarUrl, IsGuest = u!.Email != null && u.Email.EndsWith("@guest.welmera.local") }).ToListAsync(ct);
 
             foreach (var p in pps)
             {
@@ -132,7 +129,7 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
                     {
                         UserId = r.UserId,
                         PlayerProfileId = prof?.Id,
-                        FullName = display,
+                        FullNameAr = display,
                         AvatarUrl = prof?.AvatarUrl,
                         Country = string.IsNullOrWhiteSpace(prof?.Country) ? null : prof.Country!.Trim().ToUpperInvariant(),
                         IsGuest = r.IsGuest,
@@ -146,9 +143,9 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
                         PartnerIsGuest = pIsGuest,
                         PaymentReceiptUrl = string.IsNullOrWhiteSpace(r.PaymentReceiptUrl) ? null : r.PaymentReceiptUrl.Trim(),
                         UnitFee = r.UnitFee,
-                        PaymentStatus = r.PaymentStatus.ToString(),
+                        PaymentStatus = r.PaymentStatus,
                         PaymentReviewedAt = r.PaymentReviewedAt,
-                        JoinedAt = r.CreatedAt
+                        SubscribedAt = r.CreatedAt
                     };
                 })
             .ToList();
@@ -214,6 +211,7 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
             return new TournamentAgeCategoryDto
             {
                 Id = c.Id,
+                TournamentId = c.TournamentId,
                 Name = c.Name,
                 NameEn = c.NameEn,
                 MinAge = c.MinAge,

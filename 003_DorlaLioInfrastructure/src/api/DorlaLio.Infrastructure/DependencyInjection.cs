@@ -88,12 +88,12 @@ public static class DependencyInjection
         services.AddScoped<IAnalyticsService, AnalyticsService>();
         services.AddScoped<IPasswordResetService, PasswordResetService>();
         // pending services.AddScoped<INewsService, NewsService>();
-        // pending services.AddScoped<ITournamentService, TournamentService>();
-        // pending services.AddScoped<ITournamentEventService, TournamentEventService>();
-        // pending services.AddScoped<ITournamentSubscriptionService, TournamentSubscriptionService>();
+        services.AddScoped<ITournamentService, TournamentService>();
+        services.AddScoped<ITournamentEventService, TournamentEventService>();
+        services.AddScoped<ITournamentSubscriptionService, TournamentSubscriptionService>();
         // pending services.AddScoped<IMatchService, MatchService>();
         // pending services.AddScoped<IPlayerService, PlayerService>();
-        // pending services.AddScoped<IPredictionService, PredictionService>();
+        services.AddScoped<IPredictionService, PredictionService>();
         // pending services.AddScoped<IBookingService, BookingService>();
         // pending services.AddScoped<IOrganizerService, OrganizerService>();
         // pending services.AddScoped<INotificationService, NotificationService>();
@@ -116,7 +116,7 @@ public static class DependencyInjection
             services.AddScoped<IFileStorageService, LocalFileStorageService>();
         services.AddScoped<IAdBannerService, AdBannerService>();
         // pending services.AddScoped<IProductService, ProductService>();
-        // pending services.AddScoped<IContentDisplayService, ContentDisplayService>();
+        services.AddScoped<IContentDisplayService, ContentDisplayService>();
         services.AddHttpClient<ISmmControlClient, Integrations.SmmControlClient>();
         services.AddScoped<IEmailSender, SmtpEmailSender>();
         // pending services.AddScoped<IWhatsAppMarketingService, WhatsAppMarketingService>();

@@ -93,23 +93,6 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
         return null;
     }
 
-    private async Task<(int? age, string? gender)> GetPlayerAgeAndGenderAsync(string userId)
-    {
-        var profile = await _db.PlayerProfiles.AsNoTracking()
-            .FirstOrDefaultAsync(p => p.UserId == userId);
-
-        int? age = null;
-        if (profile?.DateOfBirth is { } dob)
-        {
-            var today = DateOnly.FromDateTime(DateTime.UtcNow.AddHours(2)); // Cairo
-            age = today.Year - dob.Year;
-            if (dob > today.AddYears(-age.Value))
-                age -= 1;
-        }
-
-        return (age, NormalizeGender(profile?.Gender));
-    }
-
     public static bool IsEligible(int age, int? minAge, int? maxAge)
     {
         if (minAge is null && maxAge is null)
@@ -186,10 +169,12 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
         NameEn = c.NameEn,
         MinAge = c.MinAge,
         MaxAge = c.MaxAge,
-        Gender = c.Gender,
+        TargetGender = c.TargetGender,
+        MaxPlayers = c.MaxPlayers,
+        IsMatchEligible = c.IsMatchEligible,
         SortOrder = c.SortOrder,
-        Eligible = eligible,
-        SubscriberCount = count,
+        CanJoin = eligible,
+        CurrentPlayers = count,
     };
 
     private async Task<HashSet<string>> TournamentAdminIdsAsync(Tournament tournament)

@@ -59,6 +59,39 @@ public class ContentDisplayService : IContentDisplayService
         };
     }
 
+    public async Task ReorderAsync(DisplayReorderRequest request, CancellationToken cancellationToken = default)
+    {
+        var order = request.OrderedIds
+            .Distinct()
+            .Select((id, index) => (id, index))
+            .ToDictionary(x => x.id, x => x.index);
+        var ids = order.Keys.ToList();
+
+        switch (request.Section.Trim().ToLowerInvariant())
+        {
+            case "news":
+                foreach (var a in await _db.NewsArticles.Where(a => ids.Contains(a.Id)).ToListAsync(cancellationToken))
+                    a.DisplaySortOrder = order[a.Id];
+                break;
+            case "tournaments":
+                foreach (var t in await _db.Tournaments.Where(t => ids.Contains(t.Id)).ToListAsync(cancellationToken))
+                    t.DisplaySortOrder = order[t.Id];
+                break;
+            case "players":
+                foreach (var p in await _db.PlayerProfiles.Where(p => ids.Contains(p.Id)).ToListAsync(cancellationToken))
+                    p.DisplaySortOrder = order[p.Id];
+                break;
+            case "media":
+                foreach (var m in await _db.MediaAssets.Where(m => ids.Contains(m.Id)).ToListAsync(cancellationToken))
+                    m.DisplaySortOrder = order[m.Id];
+                break;
+            default:
+                throw new ArgumentException("Unknown section. Use news, tournaments, players, or media.");
+        }
+
+        await _db.SaveChangesAsync(cancellationToken);
+    }
+
     private async Task<PlatformDisplaySettings> EnsureSettingsRowAsync(CancellationToken cancellationToken)
     {
         var row = await _db.PlatformDisplaySettings.FirstOrDefaultAsync(cancellationToken);

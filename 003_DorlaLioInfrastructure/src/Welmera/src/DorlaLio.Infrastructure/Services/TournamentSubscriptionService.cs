@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using DorlaLio.Application.Common;
 using DorlaLio.Application.DTOs.Tournaments;
 using DorlaLio.Application.Interfaces;
-using DorlaLio.Application.Services;
 using DorlaLio.Domain.Entities;
 using DorlaLio.Infrastructure.Data;
 using DorlaLio.Infrastructure.Identity;
@@ -94,7 +93,7 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
                      && s.PartnerGuestName == null
                      && s.PartnerPlayerProfileId == null).ToList())
         {
-            if (subs.Any(o => o.UserId == targetUser.Id && TournamentRegistrationPolicy.NormalizeDivision(o.Subdivision) == TournamentRegistrationPolicy.NormalizeDivision(sub.Subdivision)))
+            if (subs.Any(o => o.UserId == targetUser.Id && TournamentRegistrationPolicy.NormalizeDivision(o.CompetitionCategory) == TournamentRegistrationPolicy.NormalizeDivision(sub.CompetitionCategory)))
             {
                 _db.TournamentSubscriptions.Remove(sub);
                 changes++;
@@ -126,8 +125,7 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
                 {
                     var alreadyHasTarget = targetSlots.Any(p =>
                         p.MatchId == slot.MatchId
-                        && p.TeamIndex == slot.TeamIndex
-                        && p.PlayerSlot == slot.PlayerSlot
+                        && p.Side == slot.Side
                         && p.PlayerProfileId == targetProfile.Id);
 
                     if (alreadyHasTarget)

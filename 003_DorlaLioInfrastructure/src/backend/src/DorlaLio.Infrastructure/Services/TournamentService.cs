@@ -219,7 +219,7 @@ public class TournamentService(
             StartDate = request.StartDate,
             EndDate = endDate,
             Location = request.Location,
-            Status = TournamentStatus.Upcoming,
+            Status = TournamentStatus.Published,
             OrganizerProfileId = organizer.Id,
             ImageUrl = request.ImageUrl,
             VideoUrl = request.VideoUrl,
