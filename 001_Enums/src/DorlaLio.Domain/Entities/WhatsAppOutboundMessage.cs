@@ -6,6 +6,7 @@ public class WhatsAppOutboundMessage
 {
     public Guid Id { get; set; }
     public Guid? CampaignId { get; set; }
+    public OutboundMessagePurpose Purpose { get; set; }
     public string UserId { get; set; } = string.Empty;
     public string PhoneNumber { get; set; } = string.Empty;
     public string MessageBody { get; set; } = string.Empty;

@@ -44,6 +44,8 @@ public class AppDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<OutboundMessageLog> OutboundMessageLogs => Set<OutboundMessageLog>();
     public DbSet<WhatsAppOutboundMessage> WhatsAppOutboundMessages => Set<WhatsAppOutboundMessage>();
     public DbSet<WhatsAppSettings> WhatsAppSettings => Set<WhatsAppSettings>();
+    public DbSet<WhatsAppTemplate> WhatsAppTemplates => Set<WhatsAppTemplate>();
+    public DbSet<WhatsAppCampaign> WhatsAppCampaigns => Set<WhatsAppCampaign>();
     public DbSet<EmailSettings> EmailSettings => Set<EmailSettings>();
     public DbSet<RefreshToken> RefreshTokens => Set<RefreshToken>();
 

@@ -26,12 +26,14 @@ public class AuthService : IAuthService
     private readonly AppDbContext _db;
     private readonly UserManager<ApplicationUser> _userManager;
     private readonly JwtSettings _jwt;
+    private readonly IWhatsAppMarketingService _whatsAppMarketing;
 
-    public AuthService(AppDbContext db, UserManager<ApplicationUser> userManager, IOptions<JwtSettings> jwt)
+    public AuthService(AppDbContext db, UserManager<ApplicationUser> userManager, IOptions<JwtSettings> jwt, IWhatsAppMarketingService whatsAppMarketing)
     {
         _db = db;
         _userManager = userManager;
         _jwt = jwt.Value;
+        _whatsAppMarketing = whatsAppMarketing;
     }
 
     public async Task<ApiResponse<RegisterResultDto>> RegisterAsync(RegisterRequest request)
@@ -66,6 +68,9 @@ public class AuthService : IAuthService
             CreatedAt = DateTime.UtcNow
         });
         await _db.SaveChangesAsync();
+
+        try { await _whatsAppMarketing.QueueAdminNewRegistrationAlertAsync(user.Id); }
+        catch { /* never block registration on messaging failure */ }
 
         return ApiResponse<RegisterResultDto>.Ok(new RegisterResultDto { UserId = user.Id, PendingApproval = true },
             "Registration received. Your account is awaiting admin approval.");

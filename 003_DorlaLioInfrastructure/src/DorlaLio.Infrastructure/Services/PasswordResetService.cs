@@ -118,6 +118,11 @@ public class PasswordResetService : IPasswordResetService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Forgot-password send failed for user {UserId} channel {Channel}", user.Id, request.Channel);
+            if (request.Channel == PasswordResetChannel.Email)
+            {
+                await LogOutboundAsync(OutboundMessageChannel.Email, user.Email ?? raw, user.Id, user.FullName, WhatsAppMessageStatus.Failed, cancellationToken, ex.Message);
+            }
+
             if (!_db.PasswordResetChallenges.Local.Any(c => c.Id == probe.Id))
             {
                 _db.PasswordResetChallenges.Add(probe);
@@ -278,6 +283,7 @@ public class PasswordResetService : IPasswordResetService
         if (settings is null || !settings.IsEnabled || string.IsNullOrWhiteSpace(settings.InstanceId) || string.IsNullOrWhiteSpace(settings.AccessToken))
         {
             await LogOutboundAsync(OutboundMessageChannel.WhatsApp, phoneDigits, user.Id, user.FullName, WhatsAppMessageStatus.Failed, cancellationToken, "WhatsApp is not configured.");
+            await _db.SaveChangesAsync(cancellationToken);
             return false;
         }
 
@@ -294,6 +300,7 @@ public class PasswordResetService : IPasswordResetService
             Id = messageId,
             UserId = user.Id,
             PhoneNumber = phoneDigits,
+            Purpose = OutboundMessagePurpose.PasswordReset,
             MessageBody = body,
             Status = send.Success ? WhatsAppMessageStatus.Sent : WhatsAppMessageStatus.Failed,
             ScheduledSendAt = now,
@@ -398,7 +405,7 @@ public class PasswordResetService : IPasswordResetService
         return "phone:" + digits;
     }
 
-    private static string? NormalizePhone(string? phone)
+    internal static string? NormalizePhone(string? phone)
     {
         if (string.IsNullOrWhiteSpace(phone))
         {

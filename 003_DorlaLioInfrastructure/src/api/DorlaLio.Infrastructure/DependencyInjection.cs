@@ -119,7 +119,8 @@ public static class DependencyInjection
         // pending services.AddScoped<IContentDisplayService, ContentDisplayService>();
         services.AddHttpClient<ISmmControlClient, Integrations.SmmControlClient>();
         services.AddScoped<IEmailSender, SmtpEmailSender>();
-        // pending services.AddScoped<IWhatsAppMarketingService, WhatsAppMarketingService>();
+        services.AddScoped<IWhatsAppMarketingService, WhatsAppMarketingService>();
+        services.AddHostedService<MarketingMessageWorker>();
         // pending services.AddScoped<IContentBackfillService, ContentBackfillService>();
 
         return services;
