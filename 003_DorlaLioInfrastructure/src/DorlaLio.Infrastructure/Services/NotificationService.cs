@@ -85,7 +85,7 @@ namespace DorlaLio.Infrastructure.Services;
             {
                 Id = Guid.NewGuid(),
                 UserId = uid,
-                Type = DorlaLio.Domain.Enums.NotificationType.SystemAnnouncement,
+                Type = DorlaLio.Domain.Enums.NotificationType.System,
                 Title = request.Title,
                 Message = request.Message,
                 IsRead = false,

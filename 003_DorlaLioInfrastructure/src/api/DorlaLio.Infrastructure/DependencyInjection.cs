@@ -95,24 +95,24 @@ public static class DependencyInjection
         // pending services.AddScoped<IPlayerService, PlayerService>();
         // pending services.AddScoped<IPredictionService, PredictionService>();
         // pending services.AddScoped<IBookingService, BookingService>();
-        // pending services.AddScoped<IOrganizerService, OrganizerService>();
-        // pending services.AddScoped<INotificationService, NotificationService>();
+        services.AddScoped<IOrganizerService, OrganizerService>();
+        services.AddScoped<INotificationService, NotificationService>();
         // pending services.AddScoped<IAdminService, AdminService>();
         // pending services.AddScoped<IStaffRoleRequestService, StaffRoleRequestService>();
         // pending services.AddScoped<IStaffPortalService, StaffPortalService>();
         services.AddScoped<IStatsService, StatsService>();
-        // pending services.AddScoped<IUserFollowService, UserFollowService>();
+        services.AddScoped<IUserFollowService, UserFollowService>();
         services.AddScoped<IFollowerNotifyService, FollowerNotifyService>();
-        // pending services.AddScoped<IProfileService, ProfileService>();
-        // pending var fileProvider = configuration.GetSection("FileStorage")["Provider"] ?? "Local";
-        // pending if (string.Equals(fileProvider, "Gcs", StringComparison.OrdinalIgnoreCase)
-        // pending     || string.Equals(fileProvider, "GoogleCloudStorage", StringComparison.OrdinalIgnoreCase))
-        // pending {
-        // pending     services.AddScoped<IFileStorageService, GcsFileStorageService>();
-        // pending }
-        // pending else if (string.Equals(fileProvider, "GoogleDrive", StringComparison.OrdinalIgnoreCase))
-        // pending     services.AddScoped<IFileStorageService, GoogleDriveFileStorageService>();
-        // pending else
+        services.AddScoped<IProfileService, ProfileService>();
+        var fileProvider = configuration.GetSection("FileStorage")["Provider"] ?? "Local";
+        if (string.Equals(fileProvider, "Gcs", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(fileProvider, "GoogleCloudStorage", StringComparison.OrdinalIgnoreCase))
+        {
+            services.AddScoped<IFileStorageService, GcsFileStorageService>();
+        }
+        else if (string.Equals(fileProvider, "GoogleDrive", StringComparison.OrdinalIgnoreCase))
+            services.AddScoped<IFileStorageService, GoogleDriveFileStorageService>();
+        else
             services.AddScoped<IFileStorageService, LocalFileStorageService>();
         services.AddScoped<IAdBannerService, AdBannerService>();
         // pending services.AddScoped<IProductService, ProductService>();

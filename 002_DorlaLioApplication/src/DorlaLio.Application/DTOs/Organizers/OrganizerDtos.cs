@@ -11,3 +11,19 @@ public class OrganizerProfileDto
     public string? LogoUrl { get; set; }
     public DateTime CreatedAt { get; set; }
 }
+
+public class CreateOrganizerProfileRequest
+{
+    public string CompanyName { get; set; } = string.Empty;
+    public string? Bio { get; set; }
+    public string? Website { get; set; }
+    public string? LogoUrl { get; set; }
+}
+
+public class UpdateOrganizerProfileRequest
+{
+    public string CompanyName { get; set; } = string.Empty;
+    public string? Bio { get; set; }
+    public string? Website { get; set; }
+    public string? LogoUrl { get; set; }
+}
