@@ -98,8 +98,8 @@ public static class DependencyInjection
         services.AddScoped<IOrganizerService, OrganizerService>();
         services.AddScoped<INotificationService, NotificationService>();
         // pending services.AddScoped<IAdminService, AdminService>();
-        // pending services.AddScoped<IStaffRoleRequestService, StaffRoleRequestService>();
-        // pending services.AddScoped<IStaffPortalService, StaffPortalService>();
+        services.AddScoped<IStaffRoleRequestService, StaffRoleRequestService>();
+        services.AddScoped<IStaffPortalService, StaffPortalService>();
         services.AddScoped<IStatsService, StatsService>();
         services.AddScoped<IUserFollowService, UserFollowService>();
         services.AddScoped<IFollowerNotifyService, FollowerNotifyService>();
