@@ -11,6 +11,16 @@ internal static class DisplayOrderHelper
             ? query.OrderBy(t => t.DisplaySortOrder).ThenByDescending(t => t.StartDate)
             : query.OrderByDescending(t => t.StartDate);
 
+    public static IOrderedQueryable<NewsArticle> ApplyNewsSort(IQueryable<NewsArticle> query, string sortMode)
+        => IsManual(sortMode)
+            ? query.OrderBy(a => a.DisplaySortOrder).ThenByDescending(a => a.PublishedAt ?? a.CreatedAt)
+            : query.OrderByDescending(a => a.PublishedAt ?? a.CreatedAt);
+
+    public static IOrderedQueryable<PlayerProfile> ApplyPlayerSort(IQueryable<PlayerProfile> query, string sortMode)
+        => IsManual(sortMode)
+            ? query.OrderBy(p => p.DisplaySortOrder).ThenBy(p => p.Ranking)
+            : query.OrderByDescending(p => p.CreatedAt);
+
     private static bool IsManual(string? sortMode)
         => string.Equals(sortMode?.Trim(), DisplaySettingsHelper.SortManual, StringComparison.OrdinalIgnoreCase);
 }

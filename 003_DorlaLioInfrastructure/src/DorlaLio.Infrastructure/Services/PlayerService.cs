@@ -218,7 +218,7 @@ public class PlayerService : IPlayerService
         var ids = dtos.Select(d => d.Id).ToList();
         var followed = (await _db.UserFavorites
             .AsNoTracking()
-            .Where(f => f.UserId == userId && f.EntityType == Domain.Enums.FavoriteType.Player && ids.Contains(f.EntityId))
+            .Where(f => f.UserId == userId && f.EntityType == Domain.Enums.FavoriteEntityType.Player && ids.Contains(f.EntityId))
             .Select(f => f.EntityId)
             .ToListAsync())
             .ToHashSet();
@@ -288,7 +288,7 @@ public class PlayerService : IPlayerService
         dto.UpcomingFixtures = matches
             .Where(m => m.Status is Domain.Enums.MatchStatus.Scheduled
                 or Domain.Enums.MatchStatus.InProgress
-                or Domain.Enums.MatchStatus.OnHold)
+                or Domain.Enums.MatchStatus.Postponed)
             .OrderBy(m => m.ScheduledAt)
             .Take(15)
             .Select(m => MapMatchSummary(m, dto.Id, nameMap))

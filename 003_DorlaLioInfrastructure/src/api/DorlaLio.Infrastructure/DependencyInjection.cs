@@ -87,14 +87,14 @@ public static class DependencyInjection
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IAnalyticsService, AnalyticsService>();
         services.AddScoped<IPasswordResetService, PasswordResetService>();
-        // pending services.AddScoped<INewsService, NewsService>();
+        services.AddScoped<INewsService, NewsService>();
         services.AddScoped<ITournamentService, TournamentService>();
         services.AddScoped<ITournamentEventService, TournamentEventService>();
         services.AddScoped<ITournamentSubscriptionService, TournamentSubscriptionService>();
         // pending services.AddScoped<IMatchService, MatchService>();
-        // pending services.AddScoped<IPlayerService, PlayerService>();
+        services.AddScoped<IPlayerService, PlayerService>();
         services.AddScoped<IPredictionService, PredictionService>();
-        // pending services.AddScoped<IBookingService, BookingService>();
+        services.AddScoped<IBookingService, BookingService>();
         services.AddScoped<IOrganizerService, OrganizerService>();
         services.AddScoped<INotificationService, NotificationService>();
         // pending services.AddScoped<IAdminService, AdminService>();
@@ -115,7 +115,7 @@ public static class DependencyInjection
         else
             services.AddScoped<IFileStorageService, LocalFileStorageService>();
         services.AddScoped<IAdBannerService, AdBannerService>();
-        // pending services.AddScoped<IProductService, ProductService>();
+        services.AddScoped<IProductService, ProductService>();
         services.AddScoped<IContentDisplayService, ContentDisplayService>();
         services.AddHttpClient<ISmmControlClient, Integrations.SmmControlClient>();
         services.AddScoped<IEmailSender, SmtpEmailSender>();

@@ -39,3 +39,89 @@ public class BookingDto
     public decimal TotalPrice { get; set; }
     public DateTime CreatedAt { get; set; }
 }
+
+public class CreateCourtRequest
+{
+    public string Name { get; set; } = string.Empty;
+    public string Surface { get; set; } = string.Empty;
+    public string Location { get; set; } = string.Empty;
+    public decimal HourlyRate { get; set; }
+    public bool IsActive { get; set; }
+    public List<MediaFileDto>? MediaFiles { get; set; }
+    public string? ImageUrl { get; set; }
+    public string? Features { get; set; }
+    public int OpenHour { get; set; }
+    public int CloseHour { get; set; }
+    public List<CourtPriceBandDto>? PriceBands { get; set; }
+    public int SlotMinutes { get; set; }
+}
+
+public class UpdateCourtRequest
+{
+    public string Name { get; set; } = string.Empty;
+    public string Surface { get; set; } = string.Empty;
+    public string Location { get; set; } = string.Empty;
+    public decimal HourlyRate { get; set; }
+    public bool IsActive { get; set; }
+    public List<MediaFileDto>? MediaFiles { get; set; }
+    public string? ImageUrl { get; set; }
+    public string? Features { get; set; }
+    public int OpenHour { get; set; }
+    public int CloseHour { get; set; }
+    public List<CourtPriceBandDto>? PriceBands { get; set; }
+    public int SlotMinutes { get; set; }
+}
+
+public class CreateBookingRequest
+{
+    public Guid CourtId { get; set; }
+    public DateTime StartTime { get; set; }
+    public DateTime EndTime { get; set; }
+}
+
+public class AdminCreateBookingRequest
+{
+    public Guid CourtId { get; set; }
+    public DateTime StartTime { get; set; }
+    public DateTime EndTime { get; set; }
+    public string? UserId { get; set; }
+    public bool ConfirmImmediately { get; set; }
+}
+
+public class BookableUserDto
+{
+    public string Id { get; set; } = string.Empty;
+    public string FullName { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public string? PhoneNumber { get; set; }
+    public string Role { get; set; } = string.Empty;
+}
+
+public class UpdateBookingStatusRequest
+{
+    public BookingStatus Status { get; set; }
+}
+
+public class CourtDayScheduleDto
+{
+    public Guid CourtId { get; set; }
+    public string CourtName { get; set; } = string.Empty;
+    public DateOnly Date { get; set; }
+    public int OpenHour { get; set; }
+    public int CloseHour { get; set; }
+    public int SlotMinutes { get; set; }
+    public List<CourtTimeSlotDto> Slots { get; set; } = [];
+    public IEnumerable<BookingDto> Bookings { get; set; } = [];
+}
+
+public class CourtTimeSlotDto
+{
+    public DateTime StartTime { get; set; }
+    public DateTime EndTime { get; set; }
+    public string Label { get; set; } = string.Empty;
+    public decimal HourlyRate { get; set; }
+    public bool IsAvailable { get; set; }
+    public Guid? BookingId { get; set; }
+    public BookingStatus? Status { get; set; }
+    public string? UserFullName { get; set; }
+}
