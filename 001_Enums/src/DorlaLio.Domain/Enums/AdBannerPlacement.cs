@@ -69,4 +69,5 @@ public enum AdBannerPlacement
     NewsDetailTop = 44,
     NewsDetailInline = 45,
     NewsDetailBottom = 46,
+    FestivalCelebration = 47,
 }

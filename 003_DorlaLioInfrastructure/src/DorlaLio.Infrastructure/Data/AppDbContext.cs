@@ -59,6 +59,7 @@ public class AppDbContext : IdentityDbContext<ApplicationUser>
         base.OnModelCreating(builder);
 
         builder.Entity<Match>().HasOne(m => m.Result).WithOne().HasForeignKey<MatchResult>(r => r.MatchId);
+        builder.Entity<MatchResult>().HasOne(r => r.WinnerPlayerProfile).WithMany().HasForeignKey(r => r.WinnerPlayerProfileId).OnDelete(DeleteBehavior.SetNull);
         builder.Entity<ShopOrder>().HasMany(o => o.Items).WithOne().HasForeignKey(i => i.OrderId);
     }
 }

@@ -6,6 +6,7 @@ using DorlaLio.Domain.Entities;
 using DorlaLio.Domain.Enums;
 using DorlaLio.Infrastructure.Identity;
 using System.Text.RegularExpressions;
+using Match = DorlaLio.Domain.Entities.Match;
 
 namespace DorlaLio.Infrastructure.Data;
 
@@ -276,7 +277,7 @@ public static class BulkDemoDataSeeder
         if (existing >= TargetCount) return 0;
 
         var toAdd = TargetCount - existing;
-        var statuses = new[] { TournamentStatus.Upcoming, TournamentStatus.Ongoing, TournamentStatus.Completed };
+        var statuses = new[] { TournamentStatus.Published, TournamentStatus.InProgress, TournamentStatus.Completed };
 
         for (var i = 0; i < toAdd; i++)
         {
@@ -328,7 +329,7 @@ public static class BulkDemoDataSeeder
         var tournaments = await db.Tournaments.ToListAsync();
         var added = 0;
         var rnd = new Random(42);
-        var statuses = new[] { MatchStatus.Scheduled, MatchStatus.Ongoing, MatchStatus.Completed };
+        var statuses = new[] { MatchStatus.Scheduled, MatchStatus.InProgress, MatchStatus.Completed };
 
         foreach (var tournament in tournaments)
         {
@@ -425,7 +426,7 @@ public static class BulkDemoDataSeeder
         if (await db.AdBanners.CountAsync() > 0) return 0;
 
         var toAdd = TargetCount;
-        var placements = new[] { AdBannerPlacement.HomeTop, AdBannerPlacement.FestivalCelebration, AdBannerPlacement.HomeNewsStrip };
+        var placements = new[] { AdBannerPlacement.HomeLeaderboard, AdBannerPlacement.FestivalCelebration, AdBannerPlacement.HomeInline1 };
         for (var i = 0; i < toAdd; i++)
         {
             db.AdBanners.Add(new AdBanner
@@ -438,7 +439,7 @@ public static class BulkDemoDataSeeder
                 AltText = "ECLIPSE Tennis — انضم للبطولات",
                 StartDate = now.AddDays(-30),
                 EndDate = now.AddDays(90),
-                SchedulePreset = AdSchedulePreset.Continuous,
+                SchedulePreset = AdSchedulePreset.Custom,
                 IsActive = true,
                 SortOrder = i,
                 CreatedAt = now,

@@ -13,4 +13,9 @@ internal static class DisplayOrderHelper
 
     private static bool IsManual(string? sortMode)
         => string.Equals(sortMode?.Trim(), DisplaySettingsHelper.SortManual, StringComparison.OrdinalIgnoreCase);
+
+    public static IOrderedQueryable<MediaAsset> ApplyMediaSort(IQueryable<MediaAsset> query, string sortMode)
+        => IsManual(sortMode)
+            ? query.OrderBy(m => m.DisplaySortOrder).ThenByDescending(m => m.UploadedAt)
+            : query.OrderByDescending(m => m.UploadedAt);
 }

@@ -1046,6 +1046,7 @@ public class AdminService : IAdminService
         _db.CourtStaffAssignments.RemoveRange(assignments);
         await _db.SaveChangesAsync();
 
+        await _db.RefreshTokens.Where(t => t.UserId == userId).ExecuteDeleteAsync();
         var result = await _userManager.DeleteAsync(user);
         return result.Succeeded
             ? ApiResponse<bool>.Ok(true, "Court staff user deleted.")
@@ -1231,6 +1232,7 @@ public class AdminService : IAdminService
 
         await _db.SaveChangesAsync();
 
+        await _db.RefreshTokens.Where(t => t.UserId == userId).ExecuteDeleteAsync();
         var result = await _userManager.DeleteAsync(user);
         return result.Succeeded
             ? ApiResponse<bool>.Ok(true, "Tournament organizer deleted.")
@@ -1480,6 +1482,7 @@ public class AdminService : IAdminService
         await _db.SaveChangesAsync();
         await _userManager.UpdateAsync(target);
 
+        await _db.RefreshTokens.Where(t => t.UserId == source.Id).ExecuteDeleteAsync();
         var deleteSource = await _userManager.DeleteAsync(source);
         if (!deleteSource.Succeeded)
         {
@@ -1636,6 +1639,7 @@ public class AdminService : IAdminService
 
         await _db.SaveChangesAsync();
 
+        await _db.RefreshTokens.Where(t => t.UserId == userId).ExecuteDeleteAsync();
         var result = await _userManager.DeleteAsync(user);
         return result.Succeeded
             ? ApiResponse<bool>.Ok(true, "User deleted.")

@@ -97,7 +97,7 @@ public static class DependencyInjection
         // pending services.AddScoped<IBookingService, BookingService>();
         services.AddScoped<IOrganizerService, OrganizerService>();
         services.AddScoped<INotificationService, NotificationService>();
-        // pending services.AddScoped<IAdminService, AdminService>();
+        services.AddScoped<IAdminService, AdminService>();
         services.AddScoped<IStaffRoleRequestService, StaffRoleRequestService>();
         services.AddScoped<IStaffPortalService, StaffPortalService>();
         services.AddScoped<IStatsService, StatsService>();
@@ -121,7 +121,7 @@ public static class DependencyInjection
         services.AddScoped<IEmailSender, SmtpEmailSender>();
         services.AddScoped<IWhatsAppMarketingService, WhatsAppMarketingService>();
         services.AddHostedService<MarketingMessageWorker>();
-        // pending services.AddScoped<IContentBackfillService, ContentBackfillService>();
+        services.AddScoped<IContentBackfillService, ContentBackfillService>();
 
         return services;
     }
