@@ -12,7 +12,7 @@ namespace DorlaLio.Infrastructure.Services;
 public partial class MatchService : IMatchService
 {
     // قائمة مسطّحة بكل مباريات المجموعات — round-robin داخل كل مجموعة.
-    private List<Match> BuildGroupMatches(
+    internal static List<Match> BuildGroupMatches(
         Guid tournamentId, Guid? eventId,
         List<(Guid PlayerProfileId, int? Seed)> entrants, int groupSize,
         DateTime start, List<DrawGroupScheduleRequest> schedules)
@@ -82,9 +82,9 @@ public partial class MatchService : IMatchService
         await _db.SaveChangesAsync();
     }
 
-    private List<Match> BuildKnockoutMatches(
+    internal static List<Match> BuildKnockoutMatches(
         Guid tournamentId, Guid? eventId,
-        List<(Guid? PlayerProfileId, int? Seed)> playerSlots, DateTime start,
+        List<(Guid PlayerProfileId, int? Seed)> playerSlots, DateTime start,
         bool emptySlots = false, int bracketSize = 0)
     {
         // حجم الدور الأول: 1 أو 2 لاعب → 2 (نهائي مباشرة)؛ 3-4 → 4؛ 5-8 → 8؛ 9-16 → 16؛ 17-32 → 32.
@@ -161,7 +161,7 @@ public partial class MatchService : IMatchService
         return m;
     }
 
-    private static void AddSide(Match match, Guid? playerId, int side, int? seed = null)
+    internal static void AddSide(Match match, Guid? playerId, int side, int? seed = null)
     {
         if (playerId is null || playerId == Guid.Empty) return;
         match.Players.Add(new MatchPlayer

@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.FileProviders;
+using DorlaLio.API.Hubs;
+using DorlaLio.Application.Interfaces;
 using DorlaLio.Domain.Enums;
 using DorlaLio.Infrastructure;
 using DorlaLio.Infrastructure.Data;
@@ -10,6 +12,8 @@ var builder = WebApplication.CreateBuilder(args);
 
 builder.Services.AddControllers();
 builder.Services.AddInfrastructure(builder.Configuration);
+builder.Services.AddSignalR();
+builder.Services.AddSingleton<ILiveScoreNotifier, LiveScoreNotifier>();
 
 var app = builder.Build();
 
@@ -24,11 +28,14 @@ app.UseStaticFiles(new StaticFileOptions
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
+app.MapHub<LiveScoreHub>("/hubs/live-scores");
 
 using (var scope = app.Services.CreateScope())
 {
     var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-    await db.Database.EnsureCreatedAsync();
+    if (await db.Database.EnsureCreatedAsync())
+        // Match seats hold Guid.Empty for a player not known yet: no constraint on MatchPlayers.PlayerProfileId.
+        await db.Database.ExecuteSqlRawAsync("ALTER TABLE \"MatchPlayers\" DROP CONSTRAINT \"FK_MatchPlayers_PlayerProfiles_PlayerProfileId\"");
 
     // First admin: created from settings when no Admin exists yet.
     var adminEmail = app.Configuration["Admin:Email"];

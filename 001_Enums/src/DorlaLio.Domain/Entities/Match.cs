@@ -24,6 +24,9 @@ public class Match
     public Guid? WinnerSourceMatchId { get; set; }
     public Guid? TeamParticipationMatchId { get; set; }
     public string CodeMatch { get; set; } = string.Empty;
+    public int MatchNumber { get; set; }
+    public string? Side1Label { get; set; }
+    public string? Side2Label { get; set; }
     public DateTime ScheduledAt { get; set; }
     public DateTime? StartTime { get; set; }
     public MatchStatus Status { get; set; }

@@ -50,6 +50,8 @@ public class Tournament
     public Guid? ActiveEventId { get; set; }
     // Only passed through to MatchStageHelper; no caller fixes its type.
     public string? EliminationFormat { get; set; }
+    // Managed draw recipes per competition (ManagedDrawService).
+    public string? ManagedDrawJson { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
 }

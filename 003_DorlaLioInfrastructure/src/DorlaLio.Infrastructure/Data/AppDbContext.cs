@@ -19,6 +19,8 @@ public class AppDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<Match> Matches => Set<Match>();
     public DbSet<MatchPlayer> MatchPlayers => Set<MatchPlayer>();
     public DbSet<MatchResult> MatchResults => Set<MatchResult>();
+    public DbSet<DoublesPair> DoublesPairs => Set<DoublesPair>();
+    public DbSet<LeaderboardMatch> LeaderboardMatches => Set<LeaderboardMatch>();
     public DbSet<Prediction> Predictions => Set<Prediction>();
     public DbSet<TournamentPredictionEntry> TournamentPredictionEntries => Set<TournamentPredictionEntry>();
     public DbSet<TournamentPredictionEntryPlayer> TournamentPredictionEntryPlayers => Set<TournamentPredictionEntryPlayer>();
@@ -59,6 +61,8 @@ public class AppDbContext : IdentityDbContext<ApplicationUser>
         base.OnModelCreating(builder);
 
         builder.Entity<Match>().HasOne(m => m.Result).WithOne().HasForeignKey<MatchResult>(r => r.MatchId);
+        builder.Entity<MatchPlayer>().HasOne(p => p.PlayerProfile).WithMany().HasForeignKey(p => p.PlayerProfileId).IsRequired(false);
+        builder.Entity<MatchPlayer>().Property(p => p.Id).ValueGeneratedNever();
         builder.Entity<ShopOrder>().HasMany(o => o.Items).WithOne().HasForeignKey(i => i.OrderId);
     }
 }

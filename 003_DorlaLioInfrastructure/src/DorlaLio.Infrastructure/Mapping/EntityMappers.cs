@@ -153,7 +153,9 @@ internal static class EntityMappers
             Status = match.Status,
             CreatedAt = match.CreatedAt,
             Result = match.Result?.ToDto(playerNames),
-            Players = orderedPlayers
+            Players = orderedPlayers,
+            Side1Label = match.Side1Label,
+            Side2Label = match.Side2Label
         };
     }
 

@@ -2,8 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Identity;
 using DorlaLio.Application.Common;
 using DorlaLio.Application.DTOs.Matches;
-using DorlaLio.Application.Exceptions;
-using DorlaLio.Application.Hubs;
 using DorlaLio.Application.Interfaces;
 using DorlaLio.Domain.Entities;
 using DorlaLio.Domain.Enums;
@@ -130,24 +128,6 @@ public partial class MatchService : IMatchService
         await Task.CompletedTask;
     }
 
-    private async Task<Guid> EnsureGuestAsync(string fullName)
-    {
-        var name = fullName.Trim();
-        var existing = await _db.PlayerProfiles
-            .FirstOrDefaultAsync(p => p.IsGuest && p.FullName.ToLower() == name.ToLower());
-        if (existing != null) return existing.Id;
-        var ph = new PlayerProfile
-        {
-            Id = Guid.NewGuid(),
-            FullName = name,
-            IsGuest = true,
-            UserId = null,
-            CreatedAt = DateTime.UtcNow
-        };
-        _db.PlayerProfiles.Add(ph);
-        return ph.Id;
-    }
-
     public async Task<ApiResponse<IEnumerable<MatchDto>>> SyncKnockoutAdvancementAsync(
         Guid tournamentId, Guid? eventId, string? userId, string? userRole)
     {
@@ -220,7 +200,7 @@ public partial class MatchService : IMatchService
             ? "تم حفظ Order of Play. " + applyMsg
             : "تم حفظ مواعيد Order of Play.";
 
-        await _db.Entry(ev).ReloadAsync();
+        ev = await _db.TournamentEvents.AsNoTracking().FirstAsync(e => e.Id == eventId);
         var saved = KnockoutOrderOfPlayDefaults.Deserialize(ev.OrderOfPlayJson) ?? dto;
         return ApiResponse<KnockoutOrderOfPlayDto>.Ok(saved, msg);
     }
@@ -395,7 +375,7 @@ public partial class MatchService : IMatchService
             if (koCount == 0) return (false, null);
         }
 
-        if (dto.Pairing is { Count: > 0 })
+        if (force && dto.Pairing is { Count: > 0 })
             await TryAutoBuildKnockoutFromGroupsAsync(tournamentId, eventId);
 
         await EnsureFullKnockoutTreeAsync(tournamentId, eventId, DateTime.UtcNow);
@@ -416,7 +396,7 @@ public partial class MatchService : IMatchService
                 && m.DrawStage == "knockout")
             .ToListAsync();
 
-        var idByCode = koMatches.ToDictionary(m => m.CodeMatch, m => m.Id);
+        var idByCode = koMatches.DistinctBy(m => m.CodeMatch).ToDictionary(m => m.CodeMatch, m => m.Id);
         foreach (var match in koMatches)
         {
             if (match.Players.Count > 0)
@@ -438,6 +418,65 @@ public partial class MatchService : IMatchService
         }
     }
 
+    private const int TeamRestGapMinutes = 30;
+
+    private static string TeamName(Match parent, MatchSide side) =>
+        (side == MatchSide.One ? parent.Side1Label : parent.Side2Label) ?? $"فريق {(int)side}";
+
+    private async Task SetTeamLabelsAsync(Guid parentId, string side1Display, string side2Display, string side1Guest, string side2Guest)
+    {
+        var parent = await _db.Matches.Include(m => m.Players).FirstOrDefaultAsync(m => m.Id == parentId);
+        if (parent == null) return;
+        parent.Side1Label = parent.Players.Any(p => p.Side == 1 && p.PlayerProfileId != Guid.Empty) ? side1Display : side1Guest;
+        parent.Side2Label = parent.Players.Any(p => p.Side == 2 && p.PlayerProfileId != Guid.Empty) ? side2Display : side2Guest;
+    }
+
+    private async Task RefreshVisibleTeamLabelsAsync(Guid tournamentId, Guid eventId)
+    {
+        var legs = await _db.Matches
+            .Where(m => m.TournamentId == tournamentId && m.EventId == eventId && m.TeamParticipationMatchId != null)
+            .ToListAsync();
+        var parentIds = legs.Select(l => l.TeamParticipationMatchId!.Value).Distinct().ToList();
+        var parents = await _db.Matches.AsNoTracking().Where(m => parentIds.Contains(m.Id)).ToDictionaryAsync(m => m.Id);
+        foreach (var leg in legs.Where(l => parents.ContainsKey(l.TeamParticipationMatchId!.Value)))
+        {
+            leg.Side1Label = parents[leg.TeamParticipationMatchId!.Value].Side1Label;
+            leg.Side2Label = parents[leg.TeamParticipationMatchId!.Value].Side2Label;
+        }
+        await _db.SaveChangesAsync();
+    }
+
+    private Task ApplyMatchScheduleAsync(Match leg, DateTime when)
+    {
+        leg.ScheduledAt = when;
+        leg.StartTime = when;
+        return Task.CompletedTask;
+    }
+
+    private Task ClearMatchScheduleAsync(Match leg)
+    {
+        leg.StartTime = null;
+        return Task.CompletedTask;
+    }
+
+    private async Task ReschedulePairedLegsForTeamAsync(Guid parentId, Match anchor, DateTime when)
+    {
+        var legs = await _db.Matches.Where(m => m.TeamParticipationMatchId == parentId).OrderBy(m => m.SlotIndex).ToListAsync();
+        var first = Math.Max(legs.FindIndex(l => l.Id == anchor.Id), 0);
+        for (var i = first; i < legs.Count; i++)
+            await ApplyMatchScheduleAsync(legs[i], when.AddMinutes((i - first) * TeamRestGapMinutes));
+    }
+
+    private async Task<bool> ValidateTeamRestAsync(Guid tournamentId, Guid eventId, int slotIndex, Guid parentId, DateTime when, Guid excludeMatchId)
+    {
+        var others = await _db.Matches.AsNoTracking()
+            .Where(m => m.TournamentId == tournamentId && m.EventId == eventId && m.TeamParticipationMatchId == parentId
+                && m.Id != excludeMatchId && m.StartTime != null)
+            .Select(m => m.StartTime!.Value)
+            .ToListAsync();
+        return others.All(t => Math.Abs((t - when).TotalMinutes) >= TeamRestGapMinutes);
+    }
+
     public MatchService(AppDbContext db, IPredictionService predictionService, UserManager<ApplicationUser> userManager, IFollowerNotifyService followerNotify, ILiveScoreNotifier? liveScoreNotifier = null)
     {
         _db = db;
@@ -447,68 +486,14 @@ public partial class MatchService : IMatchService
         _liveScoreNotifier = liveScoreNotifier;
     }
 
-    public async Task<ApiResponse<PagedResult<MatchDto>>> GetMatchesAsync(
+    public Task<ApiResponse<PagedResult<MatchDto>>> GetMatchesAsync(
         int page, int pageSize,
         Guid? tournamentId = null, Guid? eventId = null,
         string? search = null,
         MatchStatus? status = null,
         MatchStatus? excludeStatus = null,
         DateTime? fromDate = null, DateTime? toDate = null)
-    {
-        var query = DorlaLio.Infrastructure.Mapping.EntityMappers.IncludeDetails(_db.Matches);
-
-        query = query.Where(m =>
-            (m.Tournament.Status == TournamentStatus.Active || m.Tournament.Status == TournamentStatus.Completed)
-            && !m.Tournament.IsExternalPrediction);
-
-        if (tournamentId.HasValue) query = query.Where(m => m.TournamentId == tournamentId);
-        if (eventId.HasValue) query = query.Where(m => m.EventId == eventId);
-        if (status.HasValue) query = query.Where(m => m.Status == status);
-        if (excludeStatus.HasValue) query = query.Where(m => m.Status != excludeStatus);
-        if (fromDate.HasValue) query = query.Where(m => m.ScheduledDate >= fromDate);
-        if (toDate.HasValue) query = query.Where(m => m.ScheduledDate <= toDate);
-        if (!string.IsNullOrWhiteSpace(search))
-        {
-            var s = search.ToLower().Trim();
-            query = query.Where(m =>
-                m.CodeMatch.ToLower().Contains(s) ||
-                m.Players.Any(p =>
-                    (p.PlayerProfile.ExternalName != null && p.PlayerProfile.ExternalName.ToLower().Contains(s))
-                    || (p.PlayerProfile.User != null &&
-                        ((p.PlayerProfile.User.FullName != null && p.PlayerProfile.User.FullName.ToLower().Contains(s))
-                         || (p.PlayerProfile.User.Email != null && p.PlayerProfile.User.Email.ToLower().Contains(s))))) ||
-                m.Team1Members.Any(tm => (tm.ExternalName != null && tm.ExternalName.ToLower().Contains(s))
-                    || (tm.User != null && ((tm.User.FullName != null && tm.User.FullName.ToLower().Contains(s))
-                        || (tm.User.Email != null && tm.User.Email.ToLower().Contains(s))))) ||
-                m.Team2Members.Any(tm => (tm.ExternalName != null && tm.ExternalName.ToLower().Contains(s))
-                    || (tm.User != null && ((tm.User.FullName != null && tm.User.FullName.ToLower().Contains(s))
-                        || (tm.User.Email != null && tm.User.Email.ToLower().Contains(s)))))
-            );
-        }
-
-        var total = await query.CountAsync();
-        var matches = await query
-            .OrderBy(m => m.ScheduledDate).ThenBy(m => m.TournamentId).ThenBy(m =>
-                m.Status == MatchStatus.InProgress ? 0 : m.Status == MatchStatus.Scheduled ? 1 : 2)
-            .ThenBy(m =>
-                m.Status == MatchStatus.InProgress
-                    ? DateTime.MinValue
-                    : TournamentOrderOfPlay.SlotReferenceUtc(m) ?? new DateTime(9999, 12, 31, 0, 0, 0, DateTimeKind.Utc))
-            .ThenBy(m => m.StartTime ?? new DateTime(9999, 12, 31))
-            .ThenBy(m => m.SlotIndex)
-            .ThenBy(m => m.CreatedAt)
-            .Skip((page - 1) * pageSize).Take(pageSize).ToListAsync();
-
-        var dtos = TournamentOrderOfPlay.DisplayOrder(
-                matches.Select(m => EntityMappers.ToDto(m)).ToList())
-            .ToList();
-        await EnrichMatchPlayerAvatarsAsync(dtos);
-        await ApplyDoublesTeamNamesForMatchesAsync(dtos);
-        await ApplyKnockoutSlotLabelsAsync(tournamentId ?? Guid.Empty, eventId, dtos);
-
-        return ApiResponse<PagedResult<MatchDto>>.Ok(
-            new PagedResult<MatchDto>(dtos, total, page, pageSize));
-    }
+        => GetListAsync(tournamentId, eventId, status, page, pageSize, excludeStatus, search, fromDate, toDate);
 
     public async Task<ApiResponse<MatchDto>> GetMatchByIdAsync(Guid id)
     {

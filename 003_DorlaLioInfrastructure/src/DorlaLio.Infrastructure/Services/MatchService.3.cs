@@ -82,7 +82,7 @@ public partial class MatchService : IMatchService
         var updated = await _db.Matches.IncludeDetails().FirstAsync(m => m.Id == id);
         var updatedNames = await BuildPlayerNameMapAsync([updated]);
         await NotifyIfAvailableAsync(updated, updatedNames);
-        if (request.Status == MatchStatus.Live)
+        if (request.Status == MatchStatus.InProgress)
             await NotifyFollowersAboutMatchAsync(updated, updatedNames, "مباراة مباشرة");
         else if (request.Status == MatchStatus.Scheduled)
             await NotifyFollowersAboutMatchAsync(updated, updatedNames, "تحديث مباراة");
@@ -238,7 +238,7 @@ public partial class MatchService : IMatchService
         var updated = await _db.Matches.IncludeDetails().FirstAsync(m => m.Id == id);
         var updatedNames = await BuildPlayerNameMapAsync([updated]);
         await NotifyIfAvailableAsync(updated, updatedNames);
-        if (request.Status == MatchStatus.Live)
+        if (request.Status == MatchStatus.InProgress)
             await NotifyFollowersAboutMatchAsync(updated, updatedNames, "مباراة مباشرة");
         return ApiResponse<MatchDto>.Ok(updated.ToDto(updatedNames), "Live score updated.");
     }
@@ -328,7 +328,7 @@ public partial class MatchService : IMatchService
                 var opponent = opponentId != Guid.Empty
                     ? names.GetValueOrDefault(opponentId) ?? "خصم"
                     : "خصم";
-                return match.Status == MatchStatus.Live
+                return match.Status == MatchStatus.InProgress
                     ? $"{playerName} بيلعب دلوقتي ضد {opponent} في {tournamentName}."
                     : $"مباراة جديدة لـ {playerName} ضد {opponent} في {tournamentName} — {match.ScheduledAt:yyyy-MM-dd HH:mm}.";
             },

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using DorlaLio.Application.DTOs.Common;
 using DorlaLio.Application.DTOs.Matches;
 using DorlaLio.Application.Interfaces;
 using DorlaLio.Domain.Entities;
@@ -16,7 +15,7 @@ public partial class MatchService : IMatchService
     /// Asegura que el cuadro de eliminación directa (Knockout) de un evento exista y esté completo.
     /// Si el evento no tiene emparejamiento guardado, genera uno por defecto a partir del número de grupos.
     /// </summary>
-    private async Task EnsureKnockoutBracketAsync(Guid tournamentId, Guid? eventId)
+    private async Task EnsurePlannedKnockoutVisibleAsync(Guid tournamentId, Guid? eventId)
     {
         if (eventId is not { } eid)
             return;

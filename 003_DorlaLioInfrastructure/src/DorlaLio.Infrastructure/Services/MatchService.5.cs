@@ -27,8 +27,8 @@ public partial class MatchService : IMatchService
         /// tournaments, external prediction tournaments and dummy/TBD filler
         /// matches (scheduled at 00:00).
         if (!tournamentId.HasValue) {
-            query = query.Where(m => m.Tournament.Status != TournamentStatus.Disabled
-                                     && m.Tournament.Status != TournamentStatus.Deleted
+            query = query.Where(m => m.Tournament.Status != TournamentStatus.Draft
+                                     && m.Tournament.Status != TournamentStatus.Cancelled
                                      && !m.Tournament.IsExternalPrediction);
             query = query.Where(m => m.ScheduledAt.TimeOfDay > TimeSpan.Zero);
         }

@@ -24,7 +24,7 @@ public partial class MatchService : IMatchService
         var subs = await _db.TournamentSubscriptions.Where(s => s.TournamentId == tournamentId).ToListAsync();
         if (!string.IsNullOrWhiteSpace(category))
         {
-            subs = subs.Where(s => s.Category == category).ToList();
+            subs = subs.Where(s => s.CompetitionCategory == category).ToList();
         }
         // First, point the partner of every FROM subscription to TO's PlayerProfileId.
         foreach (var s in subs.Where(s => s.UserId == fromUser))
@@ -38,7 +38,7 @@ public partial class MatchService : IMatchService
             if (sub.UserId != toUser)
             {
                 // Find the sub for toUser
-                var toSub = subs.FirstOrDefault(s => s.UserId == toUser && s.Category == sub.Category);
+                var toSub = subs.FirstOrDefault(s => s.UserId == toUser && s.CompetitionCategory == sub.CompetitionCategory);
                 if (toSub != null)
                 {
                     // Optionally move partner link if still null

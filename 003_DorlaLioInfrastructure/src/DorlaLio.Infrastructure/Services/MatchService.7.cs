@@ -7,7 +7,7 @@ namespace DorlaLio.Infrastructure.Services;
 
 public partial class MatchService : IMatchService
 {
-    public async Task AdvanceCompletedMatchesAsync(Guid tournamentId, Guid? eventId)
+    public async Task RepairSkippedKnockoutSeatsAsync(Guid tournamentId, Guid? eventId)
     {
         var completed = await _db.Matches
             .AsNoTracking()

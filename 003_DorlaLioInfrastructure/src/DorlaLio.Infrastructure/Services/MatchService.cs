@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using DorlaLio.Application.Common;
-using DorlaLio.Application.Common.Drawing;
 using DorlaLio.Application.DTOs.Matches;
 using DorlaLio.Application.Interfaces;
 using DorlaLio.Domain.Entities;
@@ -166,10 +165,6 @@ public partial class MatchService : IMatchService
         }
 
         await ((DbContext)_db).SaveChangesAsync();
-        await ApplyDoublesTeamNamesForMatchesAsync(newMatches.Select(m => new MatchDto(
-            m.Id, m.TournamentId, m.Type, m.Status, m.RoundNumber, m.MatchNumber, m.ScheduledAt, m.CourtNumber, m.Score, m.WinnerId, m.ProgressionTargetMatchId, m.ProgressionTargetSlot, m.BracketRound, m.SlotIndex, m.GroupRound, m.IsDoubles,
-            m.Players.Select(mp => new MatchPlayerDto(mp.PlayerProfileId, mp.Player.User.FullName, mp.Player.Rating, mp.Opponent, mp.SetScore))))
-            .ToList());
         if (eventId != null && !isFinals)
             await CompleteKnockoutByesAsync(tournamentId, eventId);
 
@@ -216,6 +211,7 @@ public partial class MatchService : IMatchService
         var matches = await _db.Matches
             .AsNoTracking()
             .Include(m => m.Players)
+            .Include(m => m.Event)
             .Where(m => matchIds.Contains(m.Id))
             .ToListAsync();
 
@@ -241,6 +237,44 @@ public partial class MatchService : IMatchService
         return (en ?? string.Empty).Trim();
     }
 
+    private static bool HasCompleteDrawTeam(ManagedDrawPlayer player) =>
+        ((player.PlayerProfileId ?? Guid.Empty) != Guid.Empty || !string.IsNullOrWhiteSpace(player.GuestName))
+        && ((player.PartnerPlayerProfileId ?? Guid.Empty) != Guid.Empty || !string.IsNullOrWhiteSpace(player.PartnerGuestName));
+
+    private async Task<(List<string> Names, List<List<Guid>> Ids)> BuildDoublesTeamsAsync(Guid tournamentId, Guid matchId, List<MatchPlayer> players)
+    {
+        var category = await _db.Matches.AsNoTracking().Where(m => m.Id == matchId).Select(m => m.Event!.Name).FirstOrDefaultAsync();
+        var names = new List<string>();
+        var ids = new List<List<Guid>>();
+        for (var side = 1; side <= 2; side++)
+        {
+            var team = players.Where(p => p.Side == side && p.PlayerProfileId != Guid.Empty).Select(p => p.PlayerProfileId).ToList();
+            var members = new List<string>();
+            foreach (var profileId in team.ToList())
+            {
+                var profile = await _db.PlayerProfiles.AsNoTracking().FirstOrDefaultAsync(p => p.Id == profileId);
+                if (profile == null) continue;
+                members.Add(FirstName(profile.FullNameAr, profile.FullNameEn)!);
+                if (team.Count > 1) continue;
+                var sub = (await _db.TournamentSubscriptions.AsNoTracking()
+                        .Where(s => s.TournamentId == tournamentId && s.UserId == profile.UserId)
+                        .ToListAsync())
+                    .FirstOrDefault(s => CompetitionCategories.NamesMatch(s.CompetitionCategory, category));
+                if (sub?.PartnerPlayerProfileId is { } partnerId)
+                {
+                    var partner = await _db.PlayerProfiles.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId);
+                    team.Add(partnerId);
+                    members.Add(FirstName(partner?.FullNameAr, partner?.FullNameEn)!);
+                }
+                else if (!string.IsNullOrWhiteSpace(sub?.PartnerGuestName))
+                    members.Add(sub.PartnerGuestName.Trim());
+            }
+            names.Add(string.Join(" / ", members));
+            ids.Add(team);
+        }
+        return (names, ids);
+    }
+
     private async Task ReplaceSubscriptionPlayerAsync(Guid tournamentId, Guid? eventId, Guid fromId, Guid toId)
     {
         if (!eventId.HasValue || fromId == Guid.Empty || toId == Guid.Empty || fromId == toId)
@@ -259,9 +293,9 @@ public partial class MatchService : IMatchService
         if (string.IsNullOrWhiteSpace(category))
             return;
 
-        var sub = await _db.TournamentSubscriptions.FirstOrDefaultAsync(s =>
+        var sub = (await _db.TournamentSubscriptions.Where(s =>
             s.TournamentId == tournamentId &&
-            s.UserId == from.UserId &&
+            s.UserId == from.UserId).ToListAsync()).FirstOrDefault(s =>
             CompetitionCategories.NamesMatch(s.CompetitionCategory, category.Trim()));
         if (sub != null)
             _db.TournamentSubscriptions.Remove(sub);
@@ -345,7 +379,7 @@ public partial class MatchService : IMatchService
 
             var id = player.PlayerProfileId is { } profileId && profileId != Guid.Empty
                 ? profileId
-                : await EnsureGuestAsync(player.GuestName!);
+                : await FindGuestProfileByName(player.GuestName!);
             if (id == Guid.Empty)
                 return ApiResponse<bool>.Fail("تعذر إضافة اللاعب: " + player.GuestName);
 
@@ -358,7 +392,7 @@ public partial class MatchService : IMatchService
             }
             else if (!string.IsNullOrWhiteSpace(player.PartnerGuestName))
             {
-                var partner = await EnsureGuestAsync(player.PartnerGuestName);
+                var partner = await FindGuestProfileByName(player.PartnerGuestName);
                 if (partner == Guid.Empty)
                     return ApiResponse<bool>.Fail("تعذر إضافة الشريك: " + player.PartnerGuestName);
                 if (partner != id)
@@ -382,65 +416,6 @@ public partial class MatchService : IMatchService
         return ApiResponse<bool>.Ok(true);
     }
 
-    private async Task EnsureDrawSubscriptionsAsync(
-        Guid tournamentId,
-        Guid? eventId,
-        List<Guid> profileIds,
-        IReadOnlyDictionary<Guid, Guid>? partners = null)
-    {
-        var category = eventId.HasValue
-            ? await _db.TournamentEvents
-                .Where(e => e.Id == eventId && e.TournamentId == tournamentId)
-                .Select(e => e.Name)
-                .FirstOrDefaultAsync()
-            : null;
-        if (string.IsNullOrWhiteSpace(category))
-            return;
-
-        foreach (var profileId in profileIds)
-        {
-            var profile = await _db.PlayerProfiles.AsNoTracking().FirstOrDefaultAsync(p => p.Id == profileId);
-            if (profile == null)
-                continue;
-
-            var subs = await _db.TournamentSubscriptions
-                .Where(s => s.TournamentId == tournamentId && s.UserId == profile.UserId)
-                .ToListAsync();
-            var sub = subs.FirstOrDefault(s => CompetitionCategories.NamesMatch(s.CompetitionCategory, category!));
-            if (sub == null)
-            {
-                sub = new TournamentSubscription
-                {
-                    Id = Guid.NewGuid(),
-                    TournamentId = tournamentId,
-                    UserId = profile.UserId,
-                    CompetitionCategory = category.Trim(),
-                    RegisteredAt = DateTime.UtcNow,
-                    PaymentStatus = "Pending",
-                    CertificateGenerated = false,
-                    PlayCommitmentCount = 0
-                };
-                _db.TournamentSubscriptions.Add(sub);
-            }
-
-            if (partners != null && partners.TryGetValue(profileId, out var partnerId))
-            {
-                sub.Notes = TournamentSubscriptionPartnerParser.SetPartnerProfileId(sub.Notes, partnerId);
-                var partnerProfile = await _db.PlayerProfiles.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId);
-                if (partnerProfile != null)
-                {
-                    var partnerSub = await _db.TournamentSubscriptions
-                        .Where(s => s.TournamentId == tournamentId && s.UserId == partnerProfile.UserId)
-                        .ToListAsync();
-                    var partnerMatch = partnerSub.FirstOrDefault(s => CompetitionCategories.NamesMatch(s.CompetitionCategory, category!));
-                    if (partnerMatch != null)
-                        partnerMatch.Notes = TournamentSubscriptionPartnerParser.SetPartnerProfileId(partnerMatch.Notes, profileId);
-                }
-            }
-        }
-
-        await ((DbContext)_db).SaveChangesAsync();
-    }
     /// <summary>
     /// ترقية اللاعبين الناجحين من الـBYE.
     /// </summary>
@@ -481,24 +456,24 @@ public partial class MatchService : IMatchService
         var byeWinners = await _db.Matches
             .AsNoTracking()
             .Include(m => m.Players)
-            .Include(m => m.WinnerProfile).ThenInclude(wp => wp!.User)
+            .Include(m => m.Result).ThenInclude(r => r!.WinnerPlayerProfile)
             .Where(m =>
                 m.TournamentId == tournamentId &&
                 m.DrawStage == "knockout" &&
                 m.EventId == eventId &&
                 m.Status == MatchStatus.Completed &&
-                m.WinnerId != null &&
+                m.Result!.WinnerPlayerProfileId != null &&
                 m.Players.Count == 1 &&
-                (m.Score ?? "").StartsWith("Walkover", StringComparison.OrdinalIgnoreCase))
+                (m.Result.Score ?? "").StartsWith("Walkover"))
             .ToListAsync();
 
         foreach (var match in byeWinners)
         {
-            var winnerId = match.WinnerId;
+            var winnerId = match.Result!.WinnerPlayerProfileId;
             if (winnerId == null) continue;
 
-            var playerName = match.WinnerProfile?.User?.FullName
-                          ?? match.Players.FirstOrDefault()?.Player?.User?.FullName;
+            var playerName = match.Result.WinnerPlayerProfile?.FullNameAr
+                          ?? match.Players.FirstOrDefault()?.PlayerProfile?.FullNameAr;
 
             var existing = await _db.LeaderboardMatches
                 .FirstOrDefaultAsync(lm => lm.TournamentId == tournamentId &&
@@ -527,8 +502,8 @@ public partial class MatchService : IMatchService
                     SetScore = "Walkover",
                     RecordedAt = DateTime.UtcNow,
                     Notes = playerName is null or ""
-                        ? $"B — 1375 BYE গمت in Round {match.RoundNumber}"
-                        : $"B — 1375 BYE from Round {match.RoundNumber}" +
+                        ? $"B — 1375 BYE গمت in Round {match.BracketRound}"
+                        : $"B — 1375 BYE from Round {match.BracketRound}" +
                           $" (auto · {playerName})"
                 });
             }
@@ -551,7 +526,7 @@ public partial class MatchService : IMatchService
         if (!await OrganizerAuthorization.CanAccessTournamentAsync(_db, tournamentId, userId, userRole))
             return ApiResponse<IEnumerable<MatchDto>>.Fail("Access denied.");
 
-        var result = await BuildKnockoutFromGroupsInternalAsync(tournamentId, eventId, replaceExisting);
+        var result = await BuildKnockoutFromGroupsInternalAsync(tournamentId, eventId, replaceExisting, true);
         if (!result.Success)
             return ApiResponse<IEnumerable<MatchDto>>.Fail(result.Error ?? "تعذر بناء الخروج المغلوب.");
 
@@ -562,7 +537,7 @@ public partial class MatchService : IMatchService
     {
         try
         {
-            await BuildKnockoutFromGroupsInternalAsync(tournamentId, eventId, true, logActivity: false);
+            await BuildKnockoutFromGroupsInternalAsync(tournamentId, eventId, true, false);
         }
         catch
         {

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using DorlaLio.Application.Dtos.Match;
 using DorlaLio.Application.Interfaces;
 using DorlaLio.Domain.Entities;
 using DorlaLio.Domain.Enums;
@@ -42,7 +41,7 @@ public partial class MatchService : IMatchService
                     }
                 }
 
-                if (laterRound.Status == MatchStatus.Finished ||
+                if (laterRound.Status == MatchStatus.Completed ||
                     laterRound.Players.Any(p => p.PlayerProfileId == winnerId))
                     continue;
 

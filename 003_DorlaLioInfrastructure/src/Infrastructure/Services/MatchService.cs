@@ -3,12 +3,13 @@ using DorlaLio.Application.Interfaces;
 using DorlaLio.Domain.Entities;
 using DorlaLio.Domain.Enums;
 using DorlaLio.Infrastructure.Data;
+using DorlaLio.Infrastructure.Helpers;
 
 namespace DorlaLio.Infrastructure.Services;
 
 public partial class MatchService : IMatchService
 {
-    public async Task GenerateMatchesForTournamentAsync(
+    public async Task EnsureDrawSubscriptionsAsync(
         Guid tournamentId,
         Guid? eventId,
         List<Guid> profileIds,
@@ -73,7 +74,7 @@ public partial class MatchService : IMatchService
                 ? requested
                 : (Guid?)null;
 
-            var existing = subs.FirstOrDefault(s => s.UserId == p.UserId);
+            var existing = subs.FirstOrDefault(s => s.UserId == p.UserId && CompetitionCategories.NamesMatch(s.CompetitionCategory, category));
             if (existing == null)
             {
                 var newSub = new TournamentSubscription
@@ -85,7 +86,7 @@ public partial class MatchService : IMatchService
                     AgeCategoryId = ageCategoryId,
                     UnitFee = unitFee,
                     PartnerPlayerProfileId = chosen,
-                    PaymentStatus = SubscriptionPaymentStatus.Unpaid,
+                    PaymentStatus = SubscriptionPaymentStatus.None,
                     CreatedAt = now
                 };
                 _db.TournamentSubscriptions.Add(newSub);
@@ -102,4 +103,9 @@ public partial class MatchService : IMatchService
 
         await _db.SaveChangesAsync();
     }
+
+    private static string? EventDisplayName(string category, string name, string? nameEn) =>
+        CompetitionCategories.NamesMatch(name, category) ? name.Trim()
+        : CompetitionCategories.NamesMatch(nameEn, category) ? nameEn!.Trim()
+        : null;
 }

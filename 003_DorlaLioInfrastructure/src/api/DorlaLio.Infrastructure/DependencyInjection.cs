@@ -91,7 +91,7 @@ public static class DependencyInjection
         services.AddScoped<ITournamentService, TournamentService>();
         services.AddScoped<ITournamentEventService, TournamentEventService>();
         services.AddScoped<ITournamentSubscriptionService, TournamentSubscriptionService>();
-        // pending services.AddScoped<IMatchService, MatchService>();
+        services.AddScoped<IMatchService, MatchService>();
         // pending services.AddScoped<IPlayerService, PlayerService>();
         services.AddScoped<IPredictionService, PredictionService>();
         // pending services.AddScoped<IBookingService, BookingService>();

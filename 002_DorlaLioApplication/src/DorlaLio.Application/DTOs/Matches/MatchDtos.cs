@@ -23,6 +23,11 @@ public record class MatchDto
     public DateTime CreatedAt { get; set; }
     public MatchResultDto? Result { get; set; }
     public List<MatchPlayerDto> Players { get; set; } = [];
+    public bool IsDoubles { get; set; }
+    public List<string>? DoublesTeamNames { get; set; }
+    public List<List<Guid>>? DoublesTeamPlayerIds { get; set; }
+    public string? Side1Label { get; set; }
+    public string? Side2Label { get; set; }
 }
 
 public class MatchPlayerDto
@@ -35,6 +40,10 @@ public class MatchPlayerDto
     public int Side { get; set; }
     public string? AvatarUrl { get; set; }
     public string Availability { get; set; } = "Active";
+    public string? UserId { get; set; }
+    public Guid? PartnerPlayerProfileId { get; set; }
+    public string? PartnerName { get; set; }
+    public string? PartnerAvatarUrl { get; set; }
 }
 
 public class MatchResultDto

@@ -279,7 +279,7 @@ public partial class MatchService : IMatchService
             if (opponent != null)
                 await CompleteWalkoverAsync(match, opponent.PlayerProfileId, availability == nameof(PlayerAvailability.NoShow) ? "W/O" : "ret.");
             else
-                match.Status = MatchStatus.Walkover;
+                match.Status = MatchStatus.Cancelled;
         }
 
         await _db.SaveChangesAsync();

@@ -155,8 +155,8 @@ public partial class MatchService : IMatchService
         if (pairing is { Count: > 0 })
         {
             var fromPairing = pairing
-                .Select(s => s.Source == "first" ? (first.GetValueOrDefault(s.Group), (int?)null)
-                    : s.Source == "second" ? (second.GetValueOrDefault(s.Group), (int?)null)
+                .Select(s => s.Kind == "1st" ? (first.GetValueOrDefault(s.Group), (int?)null)
+                    : s.Kind == "2nd" ? (second.GetValueOrDefault(s.Group), (int?)null)
                     : (Guid.Empty, (int?)null))
                 .ToList();
             var n = bracketSize > 0 ? bracketSize : NextPowerOfTwo(fromPairing.Count);
@@ -318,6 +318,15 @@ public partial class MatchService : IMatchService
             return a.CompareTo(b);
         });
         return result;
+    }
+
+    private static bool Consider(Match m) => m.Status == MatchStatus.Completed && m.Result is not null;
+
+    private static int HeadToHeadOrder(Guid a, Guid b, List<(Guid A, Guid B, Guid Winner)> completed)
+    {
+        var meeting = completed.LastOrDefault(x => (x.A == a && x.B == b) || (x.A == b && x.B == a));
+        if (meeting == default) return 0;
+        return meeting.Winner == a ? -1 : meeting.Winner == b ? 1 : 0;
     }
 
     private static (int A, int B) ParseGames(string? score)

@@ -83,7 +83,7 @@ public partial class MatchService : IMatchService
             if (courtId != null)
                 m.CourtId = courtId;
             if (m.Status == MatchStatus.Scheduled)
-                m.Status = MatchStatus.Upcoming;
+                m.Status = MatchStatus.Scheduled;
             placed++;
         }
 

@@ -3,12 +3,11 @@ using DorlaLio.Application.DTOs.Matches;
 using DorlaLio.Application.Interfaces;
 using DorlaLio.Domain.Entities;
 using DorlaLio.Infrastructure.Identity;
-using DorlaLio.Infrastructure.Persistence;
 namespace DorlaLio.Infrastructure.Services;
 
 public partial class MatchService : IMatchService
 {
-    private async Task<Dictionary<Guid, string>> LoadPlayerNamesAsync(IEnumerable<Match> matches)
+    private async Task<Dictionary<Guid, string>> BuildPlayerNameMapAsync(IEnumerable<Match> matches)
     {
         var profileIds = matches.SelectMany(m => m.Players.Select(p => p.PlayerProfileId))
             .Concat(matches
@@ -24,7 +23,7 @@ public partial class MatchService : IMatchService
             .ToDictionaryAsync(x => x.Id, x => string.IsNullOrWhiteSpace(x.Name) ? "Player" : x.Name);
     }
 
-    private async Task PopulateAvatarsWhereMissingAsync(IReadOnlyList<MatchDto> matches)
+    private async Task EnrichMatchPlayerAvatarsAsync(IReadOnlyList<MatchDto> matches)
     {
         var missing = matches.SelectMany(m => m.Players)
             .Where(p => string.IsNullOrWhiteSpace(p.AvatarUrl) && !string.IsNullOrWhiteSpace(p.PlayerName))
@@ -60,4 +59,10 @@ public partial class MatchService : IMatchService
             if (hit != null) player.AvatarUrl = hit.Url;
         }
     }
+
+    private static string NormalizePlayerName(string? name) =>
+        string.Join(' ', (name ?? string.Empty).Trim().ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+
+    private static bool NamesMatch(string key, string other) =>
+        key == other || key.StartsWith(other + " ", StringComparison.Ordinal) || other.StartsWith(key + " ", StringComparison.Ordinal);
 }

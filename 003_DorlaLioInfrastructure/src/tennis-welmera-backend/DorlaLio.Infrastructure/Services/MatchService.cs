@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using DorlaLio.Application.Common;
 using DorlaLio.Application.DTOs;
@@ -10,7 +9,7 @@ namespace DorlaLio.Infrastructure.Services
 {
     public partial class MatchService : IMatchService
     {
-        private async Task PropagateKnockoutWinnerAsync(Match match, Guid winnerId)
+        private async Task AdvanceWinnerAsync(Match match, Guid winnerId)
         {
             if (match.DrawStage == "knockout" && IsTerminalKnockoutMatch(match))
             {
@@ -21,7 +20,7 @@ namespace DorlaLio.Infrastructure.Services
 
             var side = match.NextSide ?? (match.SlotIndex % 2 + 1);
             var nextMatchId = match.NextMatchId;
-            var nextRound = match.BracketRound + 1;
+            var nextRound = (match.BracketRound ?? 1) + 1;
             var nextSlot = match.SlotIndex / 2;
 
             if (match.DrawStage == "knockout" && nextMatchId.HasValue)
@@ -85,7 +84,9 @@ namespace DorlaLio.Infrastructure.Services
                         nextRound,
                         nextSlot,
                         match.ScheduledAt.AddDays(1),
-                        KnockoutRoundName(nextRoundMatches));
+                        KnockoutRoundName(nextRoundMatches),
+                        null,
+                        null);
 
                     _db.Matches.Add(nextMatch);
                     nextMatchId = nextMatch.Id;
@@ -104,7 +105,7 @@ namespace DorlaLio.Infrastructure.Services
                     .Select(m => (MatchStatus?)m.Status)
                     .FirstOrDefaultAsync();
 
-                if (nextStatus.HasValue && nextStatus != MatchStatus.Final)
+                if (nextStatus.HasValue && nextStatus != MatchStatus.Completed)
                 {
                     foreach (var e in _db.ChangeTracker.Entries<MatchPlayer>().Where(entry => entry.Entity.MatchId == nid).ToList())
                         e.State = EntityState.Detached;

@@ -1,0 +1,7 @@
+namespace DorlaLio.Domain.Enums;
+
+public enum MatchSide
+{
+    One = 1,
+    Two = 2
+}

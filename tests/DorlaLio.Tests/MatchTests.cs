@@ -1,0 +1,512 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.SignalR.Client;
+using DorlaLio.Domain.Entities;
+
+namespace DorlaLio.Tests;
+
+public class MatchTests : IClassFixture<DorlaLioFactory>
+{
+    private const string Singles = "فردي رجال";
+    private const string Doubles = "زوجي رجال";
+    private static readonly Guid UnknownId = Guid.Parse("00000000-0000-0000-0000-000000000001");
+
+    private readonly DorlaLioFactory _factory;
+    private readonly HttpClient _client;
+
+    public MatchTests(DorlaLioFactory factory)
+    {
+        _factory = factory;
+        _client = factory.CreateClient();
+    }
+
+    private record Cup(Guid Id, Guid Singles, Guid Doubles, string Token);
+
+    private async Task<HttpResponseMessage> Send(HttpMethod method, string url, string? token = null, object? body = null)
+    {
+        var request = new HttpRequestMessage(method, url) { Content = body == null ? null : JsonContent.Create(body) };
+        if (token != null)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return await _client.SendAsync(request);
+    }
+
+    private static async Task<JsonElement> Body(HttpResponseMessage response)
+        => await response.Content.ReadFromJsonAsync<JsonElement>();
+
+    private static async Task<JsonElement> Data(HttpResponseMessage response)
+        => (await Body(response)).GetProperty("data");
+
+    private static async Task<string?> Message(HttpResponseMessage response)
+        => (await Body(response)).GetProperty("message").GetString();
+
+    /// <summary>A registered, active user; returns its id, player profile and token.</summary>
+    private async Task<(string UserId, Guid ProfileId, string Token)> Register(string name)
+    {
+        var email = $"{Guid.NewGuid():N}@example.com";
+        var response = await _client.PostAsJsonAsync("/api/auth/register", new { fullName = name, email, password = "secret1" });
+        var userId = (await Data(response)).GetProperty("userId").GetString()!;
+        var profileId = _factory.WithDb(db =>
+        {
+            var user = db.Users.Single(u => u.Id == userId);
+            user.IsActive = true;
+            user.PendingApproval = false;
+            db.SaveChanges();
+            return db.PlayerProfiles.Single(p => p.UserId == userId).Id;
+        });
+        var login = await _client.PostAsJsonAsync("/api/auth/login", new { email, password = "secret1" });
+        return (userId, profileId, (await Data(login)).GetProperty("accessToken").GetString()!);
+    }
+
+    private async Task<List<Guid>> Players(int count, string name = "Player")
+    {
+        var ids = new List<Guid>();
+        for (var i = 1; i <= count; i++)
+            ids.Add((await Register($"{name}{i}")).ProfileId);
+        return ids;
+    }
+
+    private async Task<string> NewOrganizer()
+    {
+        var (userId, _, _) = await Register("Organizer");
+        _factory.WithDb(db =>
+        {
+            db.Users.Single(u => u.Id == userId).Role = "Organizer";
+            db.OrganizerProfiles.Add(new OrganizerProfile { Id = Guid.NewGuid(), UserId = userId, CompanyName = "Org Co", CreatedAt = DateTime.UtcNow });
+            return db.SaveChanges();
+        });
+        var email = _factory.WithDb(db => db.Users.Single(u => u.Id == userId).Email);
+        var login = await _client.PostAsJsonAsync("/api/auth/login", new { email, password = "secret1" });
+        return (await Data(login)).GetProperty("accessToken").GetString()!;
+    }
+
+    /// <summary>An organizer's published tournament with a singles and a doubles event.</summary>
+    private async Task<Cup> NewCup()
+    {
+        var token = await NewOrganizer();
+        var created = await Send(HttpMethod.Post, "/api/tournaments", token, new
+        {
+            name = "كأس", description = "وصف", startDate = "2035-05-01", endDate = "2035-05-03", location = "القاهرة",
+            tournamentType = "فردي", category = $"{Singles} + {Doubles}", status = 1, showJoinButton = true
+        });
+        var id = (await Data(created)).GetProperty("id").GetGuid();
+        var events = (await Data(await _client.GetAsync($"/api/tournaments/{id}/events"))).EnumerateArray().ToList();
+        Guid Event(string name) => events.Single(e => e.GetProperty("name").GetString() == name).GetProperty("id").GetGuid();
+        return new Cup(id, Event(Singles), Event(Doubles), token);
+    }
+
+    private Task<HttpResponseMessage> CreateMatch(Cup cup, string token, params Guid[] players) =>
+        Send(HttpMethod.Post, "/api/matches", token, new
+        {
+            tournamentId = cup.Id, round = "Round 1", scheduledAt = "2035-05-01T10:00:00",
+            players = players.Select((p, i) => new { playerProfileId = p, side = i + 1 })
+        });
+
+    private async Task<Guid> NewMatch(Cup cup, params Guid[] players) => (await Data(await CreateMatch(cup, cup.Token, players))).GetProperty("id").GetGuid();
+
+    private static object DrawPlayers(IEnumerable<Guid> ids) => ids.Select(id => new { playerProfileId = id }).ToArray();
+
+    private async Task<JsonElement[]> Knockout(Cup cup, List<Guid> ids)
+    {
+        var response = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
+            new { type = "Knockout", eventId = cup.Singles, useByes = true, players = DrawPlayers(ids) });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return (await Data(response)).EnumerateArray().ToArray();
+    }
+
+    private async Task<JsonElement[]> Draw(Cup cup, Guid eventId)
+        => (await Data(await _client.GetAsync($"/api/matches/tournaments/{cup.Id}/draw?eventId={eventId}"))).EnumerateArray().ToArray();
+
+    private static JsonElement At(JsonElement[] draw, int round, int slot) => draw.Single(m =>
+        m.GetProperty("drawStage").GetString() == "knockout" && m.GetProperty("bracketRound").GetInt32() == round && m.GetProperty("slotIndex").GetInt32() == slot);
+
+    private static Guid Id(JsonElement match) => match.GetProperty("id").GetGuid();
+
+    /// <summary>The players of a match as (side, profile id).</summary>
+    private static List<(int Side, Guid Player)> Seats(JsonElement match) => match.GetProperty("players").EnumerateArray()
+        .Select(p => (p.GetProperty("side").GetInt32(), p.GetProperty("playerProfileId").GetGuid())).OrderBy(s => s.Item1).ToList();
+
+    private Task<HttpResponseMessage> Result(string token, Guid matchId, Guid winner, string score = "6-3") =>
+        Send(HttpMethod.Post, $"/api/matches/{matchId}/result", token, new { winnerPlayerProfileId = winner, score, setsWonSide1 = 1 });
+
+    [Fact]
+    public async Task Create_ByOwner_RefusesOtherOrganizerAndSinglePlayer()
+    {
+        var cup = await NewCup();
+        var p = await Players(2);
+
+        var created = await CreateMatch(cup, cup.Token, p[0], p[1]);
+        var other = await CreateMatch(cup, await NewOrganizer(), p[0], p[1]);
+        var single = await CreateMatch(cup, cup.Token, p[0]);
+
+        var data = await Data(created);
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        Assert.Equal(["Player1", "Player2"], data.GetProperty("players").EnumerateArray().Select(x => x.GetProperty("playerName").GetString()));
+        Assert.Equal("Access denied.", await Message(other));
+        Assert.Equal("At least two players are required.", await Message(single));
+    }
+
+    [Fact]
+    public async Task List_FiltersByEveryParameter()
+    {
+        var cup = await NewCup();
+        var p = await Players(2, "Lister");
+        var id = await NewMatch(cup, p[0], p[1]);
+
+        async Task<int> Count(string query) => (await Data(await _client.GetAsync($"/api/matches?{query}"))).GetProperty("totalCount").GetInt32();
+
+        Assert.Equal(1, await Count($"tournamentId={cup.Id}&search=Lister1&status=0&fromDate=2035-05-01&toDate=2035-05-01"));
+        Assert.Equal(0, await Count($"tournamentId={cup.Id}&eventId={cup.Singles}"));
+        Assert.Equal(0, await Count($"tournamentId={cup.Id}&search=nobody"));
+        Assert.Equal(0, await Count($"tournamentId={cup.Id}&excludeStatus=0"));
+        Assert.Equal(0, await Count($"tournamentId={cup.Id}&fromDate=2035-05-02"));
+        Assert.Equal(1, await Count("search=Lister2"));
+        var page = await Data(await _client.GetAsync($"/api/matches?tournamentId={cup.Id}&page=1&pageSize=1"));
+        Assert.Equal(id, Id(page.GetProperty("items")[0]));
+    }
+
+    [Fact]
+    public async Task Get_ReturnsMatch_UnknownIsNotFound()
+    {
+        var cup = await NewCup();
+        var p = await Players(2);
+        var id = await NewMatch(cup, p[0], p[1]);
+
+        var found = await _client.GetAsync($"/api/matches/{id}");
+        var unknown = await _client.GetAsync($"/api/matches/{UnknownId}");
+
+        Assert.Equal("كأس", (await Data(found)).GetProperty("tournamentName").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task Update_ByOwner_RefusesOtherOrganizer()
+    {
+        var cup = await NewCup();
+        var p = await Players(2);
+        var id = await NewMatch(cup, p[0], p[1]);
+        var body = new { round = "Semi Final", scheduledAt = "2035-05-02T12:00:00", status = 1 };
+
+        var updated = await Send(HttpMethod.Put, $"/api/matches/{id}", cup.Token, body);
+        var other = await Send(HttpMethod.Put, $"/api/matches/{id}", await NewOrganizer(), body);
+
+        var data = await Data(updated);
+        Assert.Equal("Semi Final", data.GetProperty("round").GetString());
+        Assert.Equal(1, data.GetProperty("status").GetInt32());
+        Assert.Equal("2035-05-02T12:00:00", data.GetProperty("scheduledAt").GetString());
+        Assert.Equal("Access denied.", await Message(other));
+    }
+
+    [Fact]
+    public async Task LiveScore_PushesToSubscribedHubClient_RefusesOtherOrganizer()
+    {
+        var cup = await NewCup();
+        var p = await Players(2);
+        var id = await NewMatch(cup, p[0], p[1]);
+        await using var hub = new HubConnectionBuilder()
+            .WithUrl(new Uri(_client.BaseAddress!, "/hubs/live-scores"), o =>
+            {
+                o.HttpMessageHandlerFactory = _ => _factory.Server.CreateHandler();
+                o.Transports = HttpTransportType.LongPolling;
+            })
+            .Build();
+        var pushed = new TaskCompletionSource<JsonElement>();
+        hub.On<JsonElement>("MatchUpdated", m => pushed.TrySetResult(m));
+        await hub.StartAsync();
+        await hub.InvokeAsync("JoinMatch", id);
+
+        var other = await Send(HttpMethod.Post, $"/api/matches/{id}/live-score", await NewOrganizer(), new { score = "1-0", status = 1 });
+        var live = await Send(HttpMethod.Post, $"/api/matches/{id}/live-score", cup.Token, new { score = "6-4 2-1", status = 1 });
+
+        Assert.Equal("Access denied.", await Message(other));
+        Assert.Equal("6-4 2-1", (await Data(live)).GetProperty("result").GetProperty("score").GetString());
+        var message = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(id, Id(message));
+        Assert.Equal("6-4 2-1", message.GetProperty("result").GetProperty("score").GetString());
+    }
+
+    [Fact]
+    public async Task RecordResult_AdvancesWinnerAndAwardsPredictionPoints_RefusesPlayerOutsideMatch()
+    {
+        var cup = await NewCup();
+        var p = await Players(6);
+        var quarter = Id(At(await Knockout(cup, p), 1, 1));
+        _factory.WithDb(db =>
+        {
+            db.Predictions.AddRange(
+                new Prediction { Id = Guid.NewGuid(), UserId = "a", MatchId = quarter, TournamentId = cup.Id, Category = Singles, PredictedWinnerPlayerProfileId = p[4], CreatedAt = DateTime.UtcNow },
+                new Prediction { Id = Guid.NewGuid(), UserId = "b", MatchId = quarter, TournamentId = cup.Id, Category = Singles, PredictedWinnerPlayerProfileId = p[3], CreatedAt = DateTime.UtcNow });
+            return db.SaveChanges();
+        });
+
+        var outsider = await Result(cup.Token, quarter, p[0]);
+        var recorded = await Result(cup.Token, quarter, p[4], "4-6 6-7");
+
+        Assert.Equal("Winner must be a player in this match.", await Message(outsider));
+        Assert.Equal("Player5", (await Data(recorded)).GetProperty("result").GetProperty("winnerName").GetString());
+        Assert.Equal([(1, p[0]), (2, p[4])], Seats(At(await Draw(cup, cup.Singles), 2, 0)));
+        var points = _factory.WithDb(db => db.Predictions.Where(x => x.MatchId == quarter).OrderBy(x => x.UserId).Select(x => x.PointsEarned).ToList());
+        Assert.Equal([10, 0], points);
+    }
+
+    [Fact]
+    public async Task ClearResult_TakesBackAdvancedWinner_RefusesOtherOrganizer()
+    {
+        var cup = await NewCup();
+        var p = await Players(6);
+        var quarter = Id(At(await Knockout(cup, p), 1, 1));
+        await Result(cup.Token, quarter, p[3]);
+
+        var other = await Send(HttpMethod.Delete, $"/api/matches/{quarter}/result", await NewOrganizer());
+        var cleared = await Send(HttpMethod.Delete, $"/api/matches/{quarter}/result", cup.Token);
+
+        Assert.Equal("Access denied.", await Message(other));
+        var data = await Data(cleared);
+        Assert.Equal(0, data.GetProperty("status").GetInt32());
+        Assert.Equal(JsonValueKind.Null, data.GetProperty("result").ValueKind);
+        Assert.Equal([(1, p[0])], Seats(At(await Draw(cup, cup.Singles), 2, 0)));
+    }
+
+    [Fact]
+    public async Task Delete_ByOwner_RefusesOtherOrganizer()
+    {
+        var cup = await NewCup();
+        var p = await Players(2);
+        var id = await NewMatch(cup, p[0], p[1]);
+
+        var other = await Send(HttpMethod.Delete, $"/api/matches/{id}", await NewOrganizer());
+        var deleted = await Send(HttpMethod.Delete, $"/api/matches/{id}", cup.Token);
+
+        Assert.Equal("Access denied.", await Message(other));
+        Assert.Equal(HttpStatusCode.OK, deleted.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/api/matches/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task GenerateDraw_Knockout_SixPlayersFillEightWithTwoByesForTopSeeds_RefusesOnePlayer()
+    {
+        var cup = await NewCup();
+        var p = await Players(6);
+
+        var draw = await Knockout(cup, p);
+        var one = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
+            new { type = "Knockout", eventId = cup.Singles, players = DrawPlayers(p.Take(1)) });
+
+        Assert.Equal(["Quarter Final", "Quarter Final", "Quarter Final", "Quarter Final", "Semi Final", "Semi Final", "Final"],
+            draw.Select(m => m.GetProperty("round").GetString()));
+        Assert.Equal([(1, p[0])], Seats(At(draw, 1, 0)));
+        Assert.Equal("BYE", At(draw, 1, 0).GetProperty("result").GetProperty("score").GetString());
+        Assert.Equal([(1, p[3]), (2, p[4])], Seats(At(draw, 1, 1)));
+        Assert.Equal([(1, p[1])], Seats(At(draw, 1, 2)));
+        Assert.Equal([(1, p[2]), (2, p[5])], Seats(At(draw, 1, 3)));
+        Assert.Equal([(1, p[0])], Seats(At(draw, 2, 0)));
+        Assert.Equal([(1, p[1])], Seats(At(draw, 2, 1)));
+        Assert.Equal("Add at least two players to the draw.", await Message(one));
+    }
+
+    [Fact]
+    public async Task GetDraw_ListsEventDraw_OtherEventEmpty()
+    {
+        var cup = await NewCup();
+        var p = await Players(2);
+        await Knockout(cup, p);
+
+        var singles = await Draw(cup, cup.Singles);
+        var doubles = await Draw(cup, cup.Doubles);
+
+        Assert.Equal("Final", Assert.Single(singles).GetProperty("round").GetString());
+        Assert.Empty(doubles);
+    }
+
+    [Fact]
+    public async Task GenerateDraw_RoundRobin_FromSubscribers_RefusesRegeneration()
+    {
+        var cup = await NewCup();
+        for (var i = 1; i <= 4; i++)
+        {
+            var (_, _, token) = await Register($"Sub{i}");
+            await Send(HttpMethod.Post, $"/api/tournaments/{cup.Id}/subscribe", token, new { entries = new[] { new { competitionCategory = Singles } } });
+        }
+        var body = new { type = "RoundRobin", eventId = cup.Singles };
+
+        var created = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token, body);
+        var again = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token, body);
+
+        var groups = (await Data(created)).EnumerateArray().Where(m => m.GetProperty("drawStage").GetString() == "group").ToList();
+        Assert.Equal(6, groups.Count);
+        Assert.All(groups, m => Assert.Equal("1", m.GetProperty("groupCode").GetString()));
+        Assert.Equal(4, groups.SelectMany(Seats).Select(s => s.Player).Distinct().Count());
+        Assert.False((await Body(again)).GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
+    public async Task EnrollDrawPlayers_SubscribesPlayersGuestsAndPartners_DoublesDrawShowsTeams_RefusesMissingEventAndHalfTeam()
+    {
+        var cup = await NewCup();
+        var p = await Players(3);
+        var url = $"/api/matches/tournaments/{cup.Id}/draw/entrants";
+
+        var noEvent = await Send(HttpMethod.Post, url, cup.Token, new { eventId = Guid.Empty, players = DrawPlayers(p) });
+        var halfTeam = await Send(HttpMethod.Post, url, cup.Token, new { eventId = cup.Doubles, players = DrawPlayers(p.Take(1)) });
+        var singles = await Send(HttpMethod.Post, url, cup.Token, new { eventId = cup.Singles, players = new object[] { new { playerProfileId = p[0] }, new { guestName = "Guest Ali" } } });
+        var doubles = await Send(HttpMethod.Post, url, cup.Token, new
+        {
+            eventId = cup.Doubles,
+            players = new object[] { new { playerProfileId = p[1], partnerPlayerProfileId = p[2] }, new { playerProfileId = p[0], partnerGuestName = "Guest Omar" } }
+        });
+        var draw = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token, new { type = "Knockout", eventId = cup.Doubles });
+
+        Assert.Equal("اختر المسابقة أولًا.", await Message(noEvent));
+        Assert.Equal("في الزوجي أضف فريقًا كاملًا: مسجّلان، أو مسجّل+ضيف، أو ضيفان.", await Message(halfTeam));
+        Assert.True((await Data(singles)).GetBoolean());
+        Assert.True((await Data(doubles)).GetBoolean());
+        var rows = _factory.WithDb(db => db.TournamentSubscriptions.Where(s => s.TournamentId == cup.Id)
+            .Join(db.Users, s => s.UserId, u => u.Id, (s, u) => s.CompetitionCategory + ":" + u.FullName).ToList()).Order(StringComparer.Ordinal);
+        Assert.Equal([$"{Doubles}:Player1", $"{Doubles}:Player2", $"{Singles}:Guest Ali", $"{Singles}:Player1"], rows);
+        var final = Assert.Single((await Data(draw)).EnumerateArray());
+        Assert.True(final.GetProperty("isDoubles").GetBoolean());
+        Assert.Equal(["Player2 / Player3", "Player1 / Guest Omar"],
+            final.GetProperty("doublesTeamNames").EnumerateArray().Select(n => n.GetString()).OrderBy(n => n!.StartsWith("Player1")));
+    }
+
+    [Fact]
+    public async Task KnockoutFromGroups_SeatsGroupWinnerByHeadToHead_RefusedWhileGroupsUnfinished()
+    {
+        var cup = await NewCup();
+        var p = await Players(4);
+        var (a, b, c, d) = (p[0], p[1], p[2], p[3]);
+        var groups = (await Data(await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
+            new { type = "RoundRobin", eventId = cup.Singles, players = DrawPlayers(p) }))).EnumerateArray()
+            .Where(m => m.GetProperty("drawStage").GetString() == "group").ToList();
+        var url = $"/api/matches/tournaments/{cup.Id}/draw/knockout-from-groups?eventId={cup.Singles}";
+        // A and B both win twice; B beat A, though A has the better game difference.
+        var results = new Dictionary<(Guid, Guid), (Guid Winner, int Games, int Lost)>
+        {
+            [(a, b)] = (b, 7, 6), [(a, c)] = (a, 6, 0), [(a, d)] = (a, 6, 0),
+            [(b, c)] = (c, 6, 4), [(b, d)] = (b, 6, 4), [(c, d)] = (d, 6, 4),
+        };
+
+        var unfinished = await Send(HttpMethod.Post, url, cup.Token);
+        foreach (var match in groups)
+        {
+            var seats = Seats(match);
+            var (winner, games, lost) = results.TryGetValue((seats[0].Player, seats[1].Player), out var r) ? r : results[(seats[1].Player, seats[0].Player)];
+            var score = winner == seats[0].Player ? $"{games}-{lost}" : $"{lost}-{games}";
+            await Result(cup.Token, Id(match), winner, score);
+        }
+        var built = await Send(HttpMethod.Post, url, cup.Token);
+
+        Assert.Equal("ما زالت هناك مباريات مجموعات لم تنتهِ. أكمل كل المجموعات أولًا.", await Message(unfinished));
+        var draw = (await Data(built)).EnumerateArray().ToArray();
+        Assert.Equal([(1, b)], Seats(At(draw, 1, 0)));
+        Assert.Equal([(1, a)], Seats(At(draw, 1, 3)));
+        Assert.Equal("أول مجموعة 1", At(draw, 1, 0).GetProperty("side1Label").GetString());
+    }
+
+    [Fact]
+    public async Task SyncKnockout_ReturnsDraw_RefusesOtherOrganizer()
+    {
+        var cup = await NewCup();
+        var p = await Players(4);
+        await Knockout(cup, p);
+        var url = $"/api/matches/tournaments/{cup.Id}/draw/sync-knockout?eventId={cup.Singles}";
+
+        var synced = await Send(HttpMethod.Post, url, cup.Token);
+        var other = await Send(HttpMethod.Post, url, await NewOrganizer());
+
+        Assert.Equal(3, (await Data(synced)).GetArrayLength());
+        Assert.Equal("Access denied.", await Message(other));
+    }
+
+    [Fact]
+    public async Task OrderOfPlay_SavePresetGetApply_RefusesOtherOrganizerAndApplyWithoutSheet()
+    {
+        var cup = await NewCup();
+        var url = $"/api/matches/tournaments/{cup.Id}/events/{cup.Singles}/order-of-play";
+
+        var preset = await Send(HttpMethod.Post, $"{url}/preset/under30", cup.Token);
+        var noSheet = await Send(HttpMethod.Post, $"{url}/apply", cup.Token);
+        var other = await Send(HttpMethod.Put, url, await NewOrganizer(), new { preset = "custom" });
+        var saved = await Send(HttpMethod.Put, url, cup.Token, new
+        {
+            preset = "custom",
+            cells = new[] { new { round = 1, column = 0, kind = "match", matchCode = "SF1", scheduledAt = "2035-05-03T10:00:00" } }
+        });
+        var read = await _client.GetAsync(url);
+        var applied = await Send(HttpMethod.Post, $"{url}/apply", cup.Token);
+
+        var presetData = await Data(preset);
+        Assert.Equal("under30", presetData.GetProperty("preset").GetString());
+        Assert.Equal(13, presetData.GetProperty("slots").GetArrayLength());
+        Assert.Equal("2035-05-03", presetData.GetProperty("knockoutDate").GetString());
+        Assert.Equal("تعذر تطبيق المواعيد.", await Message(noSheet));
+        Assert.Equal("Access denied.", await Message(other));
+        Assert.Equal("تم حفظ Order of Play. تم تطبيق شيت Order of Play (1 جولة).", await Message(saved));
+        Assert.Equal("SF1", (await Data(read)).GetProperty("cells")[0].GetProperty("matchCode").GetString());
+        Assert.Equal(HttpStatusCode.OK, applied.StatusCode);
+    }
+
+    [Fact]
+    public async Task SwapAndPlace_MovePlayers_RefuseInvalidSide()
+    {
+        var cup = await NewCup();
+        var p = await Players(7);
+        var draw = await Knockout(cup, p.Take(6).ToList());
+        var (q1, q3) = (Id(At(draw, 1, 1)), Id(At(draw, 1, 3)));
+
+        var swapped = await Send(HttpMethod.Post, "/api/matches/draw/swap", cup.Token, new { fromMatchId = q1, toMatchId = q3, fromSide = 2, toSide = 2 });
+        var badSwap = await Send(HttpMethod.Post, "/api/matches/draw/swap", cup.Token, new { fromMatchId = q1, toMatchId = q3, fromSide = 3, toSide = 3 });
+        var badPlace = await Send(HttpMethod.Post, "/api/matches/draw/place", cup.Token, new { matchId = q1, side = 3, playerProfileId = p[6] });
+        var placed = await Send(HttpMethod.Post, "/api/matches/draw/place", cup.Token, new { matchId = q1, side = 2, playerProfileId = p[6] });
+
+        Assert.Equal([(1, p[3]), (2, p[5])], Seats(At((await Data(swapped)).EnumerateArray().ToArray(), 1, 1)));
+        Assert.Equal("لا يوجد لاعب للتحريك.", await Message(badSwap));
+        Assert.Equal("Side must be 1 or 2.", await Message(badPlace));
+        var after = (await Data(placed)).EnumerateArray().ToArray();
+        Assert.Equal([(1, p[3]), (2, p[6])], Seats(At(after, 1, 1)));
+        Assert.Equal([(1, p[2]), (2, p[4])], Seats(At(after, 1, 3)));
+        Assert.True(_factory.WithDb(db => db.TournamentSubscriptions.Any(s => s.TournamentId == cup.Id && s.CompetitionCategory == Singles)));
+    }
+
+    [Fact]
+    public async Task ReplacePlayer_ReplacesSeatsAndWins_RefusesSamePlayer()
+    {
+        var cup = await NewCup();
+        var p = await Players(5);
+        var draw = await Knockout(cup, p.Take(4).ToList());
+        var url = $"/api/matches/tournaments/{cup.Id}/replace-player";
+
+        var same = await Send(HttpMethod.Post, url, cup.Token, new { fromPlayerProfileId = p[0], toPlayerProfileId = p[0], eventId = cup.Singles });
+        await Result(cup.Token, Id(At(draw, 1, 0)), p[0]);
+        var replaced = await Send(HttpMethod.Post, url, cup.Token, new { fromPlayerProfileId = p[0], toPlayerProfileId = p[4], eventId = cup.Singles });
+
+        Assert.Equal("نفس اللاعب — مفيش حاجة تتبدل.", await Message(same));
+        var body = await Body(replaced);
+        Assert.Equal("تم استبدال اللاعب في 2 مباراة.", body.GetProperty("message").GetString());
+        var after = body.GetProperty("data").EnumerateArray().ToArray();
+        Assert.Equal(p[4], Seats(At(after, 1, 0))[0].Player);
+        Assert.Equal(p[4], At(after, 1, 0).GetProperty("result").GetProperty("winnerPlayerProfileId").GetGuid());
+        Assert.Equal([(1, p[4])], Seats(At(after, 2, 0)));
+    }
+
+    [Fact]
+    public async Task SetAvailability_NoShowGivesWalkoverAndAdvancesOpponent_RefusesUnknownValue()
+    {
+        var cup = await NewCup();
+        var p = await Players(6);
+        var quarter = Id(At(await Knockout(cup, p), 1, 1));
+        var url = $"/api/matches/{quarter}/availability";
+
+        var unknown = await Send(HttpMethod.Post, url, cup.Token, new { playerProfileId = p[3], availability = "Maybe" });
+        var noShow = await Send(HttpMethod.Post, url, cup.Token, new { playerProfileId = p[3], availability = "NoShow" });
+
+        Assert.Equal("Availability must be Active, NoShow, or Withdrew.", await Message(unknown));
+        var data = await Data(noShow);
+        Assert.Equal(2, data.GetProperty("status").GetInt32());
+        Assert.Equal("W/O", data.GetProperty("result").GetProperty("score").GetString());
+        Assert.Equal(p[4], data.GetProperty("result").GetProperty("winnerPlayerProfileId").GetGuid());
+        Assert.Equal([(1, p[0]), (2, p[4])], Seats(At(await Draw(cup, cup.Singles), 2, 0)));
+    }
+}
