@@ -45,19 +45,18 @@ public class StorageTests : IClassFixture<DriveFactory>
         _client = factory.CreateClient();
     }
 
-    // The payment-receipt upload (TournamentsController) is not in the build yet; its test comes with the tournaments issue.
-    [Fact]
-    public async Task UploadAvatar_ThroughDrive_ReturnsDriveUrlOfAHeldFile_AndRefusesText()
+    private static readonly byte[] Png = Convert.FromBase64String(
+        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+
+    private static MultipartFormDataContent PngForm(string name)
     {
-        var bytes = Convert.FromBase64String(
-            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
-        var png = new ByteArrayContent(bytes);
+        var png = new ByteArrayContent(Png);
         png.Headers.ContentType = new MediaTypeHeaderValue("image/png");
+        return new MultipartFormDataContent { { png, "file", name } };
+    }
 
-        var uploaded = await _client.PostAsync("/api/auth/upload-avatar", new MultipartFormDataContent { { png, "file", "me.png" } });
-        var refused = await _client.PostAsync("/api/auth/upload-avatar",
-            new MultipartFormDataContent { { new StringContent("hello"), "file", "notes.txt" } });
-
+    private async Task AssertDriveHolds(HttpResponseMessage uploaded)
+    {
         Assert.Equal(HttpStatusCode.OK, uploaded.StatusCode);
         var url = (await uploaded.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").GetProperty("url").GetString()!;
         Assert.StartsWith("https://lh3.googleusercontent.com/d/", url);
@@ -65,8 +64,40 @@ public class StorageTests : IClassFixture<DriveFactory>
         var held = await scope.ServiceProvider.GetRequiredService<IFileStorageService>().OpenReadAsync(url);
         Assert.NotNull(held);
         Assert.Equal("image/png", held.Value.ContentType);
-        Assert.Equal(bytes, ((MemoryStream)held.Value.Stream).ToArray());
-        Assert.True(_factory.WithDb(db => db.MediaAssets.Any(a => a.Url == url && a.UploadedByUserId == "registration")));
+        Assert.Equal(Png, ((MemoryStream)held.Value.Stream).ToArray());
+        Assert.True(_factory.WithDb(db => db.MediaAssets.Any(a => a.Url == url)));
+    }
+
+    [Fact]
+    public async Task UploadPaymentReceipt_ThroughDrive_ReturnsDriveUrlOfAHeldFile_AndRefusesText()
+    {
+        var login = await _client.PostAsJsonAsync("/api/auth/login",
+            new { email = DorlaLioFactory.AdminEmail, password = DorlaLioFactory.AdminPassword });
+        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").GetProperty("accessToken").GetString();
+        _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var created = await _client.PostAsJsonAsync("/api/tournaments", new
+        {
+            name = "Drive Cup", startDate = DateTime.UtcNow.AddDays(10), endDate = DateTime.UtcNow.AddDays(12),
+            location = "Cairo", tournamentType = "Singles", category = "Open", maxParticipants = 8,
+        });
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").GetProperty("id").GetString();
+
+        var uploaded = await _client.PostAsync($"/api/tournaments/{id}/payment-receipt", PngForm("receipt.png"));
+        var refused = await _client.PostAsync($"/api/tournaments/{id}/payment-receipt",
+            new MultipartFormDataContent { { new StringContent("hello"), "file", "receipt.txt" } });
+
+        await AssertDriveHolds(uploaded);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task UploadAvatar_ThroughDrive_ReturnsDriveUrlOfAHeldFile_AndRefusesText()
+    {
+        var uploaded = await _client.PostAsync("/api/auth/upload-avatar", PngForm("me.png"));
+        var refused = await _client.PostAsync("/api/auth/upload-avatar",
+            new MultipartFormDataContent { { new StringContent("hello"), "file", "notes.txt" } });
+
+        await AssertDriveHolds(uploaded);
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
     }
 }

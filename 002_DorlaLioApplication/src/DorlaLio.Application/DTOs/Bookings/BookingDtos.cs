@@ -56,20 +56,8 @@ public class CreateCourtRequest
     public int SlotMinutes { get; set; }
 }
 
-public class UpdateCourtRequest
+public class UpdateCourtRequest : CreateCourtRequest
 {
-    public string Name { get; set; } = string.Empty;
-    public string Surface { get; set; } = string.Empty;
-    public string Location { get; set; } = string.Empty;
-    public decimal HourlyRate { get; set; }
-    public bool IsActive { get; set; }
-    public List<MediaFileDto>? MediaFiles { get; set; }
-    public string? ImageUrl { get; set; }
-    public string? Features { get; set; }
-    public int OpenHour { get; set; }
-    public int CloseHour { get; set; }
-    public List<CourtPriceBandDto>? PriceBands { get; set; }
-    public int SlotMinutes { get; set; }
 }
 
 public class CreateBookingRequest

@@ -74,34 +74,9 @@ public class CreateTournamentRequest
     public List<TournamentResultFileDto>? ResultsFiles { get; set; }
 }
 
-public class UpdateTournamentRequest
+public class UpdateTournamentRequest : CreateTournamentRequest
 {
-    public string Name { get; set; } = string.Empty;
-    public string Description { get; set; } = string.Empty;
-    public DateTime StartDate { get; set; }
-    public DateTime? EndDate { get; set; }
-    public string Location { get; set; } = string.Empty;
     public TournamentStatus Status { get; set; }
-    public string? ImageUrl { get; set; }
-    public string? VideoUrl { get; set; }
-    public List<MediaFileDto>? MediaFiles { get; set; }
-    public string TournamentType { get; set; } = string.Empty;
-    public string Category { get; set; } = string.Empty;
-    public int MaxParticipants { get; set; }
-    public int CurrentParticipants { get; set; }
-    public decimal? RegistrationFee { get; set; }
-    public string? Currency { get; set; }
-    public string Prizes { get; set; } = string.Empty;
-    public string PredictionPrizes { get; set; } = string.Empty;
-    public DateTime? PredictionClosesAt { get; set; }
-    public List<string>? PredictionCategories { get; set; }
-    public string FormatRules { get; set; } = string.Empty;
-    public string RegistrationInfo { get; set; } = string.Empty;
-    public TournamentExtrasDto? Extras { get; set; }
-    public bool ShowJoinButton { get; set; }
-    public bool ShowSubscribersButton { get; set; }
-    public string? ResultsText { get; set; }
-    public List<TournamentResultFileDto>? ResultsFiles { get; set; }
 }
 
 /// <summary>A draw event (competition) inside a tournament.</summary>
