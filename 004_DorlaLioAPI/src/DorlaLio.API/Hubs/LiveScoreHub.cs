@@ -13,13 +13,7 @@ public class LiveScoreHub : Hub
 
     public Task JoinMatch(Guid matchId) => Groups.AddToGroupAsync(Context.ConnectionId, MatchGroup(matchId));
 
-    public Task LeaveMatch(Guid matchId) => Groups.RemoveFromGroupAsync(Context.ConnectionId, MatchGroup(matchId));
-
     public Task JoinTournament(Guid tournamentId) => Groups.AddToGroupAsync(Context.ConnectionId, TournamentGroup(tournamentId));
 
-    public Task LeaveTournament(Guid tournamentId) => Groups.RemoveFromGroupAsync(Context.ConnectionId, TournamentGroup(tournamentId));
-
     public Task JoinAll() => Groups.AddToGroupAsync(Context.ConnectionId, GlobalGroup);
-
-    public Task LeaveAll() => Groups.RemoveFromGroupAsync(Context.ConnectionId, GlobalGroup);
 }
