@@ -156,6 +156,7 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
         Assert.Equal(HttpStatusCode.OK, byAdmin.StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         Assert.False(_factory.WithDb(db => db.Tournaments.Any(t => t.Id == mine || t.Id == forAdmin)));
+        Assert.False(_factory.WithDb(db => db.TournamentEvents.Any(e => e.TournamentId == mine || e.TournamentId == forAdmin)));
     }
 
     [Fact]

@@ -65,5 +65,9 @@ public class AppDbContext : IdentityDbContext<ApplicationUser>
         builder.Entity<MatchPlayer>().HasOne(p => p.PlayerProfile).WithMany().HasForeignKey(p => p.PlayerProfileId).IsRequired(false);
         builder.Entity<MatchPlayer>().Property(p => p.Id).ValueGeneratedNever();
         builder.Entity<ShopOrder>().HasMany(o => o.Items).WithOne().HasForeignKey(i => i.OrderId);
+        // A tournament's events, age categories and subscriptions go with it (DeleteTournamentAsync removes only the tournament).
+        builder.Entity<TournamentEvent>().HasOne<Tournament>().WithMany().HasForeignKey(e => e.TournamentId);
+        builder.Entity<TournamentAgeCategory>().HasOne<Tournament>().WithMany().HasForeignKey(c => c.TournamentId);
+        builder.Entity<TournamentSubscription>().HasOne<Tournament>().WithMany().HasForeignKey(s => s.TournamentId);
     }
 }
