@@ -18,35 +18,12 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
         _client = factory.CreateClient();
     }
 
-    private static async Task<JsonElement> Body(HttpResponseMessage response)
-        => await response.Content.ReadFromJsonAsync<JsonElement>();
-
-    private Task<HttpResponseMessage> Login(string email, string password)
-        => _client.PostAsJsonAsync("/api/auth/login", new { email, password });
-
-    private async Task<JsonElement> LoginOk(string email, string password)
-    {
-        var response = await Login(email, password);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return (await Body(response)).GetProperty("data");
-    }
-
     /// <summary>Registers a player and approves the account the way an admin does (pending flag cleared).</summary>
-    private async Task<string> RegisterApproved(string email, string password = "secret1", string? phone = null)
+    private async Task<string> RegisterApproved(string email, string? phone = null)
     {
-        var response = await _client.PostAsJsonAsync("/api/auth/register",
-            new { fullName = "Test Player", email, password, phoneNumber = phone });
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        var userId = (await Body(response)).GetProperty("data").GetProperty("userId").GetString()!;
-        _factory.WithDb(db => db.Users.Where(u => u.Id == userId).ExecuteUpdate(s => s.SetProperty(u => u.PendingApproval, false)));
+        var userId = await _client.Register(email, "Test Player", phone);
+        _factory.Approve(userId);
         return userId;
-    }
-
-    private static HttpRequestMessage Authorized(HttpMethod method, string url, string token, object? body = null)
-    {
-        var request = new HttpRequestMessage(method, url) { Content = body == null ? null : JsonContent.Create(body) };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return request;
     }
 
     [Fact]
@@ -56,10 +33,10 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
 
         var first = await _client.PostAsJsonAsync("/api/auth/register", request);
         var second = await _client.PostAsJsonAsync("/api/auth/register", request);
-        var login = await Login("new.player@example.com", "secret1");
+        var login = await _client.Login("new.player@example.com", "secret1");
 
         Assert.Equal(HttpStatusCode.OK, first.StatusCode);
-        Assert.True((await Body(first)).GetProperty("data").GetProperty("pendingApproval").GetBoolean());
+        Assert.True((await Data(first)).GetProperty("pendingApproval").GetBoolean());
         Assert.Equal(HttpStatusCode.BadRequest, second.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, login.StatusCode);
         Assert.Contains("approval", (await Body(login)).GetProperty("message").GetString());
@@ -80,7 +57,7 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
         var refused = await _client.PostAsync("/api/auth/upload-avatar", text);
 
         Assert.Equal(HttpStatusCode.OK, uploaded.StatusCode);
-        var url = (await Body(uploaded)).GetProperty("data").GetProperty("url").GetString()!;
+        var url = (await Data(uploaded)).GetProperty("url").GetString()!;
         Assert.Contains("/uploads/", url);
         var served = await _client.GetAsync(new Uri(url).AbsolutePath);
         Assert.Equal(HttpStatusCode.OK, served.StatusCode);
@@ -90,15 +67,15 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
     [Fact]
     public async Task AdminLogin_IsRefusedWithWrongPassword_AndShowsInTraffic()
     {
-        var wrong = await Login(DorlaLioFactory.AdminEmail, "not-the-password");
-        var data = await LoginOk(DorlaLioFactory.AdminEmail, DorlaLioFactory.AdminPassword);
+        var wrong = await _client.Login(DorlaLioFactory.AdminEmail, "not-the-password");
+        var data = await _client.LoginOk(DorlaLioFactory.AdminEmail, DorlaLioFactory.AdminPassword);
         var token = data.GetProperty("accessToken").GetString()!;
 
-        var traffic = await _client.SendAsync(Authorized(HttpMethod.Get, "/api/analytics/traffic", token));
+        var traffic = await _client.Send(HttpMethod.Get, "/api/analytics/traffic", token);
 
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
         Assert.Equal(HttpStatusCode.OK, traffic.StatusCode);
-        var logins = (await Body(traffic)).GetProperty("data").GetProperty("recentLogins");
+        var logins = (await Data(traffic)).GetProperty("recentLogins");
         Assert.Contains(logins.EnumerateArray(), l => l.GetProperty("email").GetString() == DorlaLioFactory.AdminEmail);
     }
 
@@ -106,9 +83,9 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
     public async Task Traffic_IsRefusedToAPlayer()
     {
         await RegisterApproved("traffic.player@example.com");
-        var token = (await LoginOk("traffic.player@example.com", "secret1")).GetProperty("accessToken").GetString()!;
+        var token = await _client.Token("traffic.player@example.com");
 
-        var traffic = await _client.SendAsync(Authorized(HttpMethod.Get, "/api/analytics/traffic", token));
+        var traffic = await _client.Send(HttpMethod.Get, "/api/analytics/traffic", token);
 
         Assert.Equal(HttpStatusCode.Forbidden, traffic.StatusCode);
     }
@@ -117,13 +94,13 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
     public async Task Refresh_RotatesTheToken_AndAUsedTokenIsRefused()
     {
         await RegisterApproved("rotate@example.com");
-        var first = (await LoginOk("rotate@example.com", "secret1")).GetProperty("refreshToken").GetString();
+        var first = (await _client.LoginOk("rotate@example.com", "secret1")).GetProperty("refreshToken").GetString();
 
         var rotated = await _client.PostAsJsonAsync("/api/auth/refresh", new { refreshToken = first });
         var reused = await _client.PostAsJsonAsync("/api/auth/refresh", new { refreshToken = first });
 
         Assert.Equal(HttpStatusCode.OK, rotated.StatusCode);
-        var second = (await Body(rotated)).GetProperty("data").GetProperty("refreshToken").GetString();
+        var second = (await Data(rotated)).GetProperty("refreshToken").GetString();
         Assert.NotEqual(first, second);
         Assert.Equal(HttpStatusCode.BadRequest, reused.StatusCode);
         var again = await _client.PostAsJsonAsync("/api/auth/refresh", new { refreshToken = second });
@@ -134,9 +111,9 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
     public async Task Logout_RevokesRefreshTokens()
     {
         await RegisterApproved("logout@example.com");
-        var data = await LoginOk("logout@example.com", "secret1");
+        var data = await _client.LoginOk("logout@example.com", "secret1");
 
-        var logout = await _client.SendAsync(Authorized(HttpMethod.Post, "/api/auth/logout", data.GetProperty("accessToken").GetString()!));
+        var logout = await _client.Send(HttpMethod.Post, "/api/auth/logout", data.GetProperty("accessToken").GetString()!);
         var refresh = await _client.PostAsJsonAsync("/api/auth/refresh", new { refreshToken = data.GetProperty("refreshToken").GetString() });
 
         Assert.Equal(HttpStatusCode.OK, logout.StatusCode);
@@ -148,9 +125,9 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
     {
         var userId = await RegisterApproved("phone.user@example.com", phone: "01012345678");
 
-        var byPhone = await Login("010 1234 5678", "secret1");
+        var byPhone = await _client.Login("010 1234 5678", "secret1");
         _factory.WithDb(db => db.Users.Where(u => u.Id == userId).ExecuteUpdate(s => s.SetProperty(u => u.IsActive, false)));
-        var inactive = await Login("phone.user@example.com", "secret1");
+        var inactive = await _client.Login("phone.user@example.com", "secret1");
 
         Assert.Equal(HttpStatusCode.OK, byPhone.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, inactive.StatusCode);
@@ -169,7 +146,7 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
             return db.SaveChanges();
         });
 
-        var data = await LoginOk("staff.player@example.com", "secret1");
+        var data = await _client.LoginOk("staff.player@example.com", "secret1");
 
         var payload = data.GetProperty("accessToken").GetString()!.Split('.')[1].Replace('-', '+').Replace('_', '/');
         var claims = JsonDocument.Parse(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '='))).RootElement;
@@ -182,40 +159,40 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
     public async Task Me_IsReadAndUpdated_AndTheEmailChangesOnlyOnce()
     {
         await RegisterApproved("me@example.com");
-        var token = (await LoginOk("me@example.com", "secret1")).GetProperty("accessToken").GetString()!;
+        var token = await _client.Token("me@example.com");
 
-        var me = await _client.SendAsync(Authorized(HttpMethod.Get, "/api/auth/me", token));
-        var update = await _client.SendAsync(Authorized(HttpMethod.Put, "/api/auth/me", token,
-            new { fullName = "Renamed", email = "me.new@example.com", phoneNumber = "01099999999", dateOfBirth = "2000-05-01" }));
-        var secondEmail = await _client.SendAsync(Authorized(HttpMethod.Put, "/api/auth/me", token, new { email = "me.third@example.com" }));
+        var me = await _client.Send(HttpMethod.Get, "/api/auth/me", token);
+        var update = await _client.Send(HttpMethod.Put, "/api/auth/me", token,
+            new { fullName = "Renamed", email = "me.new@example.com", phoneNumber = "01099999999", dateOfBirth = "2000-05-01" });
+        var secondEmail = await _client.Send(HttpMethod.Put, "/api/auth/me", token, new { email = "me.third@example.com" });
         var anonymous = await _client.GetAsync("/api/auth/me");
 
         Assert.Equal(HttpStatusCode.OK, me.StatusCode);
-        Assert.True((await Body(me)).GetProperty("data").GetProperty("canChangeEmail").GetBoolean());
+        Assert.True((await Data(me)).GetProperty("canChangeEmail").GetBoolean());
         Assert.Equal(HttpStatusCode.OK, update.StatusCode);
-        var updated = (await Body(update)).GetProperty("data");
+        var updated = await Data(update);
         Assert.Equal("Renamed", updated.GetProperty("fullName").GetString());
         Assert.Equal("me.new@example.com", updated.GetProperty("email").GetString());
         Assert.False(updated.GetProperty("canChangeEmail").GetBoolean());
         Assert.False(updated.GetProperty("canChangeDateOfBirth").GetBoolean());
         Assert.Equal(HttpStatusCode.BadRequest, secondEmail.StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Login("me.new@example.com", "secret1")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _client.Login("me.new@example.com", "secret1")).StatusCode);
     }
 
     [Fact]
     public async Task ChangePassword_ChecksTheCurrentPassword()
     {
         await RegisterApproved("changer@example.com");
-        var token = (await LoginOk("changer@example.com", "secret1")).GetProperty("accessToken").GetString()!;
+        var token = await _client.Token("changer@example.com");
 
-        var wrong = await _client.SendAsync(Authorized(HttpMethod.Post, "/api/auth/change-password", token,
-            new { currentPassword = "wrong", newPassword = "secret2" }));
-        var right = await _client.SendAsync(Authorized(HttpMethod.Post, "/api/auth/change-password", token,
-            new { currentPassword = "secret1", newPassword = "secret2" }));
+        var wrong = await _client.Send(HttpMethod.Post, "/api/auth/change-password", token,
+            new { currentPassword = "wrong", newPassword = "secret2" });
+        var right = await _client.Send(HttpMethod.Post, "/api/auth/change-password", token,
+            new { currentPassword = "secret1", newPassword = "secret2" });
 
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
         Assert.Equal(HttpStatusCode.OK, right.StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Login("changer@example.com", "secret2")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _client.Login("changer@example.com", "secret2")).StatusCode);
     }
 }

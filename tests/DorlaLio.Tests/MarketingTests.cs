@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -26,28 +25,12 @@ public class MarketingTests : IClassFixture<DorlaLioFactory>
         _client = factory.CreateClient();
     }
 
-    private static async Task<JsonElement> Body(HttpResponseMessage response)
-        => await response.Content.ReadFromJsonAsync<JsonElement>();
-
-    private async Task<HttpClient> Admin()
-    {
-        var login = await _client.PostAsJsonAsync("/api/auth/login",
-            new { email = DorlaLioFactory.AdminEmail, password = DorlaLioFactory.AdminPassword });
-        var admin = _factory.CreateClient();
-        admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
-            (await Body(login)).GetProperty("data").GetProperty("accessToken").GetString());
-        return admin;
-    }
+    private async Task<HttpClient> Admin() => _factory.Authorized(await _client.AdminToken());
 
     private static string NewPhone() => "010" + Random.Shared.Next(10000000, 99999999);
 
-    private async Task<string> Register(string? phone, string name = "Marketing Player")
-    {
-        var response = await _client.PostAsJsonAsync("/api/auth/register",
-            new { fullName = name, email = $"mk.{Guid.NewGuid():N}@example.com", password = "secret1", phoneNumber = phone });
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return (await Body(response)).GetProperty("data").GetProperty("userId").GetString()!;
-    }
+    private Task<string> Register(string? phone, string name = "Marketing Player")
+        => _client.Register($"mk.{Guid.NewGuid():N}@example.com", name, phone);
 
     /// <summary>A new instance through start-link, linked at the stand-in (as scanning its QR would).</summary>
     private async Task<string> LinkWhatsApp(HttpClient admin, bool enabled = true, bool link = true)
@@ -271,7 +254,7 @@ public class MarketingTests : IClassFixture<DorlaLioFactory>
         await Register("12345");
         await Register(null);
         _factory.WithDb(db => db.Users.Where(u => u.Id == staff).ExecuteUpdate(s => s.SetProperty(u => u.Role, "CourtStaff")));
-        _factory.WithDb(db => db.Users.Where(u => u.Id == approved).ExecuteUpdate(s => s.SetProperty(u => u.PendingApproval, false)));
+        _factory.Approve(approved);
 
         Assert.Equal(allBefore + 2, await Count(new { audienceType = 0 }));
         Assert.Equal(activeBefore + 1, await Count(new { audienceType = 2 }));
@@ -303,15 +286,15 @@ public class MarketingTests : IClassFixture<DorlaLioFactory>
         await LinkWhatsApp(admin);
         var phone = NewPhone();
         var userId = await Register(phone);
-        _factory.WithDb(db => db.Users.Where(u => u.Id == userId).ExecuteUpdate(s => s.SetProperty(u => u.PendingApproval, false)));
+        _factory.Approve(userId);
 
         using (var scope = _factory.Services.CreateScope())
             Assert.True((await scope.ServiceProvider.GetRequiredService<IWhatsAppMarketingService>().SendLoginCredentialsAsync(userId)).Success);
 
         var text = (await StubMessagesTo(phone)).Single().GetProperty("message").GetString()!;
         var password = text.Split('\n').Single(l => l.StartsWith("Password: "))["Password: ".Length..];
-        var email = _factory.WithDb(db => db.Users.Single(u => u.Id == userId).Email);
-        var login = await _client.PostAsJsonAsync("/api/auth/login", new { email, password });
+        var email = _factory.WithDb(db => db.Users.Single(u => u.Id == userId).Email!);
+        var login = await _client.Login(email, password);
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);
         Assert.Equal("Login credentials", _factory.WithDb(db => db.OutboundMessageLogs.Single(l => l.UserId == userId && l.Channel == OutboundMessageChannel.WhatsApp && l.Purpose == OutboundMessagePurpose.Notification).Body));
         Assert.False(_factory.WithDb(db => db.WhatsAppOutboundMessages.Any(m => m.MessageBody.Contains(password))));

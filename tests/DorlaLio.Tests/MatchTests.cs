@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -25,20 +23,6 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
 
     private record Cup(Guid Id, Guid Singles, Guid Doubles, string Token);
 
-    private async Task<HttpResponseMessage> Send(HttpMethod method, string url, string? token = null, object? body = null)
-    {
-        var request = new HttpRequestMessage(method, url) { Content = body == null ? null : JsonContent.Create(body) };
-        if (token != null)
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return await _client.SendAsync(request);
-    }
-
-    private static async Task<JsonElement> Body(HttpResponseMessage response)
-        => await response.Content.ReadFromJsonAsync<JsonElement>();
-
-    private static async Task<JsonElement> Data(HttpResponseMessage response)
-        => (await Body(response)).GetProperty("data");
-
     private static async Task<string?> Message(HttpResponseMessage response)
         => (await Body(response)).GetProperty("message").GetString();
 
@@ -46,18 +30,10 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
     private async Task<(string UserId, Guid ProfileId, string Token)> Register(string name)
     {
         var email = $"{Guid.NewGuid():N}@example.com";
-        var response = await _client.PostAsJsonAsync("/api/auth/register", new { fullName = name, email, password = "secret1" });
-        var userId = (await Data(response)).GetProperty("userId").GetString()!;
-        var profileId = _factory.WithDb(db =>
-        {
-            var user = db.Users.Single(u => u.Id == userId);
-            user.IsActive = true;
-            user.PendingApproval = false;
-            db.SaveChanges();
-            return db.PlayerProfiles.Single(p => p.UserId == userId).Id;
-        });
-        var login = await _client.PostAsJsonAsync("/api/auth/login", new { email, password = "secret1" });
-        return (userId, profileId, (await Data(login)).GetProperty("accessToken").GetString()!);
+        var userId = await _client.Register(email, name);
+        _factory.Approve(userId);
+        var profileId = _factory.WithDb(db => db.PlayerProfiles.Single(p => p.UserId == userId).Id);
+        return (userId, profileId, await _client.Token(email));
     }
 
     private async Task<List<Guid>> Players(int count, string name = "Player")
@@ -71,22 +47,15 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
     private async Task<string> NewOrganizer()
     {
         var (userId, _, _) = await Register("Organizer");
-        _factory.WithDb(db =>
-        {
-            db.Users.Single(u => u.Id == userId).Role = "Organizer";
-            db.OrganizerProfiles.Add(new OrganizerProfile { Id = Guid.NewGuid(), UserId = userId, CompanyName = "Org Co", CreatedAt = DateTime.UtcNow });
-            return db.SaveChanges();
-        });
-        var email = _factory.WithDb(db => db.Users.Single(u => u.Id == userId).Email);
-        var login = await _client.PostAsJsonAsync("/api/auth/login", new { email, password = "secret1" });
-        return (await Data(login)).GetProperty("accessToken").GetString()!;
+        _factory.MakeOrganizer(userId);
+        return await _client.Token(_factory.WithDb(db => db.Users.Single(u => u.Id == userId).Email)!);
     }
 
     /// <summary>An organizer's published tournament with a singles and a doubles event.</summary>
     private async Task<Cup> NewCup()
     {
         var token = await NewOrganizer();
-        var created = await Send(HttpMethod.Post, "/api/tournaments", token, new
+        var created = await _client.Send(HttpMethod.Post, "/api/tournaments", token, new
         {
             name = "كأس", description = "وصف", startDate = "2035-05-01", endDate = "2035-05-03", location = "القاهرة",
             tournamentType = "فردي", category = $"{Singles} + {Doubles}", status = 1, showJoinButton = true
@@ -98,7 +67,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
     }
 
     private Task<HttpResponseMessage> CreateMatch(Cup cup, string token, params Guid[] players) =>
-        Send(HttpMethod.Post, "/api/matches", token, new
+        _client.Send(HttpMethod.Post, "/api/matches", token, new
         {
             tournamentId = cup.Id, round = "Round 1", scheduledAt = "2035-05-01T10:00:00",
             players = players.Select((p, i) => new { playerProfileId = p, side = i + 1 })
@@ -110,7 +79,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
 
     private async Task<JsonElement[]> Knockout(Cup cup, List<Guid> ids)
     {
-        var response = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
+        var response = await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
             new { type = "Knockout", eventId = cup.Singles, useByes = true, players = DrawPlayers(ids) });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return (await Data(response)).EnumerateArray().ToArray();
@@ -129,7 +98,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         .Select(p => (p.GetProperty("side").GetInt32(), p.GetProperty("playerProfileId").GetGuid())).OrderBy(s => s.Item1).ToList();
 
     private Task<HttpResponseMessage> Result(string token, Guid matchId, Guid winner, string score = "6-3") =>
-        Send(HttpMethod.Post, $"/api/matches/{matchId}/result", token, new { winnerPlayerProfileId = winner, score, setsWonSide1 = 1 });
+        _client.Send(HttpMethod.Post, $"/api/matches/{matchId}/result", token, new { winnerPlayerProfileId = winner, score, setsWonSide1 = 1 });
 
     [Fact]
     public async Task Create_ByOwner_RefusesOtherOrganizerAndSinglePlayer()
@@ -189,8 +158,8 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var id = await NewMatch(cup, p[0], p[1]);
         var body = new { round = "Semi Final", scheduledAt = "2035-05-02T12:00:00", status = 1 };
 
-        var updated = await Send(HttpMethod.Put, $"/api/matches/{id}", cup.Token, body);
-        var other = await Send(HttpMethod.Put, $"/api/matches/{id}", await NewOrganizer(), body);
+        var updated = await _client.Send(HttpMethod.Put, $"/api/matches/{id}", cup.Token, body);
+        var other = await _client.Send(HttpMethod.Put, $"/api/matches/{id}", await NewOrganizer(), body);
 
         var data = await Data(updated);
         Assert.Equal("Semi Final", data.GetProperty("round").GetString());
@@ -217,8 +186,8 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         await hub.StartAsync();
         await hub.InvokeAsync("JoinMatch", id);
 
-        var other = await Send(HttpMethod.Post, $"/api/matches/{id}/live-score", await NewOrganizer(), new { score = "1-0", status = 1 });
-        var live = await Send(HttpMethod.Post, $"/api/matches/{id}/live-score", cup.Token, new { score = "6-4 2-1", status = 1 });
+        var other = await _client.Send(HttpMethod.Post, $"/api/matches/{id}/live-score", await NewOrganizer(), new { score = "1-0", status = 1 });
+        var live = await _client.Send(HttpMethod.Post, $"/api/matches/{id}/live-score", cup.Token, new { score = "6-4 2-1", status = 1 });
 
         Assert.Equal("Access denied.", await Message(other));
         Assert.Equal("6-4 2-1", (await Data(live)).GetProperty("result").GetProperty("score").GetString());
@@ -259,8 +228,8 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var quarter = Id(At(await Knockout(cup, p), 1, 1));
         await Result(cup.Token, quarter, p[3]);
 
-        var other = await Send(HttpMethod.Delete, $"/api/matches/{quarter}/result", await NewOrganizer());
-        var cleared = await Send(HttpMethod.Delete, $"/api/matches/{quarter}/result", cup.Token);
+        var other = await _client.Send(HttpMethod.Delete, $"/api/matches/{quarter}/result", await NewOrganizer());
+        var cleared = await _client.Send(HttpMethod.Delete, $"/api/matches/{quarter}/result", cup.Token);
 
         Assert.Equal("Access denied.", await Message(other));
         var data = await Data(cleared);
@@ -276,8 +245,8 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var p = await Players(2);
         var id = await NewMatch(cup, p[0], p[1]);
 
-        var other = await Send(HttpMethod.Delete, $"/api/matches/{id}", await NewOrganizer());
-        var deleted = await Send(HttpMethod.Delete, $"/api/matches/{id}", cup.Token);
+        var other = await _client.Send(HttpMethod.Delete, $"/api/matches/{id}", await NewOrganizer());
+        var deleted = await _client.Send(HttpMethod.Delete, $"/api/matches/{id}", cup.Token);
 
         Assert.Equal("Access denied.", await Message(other));
         Assert.Equal(HttpStatusCode.OK, deleted.StatusCode);
@@ -291,7 +260,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var p = await Players(6);
 
         var draw = await Knockout(cup, p);
-        var one = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
+        var one = await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
             new { type = "Knockout", eventId = cup.Singles, players = DrawPlayers(p.Take(1)) });
 
         Assert.Equal(["Quarter Final", "Quarter Final", "Quarter Final", "Quarter Final", "Semi Final", "Semi Final", "Final"],
@@ -327,12 +296,12 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         for (var i = 1; i <= 4; i++)
         {
             var (_, _, token) = await Register($"Sub{i}");
-            await Send(HttpMethod.Post, $"/api/tournaments/{cup.Id}/subscribe", token, new { entries = new[] { new { competitionCategory = Singles } } });
+            await _client.Send(HttpMethod.Post, $"/api/tournaments/{cup.Id}/subscribe", token, new { entries = new[] { new { competitionCategory = Singles } } });
         }
         var body = new { type = "RoundRobin", eventId = cup.Singles };
 
-        var created = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token, body);
-        var again = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token, body);
+        var created = await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token, body);
+        var again = await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token, body);
 
         var groups = (await Data(created)).EnumerateArray().Where(m => m.GetProperty("drawStage").GetString() == "group").ToList();
         Assert.Equal(6, groups.Count);
@@ -348,15 +317,15 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var p = await Players(3);
         var url = $"/api/matches/tournaments/{cup.Id}/draw/entrants";
 
-        var noEvent = await Send(HttpMethod.Post, url, cup.Token, new { eventId = Guid.Empty, players = DrawPlayers(p) });
-        var halfTeam = await Send(HttpMethod.Post, url, cup.Token, new { eventId = cup.Doubles, players = DrawPlayers(p.Take(1)) });
-        var singles = await Send(HttpMethod.Post, url, cup.Token, new { eventId = cup.Singles, players = new object[] { new { playerProfileId = p[0] }, new { guestName = "Guest Ali" } } });
-        var doubles = await Send(HttpMethod.Post, url, cup.Token, new
+        var noEvent = await _client.Send(HttpMethod.Post, url, cup.Token, new { eventId = Guid.Empty, players = DrawPlayers(p) });
+        var halfTeam = await _client.Send(HttpMethod.Post, url, cup.Token, new { eventId = cup.Doubles, players = DrawPlayers(p.Take(1)) });
+        var singles = await _client.Send(HttpMethod.Post, url, cup.Token, new { eventId = cup.Singles, players = new object[] { new { playerProfileId = p[0] }, new { guestName = "Guest Ali" } } });
+        var doubles = await _client.Send(HttpMethod.Post, url, cup.Token, new
         {
             eventId = cup.Doubles,
             players = new object[] { new { playerProfileId = p[1], partnerPlayerProfileId = p[2] }, new { playerProfileId = p[0], partnerGuestName = "Guest Omar" } }
         });
-        var draw = await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token, new { type = "Knockout", eventId = cup.Doubles });
+        var draw = await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token, new { type = "Knockout", eventId = cup.Doubles });
 
         Assert.Equal("اختر المسابقة أولًا.", await Message(noEvent));
         Assert.Equal("في الزوجي أضف فريقًا كاملًا: مسجّلان، أو مسجّل+ضيف، أو ضيفان.", await Message(halfTeam));
@@ -377,7 +346,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var cup = await NewCup();
         var p = await Players(4);
         var (a, b, c, d) = (p[0], p[1], p[2], p[3]);
-        var groups = (await Data(await Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
+        var groups = (await Data(await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
             new { type = "RoundRobin", eventId = cup.Singles, players = DrawPlayers(p) }))).EnumerateArray()
             .Where(m => m.GetProperty("drawStage").GetString() == "group").ToList();
         var url = $"/api/matches/tournaments/{cup.Id}/draw/knockout-from-groups?eventId={cup.Singles}";
@@ -388,7 +357,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
             [(b, c)] = (c, 6, 4), [(b, d)] = (b, 6, 4), [(c, d)] = (d, 6, 4),
         };
 
-        var unfinished = await Send(HttpMethod.Post, url, cup.Token);
+        var unfinished = await _client.Send(HttpMethod.Post, url, cup.Token);
         foreach (var match in groups)
         {
             var seats = Seats(match);
@@ -396,7 +365,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
             var score = winner == seats[0].Player ? $"{games}-{lost}" : $"{lost}-{games}";
             await Result(cup.Token, Id(match), winner, score);
         }
-        var built = await Send(HttpMethod.Post, url, cup.Token);
+        var built = await _client.Send(HttpMethod.Post, url, cup.Token);
 
         Assert.Equal("ما زالت هناك مباريات مجموعات لم تنتهِ. أكمل كل المجموعات أولًا.", await Message(unfinished));
         var draw = (await Data(built)).EnumerateArray().ToArray();
@@ -413,8 +382,8 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         await Knockout(cup, p);
         var url = $"/api/matches/tournaments/{cup.Id}/draw/sync-knockout?eventId={cup.Singles}";
 
-        var synced = await Send(HttpMethod.Post, url, cup.Token);
-        var other = await Send(HttpMethod.Post, url, await NewOrganizer());
+        var synced = await _client.Send(HttpMethod.Post, url, cup.Token);
+        var other = await _client.Send(HttpMethod.Post, url, await NewOrganizer());
 
         Assert.Equal(3, (await Data(synced)).GetArrayLength());
         Assert.Equal("Access denied.", await Message(other));
@@ -426,16 +395,16 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var cup = await NewCup();
         var url = $"/api/matches/tournaments/{cup.Id}/events/{cup.Singles}/order-of-play";
 
-        var preset = await Send(HttpMethod.Post, $"{url}/preset/under30", cup.Token);
-        var noSheet = await Send(HttpMethod.Post, $"{url}/apply", cup.Token);
-        var other = await Send(HttpMethod.Put, url, await NewOrganizer(), new { preset = "custom" });
-        var saved = await Send(HttpMethod.Put, url, cup.Token, new
+        var preset = await _client.Send(HttpMethod.Post, $"{url}/preset/under30", cup.Token);
+        var noSheet = await _client.Send(HttpMethod.Post, $"{url}/apply", cup.Token);
+        var other = await _client.Send(HttpMethod.Put, url, await NewOrganizer(), new { preset = "custom" });
+        var saved = await _client.Send(HttpMethod.Put, url, cup.Token, new
         {
             preset = "custom",
             cells = new[] { new { round = 1, column = 0, kind = "match", matchCode = "SF1", scheduledAt = "2035-05-03T10:00:00" } }
         });
         var read = await _client.GetAsync(url);
-        var applied = await Send(HttpMethod.Post, $"{url}/apply", cup.Token);
+        var applied = await _client.Send(HttpMethod.Post, $"{url}/apply", cup.Token);
 
         var presetData = await Data(preset);
         Assert.Equal("under30", presetData.GetProperty("preset").GetString());
@@ -456,10 +425,10 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var draw = await Knockout(cup, p.Take(6).ToList());
         var (q1, q3) = (Id(At(draw, 1, 1)), Id(At(draw, 1, 3)));
 
-        var swapped = await Send(HttpMethod.Post, "/api/matches/draw/swap", cup.Token, new { fromMatchId = q1, toMatchId = q3, fromSide = 2, toSide = 2 });
-        var badSwap = await Send(HttpMethod.Post, "/api/matches/draw/swap", cup.Token, new { fromMatchId = q1, toMatchId = q3, fromSide = 3, toSide = 3 });
-        var badPlace = await Send(HttpMethod.Post, "/api/matches/draw/place", cup.Token, new { matchId = q1, side = 3, playerProfileId = p[6] });
-        var placed = await Send(HttpMethod.Post, "/api/matches/draw/place", cup.Token, new { matchId = q1, side = 2, playerProfileId = p[6] });
+        var swapped = await _client.Send(HttpMethod.Post, "/api/matches/draw/swap", cup.Token, new { fromMatchId = q1, toMatchId = q3, fromSide = 2, toSide = 2 });
+        var badSwap = await _client.Send(HttpMethod.Post, "/api/matches/draw/swap", cup.Token, new { fromMatchId = q1, toMatchId = q3, fromSide = 3, toSide = 3 });
+        var badPlace = await _client.Send(HttpMethod.Post, "/api/matches/draw/place", cup.Token, new { matchId = q1, side = 3, playerProfileId = p[6] });
+        var placed = await _client.Send(HttpMethod.Post, "/api/matches/draw/place", cup.Token, new { matchId = q1, side = 2, playerProfileId = p[6] });
 
         Assert.Equal([(1, p[3]), (2, p[5])], Seats(At((await Data(swapped)).EnumerateArray().ToArray(), 1, 1)));
         Assert.Equal("لا يوجد لاعب للتحريك.", await Message(badSwap));
@@ -478,9 +447,9 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var draw = await Knockout(cup, p.Take(4).ToList());
         var url = $"/api/matches/tournaments/{cup.Id}/replace-player";
 
-        var same = await Send(HttpMethod.Post, url, cup.Token, new { fromPlayerProfileId = p[0], toPlayerProfileId = p[0], eventId = cup.Singles });
+        var same = await _client.Send(HttpMethod.Post, url, cup.Token, new { fromPlayerProfileId = p[0], toPlayerProfileId = p[0], eventId = cup.Singles });
         await Result(cup.Token, Id(At(draw, 1, 0)), p[0]);
-        var replaced = await Send(HttpMethod.Post, url, cup.Token, new { fromPlayerProfileId = p[0], toPlayerProfileId = p[4], eventId = cup.Singles });
+        var replaced = await _client.Send(HttpMethod.Post, url, cup.Token, new { fromPlayerProfileId = p[0], toPlayerProfileId = p[4], eventId = cup.Singles });
 
         Assert.Equal("نفس اللاعب — مفيش حاجة تتبدل.", await Message(same));
         var body = await Body(replaced);
@@ -499,8 +468,8 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var quarter = Id(At(await Knockout(cup, p), 1, 1));
         var url = $"/api/matches/{quarter}/availability";
 
-        var unknown = await Send(HttpMethod.Post, url, cup.Token, new { playerProfileId = p[3], availability = "Maybe" });
-        var noShow = await Send(HttpMethod.Post, url, cup.Token, new { playerProfileId = p[3], availability = "NoShow" });
+        var unknown = await _client.Send(HttpMethod.Post, url, cup.Token, new { playerProfileId = p[3], availability = "Maybe" });
+        var noShow = await _client.Send(HttpMethod.Post, url, cup.Token, new { playerProfileId = p[3], availability = "NoShow" });
 
         Assert.Equal("Availability must be Active, NoShow, or Withdrew.", await Message(unknown));
         var data = await Data(noShow);

@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Microsoft.EntityFrameworkCore;
 using DorlaLio.Domain.Entities;
 
 namespace DorlaLio.Tests;
@@ -24,16 +23,7 @@ public class PasswordResetTests : IClassFixture<DorlaLioFactory>
         _client = factory.CreateClient();
     }
 
-    private async Task Register(string email, string phone)
-    {
-        var response = await _client.PostAsJsonAsync("/api/auth/register",
-            new { fullName = "Reset User", email, password = "secret1", phoneNumber = phone });
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        _factory.WithDb(db => db.Users.Where(u => u.Email == email).ExecuteUpdate(s => s.SetProperty(u => u.PendingApproval, false)));
-    }
-
-    private async Task<HttpStatusCode> LoginStatus(string email, string password)
-        => (await _client.PostAsJsonAsync("/api/auth/login", new { email, password })).StatusCode;
+    private async Task Register(string email, string phone) => _factory.Approve(await _client.Register(email, "Reset User", phone));
 
     [Fact]
     public async Task ForgotByEmail_SendsALink_WhoseTokenResetsThePassword()
@@ -61,7 +51,7 @@ public class PasswordResetTests : IClassFixture<DorlaLioFactory>
 
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
         Assert.Equal(HttpStatusCode.OK, reset.StatusCode);
-        Assert.Equal(HttpStatusCode.OK, await LoginStatus(email, "bytoken1"));
+        Assert.Equal(HttpStatusCode.OK, (await _client.Login(email, "bytoken1")).StatusCode);
     }
 
     [Fact]
@@ -79,7 +69,7 @@ public class PasswordResetTests : IClassFixture<DorlaLioFactory>
         var email = $"wa.{Guid.NewGuid():N}@example.com";
         var phone = "010" + Random.Shared.Next(10000000, 99999999);
         await Register(email, phone);
-        var login = await (await _client.PostAsJsonAsync("/api/auth/login", new { email, password = "secret1" })).Content.ReadFromJsonAsync<JsonElement>();
+        var login = await Body(await _client.Login(email, "secret1"));
 
         var forgot = await _client.PostAsJsonAsync("/api/auth/forgot-password", new { emailOrPhone = phone, channel = 1 });
         Assert.Equal(HttpStatusCode.OK, forgot.StatusCode);
@@ -95,7 +85,7 @@ public class PasswordResetTests : IClassFixture<DorlaLioFactory>
 
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
         Assert.Equal(HttpStatusCode.OK, reset.StatusCode);
-        Assert.Equal(HttpStatusCode.OK, await LoginStatus(email, "bycode1"));
+        Assert.Equal(HttpStatusCode.OK, (await _client.Login(email, "bycode1")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, refresh.StatusCode);
     }
 }

@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using DorlaLio.Domain.Entities;
@@ -22,44 +20,20 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
         _client = factory.CreateClient();
     }
 
-    private static async Task<JsonElement> Body(HttpResponseMessage response)
-        => await response.Content.ReadFromJsonAsync<JsonElement>();
-
-    private async Task<JsonElement> Login(string email, string password = "secret1")
-    {
-        var response = await _client.PostAsJsonAsync("/api/auth/login", new { email, password });
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return (await Body(response)).GetProperty("data");
-    }
-
-    private async Task<string> Token(string email, string password = "secret1")
-        => (await Login(email, password)).GetProperty("accessToken").GetString()!;
-
-    private Task<string> AdminToken() => Token(DorlaLioFactory.AdminEmail, DorlaLioFactory.AdminPassword);
-
     /// <summary>Registers a player; the account stays pending unless <paramref name="approve"/>.</summary>
     private async Task<string> Register(string email, bool approve = true, string? phone = null)
     {
-        var response = await _client.PostAsJsonAsync("/api/auth/register",
-            new { fullName = "Staff Candidate", email, password = "secret1", phoneNumber = phone });
-        var userId = (await Body(response)).GetProperty("data").GetProperty("userId").GetString()!;
+        var userId = await _client.Register(email, "Staff Candidate", phone);
         if (approve)
-            _factory.WithDb(db => db.Users.Where(u => u.Id == userId).ExecuteUpdate(s => s.SetProperty(u => u.PendingApproval, false)));
+            _factory.Approve(userId);
         return userId;
-    }
-
-    private Task<HttpResponseMessage> Send(HttpMethod method, string url, string token, object? body = null)
-    {
-        var request = new HttpRequestMessage(method, url) { Content = body == null ? null : JsonContent.Create(body) };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return _client.SendAsync(request);
     }
 
     private async Task<string> CreateRequest(string token, object body)
     {
-        var response = await Send(HttpMethod.Post, "/api/staff-role-requests", token, body);
+        var response = await _client.Send(HttpMethod.Post, "/api/staff-role-requests", token, body);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return (await Body(response)).GetProperty("data").GetProperty("id").GetString()!;
+        return (await Data(response)).GetProperty("id").GetString()!;
     }
 
     /// <summary>Two courts with bookings (today confirmed, today cancelled, later pending) and a tournament with an upcoming and a finished match.</summary>
@@ -88,12 +62,12 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
     {
         var (courtA, courtB, tournament) = Seed();
         await Register("req.player@example.com");
-        var token = await Token("req.player@example.com");
+        var token = await _client.Token("req.player@example.com");
 
         await CreateRequest(token, new { requestedRole = CourtStaff, courtIds = new[] { courtA, courtB } });
         await CreateRequest(token, new { requestedRole = Organizer, tournamentIds = new[] { tournament }, companyName = " Lio Events " });
-        var noCourts = await Send(HttpMethod.Post, "/api/staff-role-requests", token, new { requestedRole = CourtStaff });
-        var mine = (await Body(await Send(HttpMethod.Get, "/api/staff-role-requests/mine", token))).GetProperty("data");
+        var noCourts = await _client.Send(HttpMethod.Post, "/api/staff-role-requests", token, new { requestedRole = CourtStaff });
+        var mine = await Data(await _client.Send(HttpMethod.Get, "/api/staff-role-requests/mine", token));
 
         Assert.Equal(HttpStatusCode.BadRequest, noCourts.StatusCode);
         Assert.Equal("Select at least one court.", (await Body(noCourts)).GetProperty("message").GetString());
@@ -111,11 +85,11 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
     {
         var (courtA, _, _) = Seed();
         var userId = await Register("list.player@example.com");
-        await CreateRequest(await Token("list.player@example.com"), new { requestedRole = CourtStaff, courtIds = new[] { courtA } });
-        var admin = await AdminToken();
+        await CreateRequest(await _client.Token("list.player@example.com"), new { requestedRole = CourtStaff, courtIds = new[] { courtA } });
+        var admin = await _client.AdminToken();
 
-        var pending = (await Body(await Send(HttpMethod.Get, "/api/staff-role-requests", admin))).GetProperty("data");
-        var approved = (await Body(await Send(HttpMethod.Get, "/api/staff-role-requests?status=Approved", admin))).GetProperty("data");
+        var pending = await Data(await _client.Send(HttpMethod.Get, "/api/staff-role-requests", admin));
+        var approved = await Data(await _client.Send(HttpMethod.Get, "/api/staff-role-requests?status=Approved", admin));
 
         Assert.Contains(pending.EnumerateArray(), r => r.GetProperty("userId").GetString() == userId);
         Assert.DoesNotContain(approved.EnumerateArray(), r => r.GetProperty("userId").GetString() == userId);
@@ -133,11 +107,11 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
             return db.SaveChanges();
         });
 
-        var approve = await Send(HttpMethod.Post, $"/api/staff-role-requests/{requestId}/approve", await AdminToken());
-        var login = await Login("pending.organizer@example.com");
+        var approve = await _client.Send(HttpMethod.Post, $"/api/staff-role-requests/{requestId}/approve", await _client.AdminToken());
+        var login = await _client.LoginOk("pending.organizer@example.com");
 
         Assert.Equal(HttpStatusCode.OK, approve.StatusCode);
-        Assert.Equal("Approved", (await Body(approve)).GetProperty("data").GetProperty("status").GetString());
+        Assert.Equal("Approved", (await Data(approve)).GetProperty("status").GetString());
         Assert.Contains("Organizer", login.GetProperty("user").GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
         Assert.True(_factory.WithDb(db => db.TournamentStaffAssignments.Any(a => a.UserId == userId && a.TournamentId == tournament && a.IsApproved)));
         Assert.Equal("Lio Events", _factory.WithDb(db => db.OrganizerProfiles.Single(p => p.UserId == userId).CompanyName));
@@ -149,14 +123,14 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
     {
         var (courtA, _, _) = Seed();
         await Register("rejected.player@example.com");
-        var id = await CreateRequest(await Token("rejected.player@example.com"), new { requestedRole = CourtStaff, courtIds = new[] { courtA } });
-        var admin = await AdminToken();
+        var id = await CreateRequest(await _client.Token("rejected.player@example.com"), new { requestedRole = CourtStaff, courtIds = new[] { courtA } });
+        var admin = await _client.AdminToken();
 
-        var reject = await Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/reject", admin);
-        var again = await Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/reject", admin);
-        var approve = await Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/approve", admin);
+        var reject = await _client.Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/reject", admin);
+        var again = await _client.Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/reject", admin);
+        var approve = await _client.Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/approve", admin);
 
-        Assert.Equal("Rejected", (await Body(reject)).GetProperty("data").GetProperty("status").GetString());
+        Assert.Equal("Rejected", (await Data(reject)).GetProperty("status").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
         Assert.Equal("Only pending requests can be approved.", (await Body(approve)).GetProperty("message").GetString());
         Assert.False(_factory.WithDb(db => db.CourtStaffAssignments.Any(a => a.CourtId == courtA)));
@@ -167,13 +141,13 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
     {
         var (_, _, tournament) = Seed();
         await Register("summary.organizer@example.com");
-        var id = await CreateRequest(await Token("summary.organizer@example.com"), new { requestedRole = Organizer, tournamentIds = new[] { tournament }, companyName = "Lio Events" });
-        await Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/approve", await AdminToken());
+        var id = await CreateRequest(await _client.Token("summary.organizer@example.com"), new { requestedRole = Organizer, tournamentIds = new[] { tournament }, companyName = "Lio Events" });
+        await _client.Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/approve", await _client.AdminToken());
 
-        var summary = await Send(HttpMethod.Get, "/api/staff/organizer-summary", await Token("summary.organizer@example.com"));
+        var summary = await _client.Send(HttpMethod.Get, "/api/staff/organizer-summary", await _client.Token("summary.organizer@example.com"));
 
         Assert.Equal(HttpStatusCode.OK, summary.StatusCode);
-        var data = (await Body(summary)).GetProperty("data");
+        var data = await Data(summary);
         Assert.Equal("Lio Events", data.GetProperty("companyName").GetString());
         Assert.Equal(1, data.GetProperty("approvedTournaments").GetInt32());
         Assert.Equal(1, data.GetProperty("upcomingMatches").GetInt32());
@@ -186,17 +160,17 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
         var (courtA, courtB, _) = Seed();
         Seed();
         await Register("summary.court@example.com");
-        var token = await Token("summary.court@example.com");
-        var before = await Send(HttpMethod.Get, "/api/staff/court-summary", token);
+        var token = await _client.Token("summary.court@example.com");
+        var before = await _client.Send(HttpMethod.Get, "/api/staff/court-summary", token);
         var id = await CreateRequest(token, new { requestedRole = CourtStaff, courtIds = new[] { courtA, courtB } });
-        await Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/approve", await AdminToken());
+        await _client.Send(HttpMethod.Post, $"/api/staff-role-requests/{id}/approve", await _client.AdminToken());
 
-        var summary = await Send(HttpMethod.Get, "/api/staff/court-summary", await Token("summary.court@example.com"));
-        var organizer = await Send(HttpMethod.Get, "/api/staff/organizer-summary", await Token("summary.court@example.com"));
+        var summary = await _client.Send(HttpMethod.Get, "/api/staff/court-summary", await _client.Token("summary.court@example.com"));
+        var organizer = await _client.Send(HttpMethod.Get, "/api/staff/organizer-summary", await _client.Token("summary.court@example.com"));
 
         Assert.Equal(HttpStatusCode.Forbidden, before.StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, organizer.StatusCode);
-        var data = (await Body(summary)).GetProperty("data");
+        var data = await Data(summary);
         Assert.Equal(2, data.GetProperty("assignedCourts").GetInt32());
         Assert.Equal(1, data.GetProperty("todayBookings").GetInt32());
         Assert.Equal(1, data.GetProperty("pendingBookings").GetInt32());
@@ -207,12 +181,12 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
     {
         var (courtA, _, tournament) = Seed();
         await Register("rules.player@example.com");
-        var token = await Token("rules.player@example.com");
+        var token = await _client.Token("rules.player@example.com");
         await CreateRequest(token, new { requestedRole = CourtStaff, courtIds = new[] { courtA } });
 
         async Task<string?> Refusal(string t, object body)
         {
-            var response = await Send(HttpMethod.Post, "/api/staff-role-requests", t, body);
+            var response = await _client.Send(HttpMethod.Post, "/api/staff-role-requests", t, body);
             return response.StatusCode == HttpStatusCode.BadRequest ? (await Body(response)).GetProperty("message").GetString() : response.StatusCode.ToString();
         }
 
@@ -221,7 +195,7 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
         Assert.Equal("One or more courts were not found.", await Refusal(token, new { requestedRole = CourtStaff, courtIds = new[] { Guid.NewGuid() } }));
         Assert.Equal("Requested role must be CourtStaff or Organizer.", await Refusal(token, new { requestedRole = (int)UserRole.Admin }));
         Assert.Equal("You already have a pending request for this role.", await Refusal(token, new { requestedRole = CourtStaff, courtIds = new[] { courtA } }));
-        Assert.Equal("Forbidden", await Refusal(await AdminToken(), new { requestedRole = CourtStaff, courtIds = new[] { courtA } }));
+        Assert.Equal("Forbidden", await Refusal(await _client.AdminToken(), new { requestedRole = CourtStaff, courtIds = new[] { courtA } }));
     }
 
     [Fact]
@@ -229,13 +203,13 @@ public class StaffTests : IClassFixture<DorlaLioFactory>
     {
         var (courtA, _, tournament) = Seed();
         var userId = await Register("active.player@example.com", phone: "+966500000088");
-        var token = await Token("active.player@example.com");
+        var token = await _client.Token("active.player@example.com");
         var courtRequest = await CreateRequest(token, new { requestedRole = CourtStaff, courtIds = new[] { courtA } });
         var organizerRequest = await CreateRequest(token, new { requestedRole = Organizer, tournamentIds = new[] { tournament } });
 
-        await Send(HttpMethod.Post, $"/api/staff-role-requests/{courtRequest}/approve", await AdminToken());
+        await _client.Send(HttpMethod.Post, $"/api/staff-role-requests/{courtRequest}/approve", await _client.AdminToken());
 
-        var mine = (await Body(await Send(HttpMethod.Get, "/api/staff-role-requests/mine", token))).GetProperty("data");
+        var mine = await Data(await _client.Send(HttpMethod.Get, "/api/staff-role-requests/mine", token));
         Assert.Equal("Rejected", mine.EnumerateArray().Single(r => r.GetProperty("id").GetString() == organizerRequest).GetProperty("status").GetString());
         Assert.Equal("Player", _factory.WithDb(db => db.Users.Single(u => u.Id == userId).Role));
         Assert.False(_factory.WithDb(db => db.WhatsAppOutboundMessages.Any(m => m.UserId == userId && m.Purpose == OutboundMessagePurpose.Welcome)));

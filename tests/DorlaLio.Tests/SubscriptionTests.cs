@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text.Json;
 using DorlaLio.Domain.Entities;
 using DorlaLio.Domain.Enums;
@@ -24,52 +23,28 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
 
     private record Account(string UserId, Guid ProfileId, string Token);
 
-    private async Task<HttpResponseMessage> Send(HttpMethod method, string url, string? token = null, object? body = null)
-    {
-        var request = new HttpRequestMessage(method, url) { Content = body == null ? null : JsonContent.Create(body) };
-        if (token != null)
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return await _client.SendAsync(request);
-    }
-
-    private static async Task<JsonElement> Data(HttpResponseMessage response)
-        => (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
-
-    private async Task<string> Login(string email, string password)
-    {
-        var response = await _client.PostAsJsonAsync("/api/auth/login", new { email, password });
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return (await Data(response)).GetProperty("accessToken").GetString()!;
-    }
-
-    private Task<string> AdminToken() => Login(DorlaLioFactory.AdminEmail, DorlaLioFactory.AdminPassword);
-
     /// <summary>A registered, approved player; <paramref name="age"/> sets the profile's date of birth.</summary>
     private async Task<Account> Player(string name, int? age = 30, string? gender = "male")
     {
         var email = $"{Guid.NewGuid():N}@example.com";
-        var response = await _client.PostAsJsonAsync("/api/auth/register", new { fullName = name, email, password = "secret1" });
-        var userId = (await Data(response)).GetProperty("userId").GetString()!;
+        var userId = await _client.Register(email, name);
+        _factory.Approve(userId);
         var profileId = _factory.WithDb(db =>
         {
-            var user = db.Users.Single(u => u.Id == userId);
-            user.IsActive = true;
-            user.PendingApproval = false;
             var profile = db.PlayerProfiles.Single(p => p.UserId == userId);
             profile.DateOfBirth = age is null ? null : DateTime.UtcNow.Date.AddYears(-age.Value).AddDays(-1);
             profile.Gender = gender;
             db.SaveChanges();
             return profile.Id;
         });
-        return new Account(userId, profileId, await Login(email, "secret1"));
+        return new Account(userId, profileId, await _client.Token(email));
     }
 
     /// <summary>An organizer (OrganizerProfiles row, no player profile) with a tournament of singles (fee 200) and doubles (fee 300).</summary>
     private async Task<(Guid TournamentId, string Token)> OrganizerWithTournament()
     {
         var email = $"{Guid.NewGuid():N}@example.com";
-        var response = await _client.PostAsJsonAsync("/api/auth/register", new { fullName = "Organizer", email, password = "secret1" });
-        var userId = (await Data(response)).GetProperty("userId").GetString()!;
+        var userId = await _client.Register(email, "Organizer");
         var tournamentId = _factory.WithDb(db =>
         {
             var user = db.Users.Single(u => u.Id == userId);
@@ -89,12 +64,12 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
             db.SaveChanges();
             return tournament.Id;
         });
-        return (tournamentId, await Login(email, "secret1"));
+        return (tournamentId, await _client.Token(email));
     }
 
     private async Task<Guid> CreateCategory(Guid tournamentId, string token, object body)
     {
-        var response = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/age-categories", token, body);
+        var response = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/age-categories", token, body);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return (await Data(response)).GetProperty("id").GetGuid();
     }
@@ -109,7 +84,7 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
         var player = await Player("Singles Player");
         var partner = await Player("Partner Player");
 
-        var ok = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token, new
+        var ok = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token, new
         {
             entries = new object[]
             {
@@ -117,7 +92,7 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
                 new { competitionCategory = Doubles, partnerPlayerProfileId = partner.ProfileId }
             }
         });
-        var noPartner = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", partner.Token,
+        var noPartner = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", partner.Token,
             new { entries = new[] { new { competitionCategory = Doubles } } });
 
         Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
@@ -144,18 +119,18 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
         var second = await Player("Second Player");
         object Entry(string category) => new { entries = new[] { new { competitionCategory = category, partnerGuestName = "Guest" } } };
 
-        var tooYoung = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", child.Token, Entry(Singles));
-        var wrongGender = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", woman.Token, Entry(Singles));
-        var adult = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", first.Token, Entry(Singles));
-        var fills = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", first.Token, Entry(Doubles));
-        var full = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", second.Token, Entry(Doubles));
+        var tooYoung = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", child.Token, Entry(Singles));
+        var wrongGender = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", woman.Token, Entry(Singles));
+        var adult = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", first.Token, Entry(Singles));
+        var fills = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", first.Token, Entry(Doubles));
+        var full = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", second.Token, Entry(Doubles));
 
         Assert.Equal(HttpStatusCode.BadRequest, tooYoung.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, wrongGender.StatusCode);
         Assert.Equal(HttpStatusCode.OK, adult.StatusCode);
         Assert.Equal(HttpStatusCode.OK, fills.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, full.StatusCode);
-        var categories = (await Data(await Send(HttpMethod.Get, $"/api/tournaments/{tournamentId}/age-categories", second.Token))).EnumerateArray().ToArray();
+        var categories = (await Data(await _client.Send(HttpMethod.Get, $"/api/tournaments/{tournamentId}/age-categories", second.Token))).EnumerateArray().ToArray();
         var doubles = categories.Single(c => c.GetProperty("name").GetString() == Doubles);
         Assert.Equal(100, doubles.GetProperty("completeness").GetInt32());
         Assert.False(doubles.GetProperty("canJoin").GetBoolean());
@@ -183,11 +158,11 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
     {
         var (tournamentId, _) = await OrganizerWithTournament();
         var player = await Player("Mine Player");
-        await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token,
+        await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token,
             new { entries = new[] { new { competitionCategory = Singles } } });
 
-        var mine = await Send(HttpMethod.Get, "/api/tournaments/subscriptions/mine", player.Token);
-        var anonymous = await Send(HttpMethod.Get, "/api/tournaments/subscriptions/mine");
+        var mine = await _client.Send(HttpMethod.Get, "/api/tournaments/subscriptions/mine", player.Token);
+        var anonymous = await _client.Send(HttpMethod.Get, "/api/tournaments/subscriptions/mine");
 
         Assert.Equal(new[] { tournamentId }, (await Data(mine)).EnumerateArray().Select(e => e.GetGuid()).ToArray());
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
@@ -200,9 +175,9 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
         var singlesId = await CreateCategory(tournamentId, organizer, new { name = Singles });
         var a = await Player("Alpha Player");
         var b = await Player("Beta Player");
-        await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", a.Token,
+        await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", a.Token,
             new { entries = new[] { new { competitionCategory = Singles } } });
-        await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", b.Token,
+        await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", b.Token,
             new { entries = new[] { new { competitionCategory = Doubles, partnerGuestName = "Guest" } } });
 
         var all = await Subscribers(tournamentId);
@@ -248,14 +223,14 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
         var (tournamentId, organizer) = await OrganizerWithTournament();
         var (_, otherOrganizer) = await OrganizerWithTournament();
         var player = await Player("Paying Player");
-        await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token,
+        await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token,
             new { entries = new[] { new { competitionCategory = Singles } }, paymentReceiptUrl = "http://x/uploads/r.png" });
         var url = $"/api/tournaments/{tournamentId}/subscribers/{player.UserId}/payment-status";
         Assert.Equal((int)SubscriptionPaymentStatus.Pending, (await Subscribers(tournamentId)).Single().GetProperty("paymentStatus").GetInt32());
 
-        var confirmed = await Send(HttpMethod.Patch, url, organizer, new { status = "Confirmed" });
-        var unknown = await Send(HttpMethod.Patch, url, organizer, new { status = "Maybe" });
-        var other = await Send(HttpMethod.Patch, url, otherOrganizer, new { status = "Rejected" });
+        var confirmed = await _client.Send(HttpMethod.Patch, url, organizer, new { status = "Confirmed" });
+        var unknown = await _client.Send(HttpMethod.Patch, url, organizer, new { status = "Maybe" });
+        var other = await _client.Send(HttpMethod.Patch, url, otherOrganizer, new { status = "Rejected" });
 
         Assert.Equal(HttpStatusCode.OK, confirmed.StatusCode);
         var row = (await Data(confirmed)).EnumerateArray().Single();
@@ -271,11 +246,11 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
     {
         var (tournamentId, _) = await OrganizerWithTournament();
         var player = await Player("Leaving Player");
-        await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token,
+        await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token,
             new { entries = new[] { new { competitionCategory = Singles } } });
 
-        var left = await Send(HttpMethod.Delete, $"/api/tournaments/{tournamentId}/subscribe", player.Token);
-        var again = await Send(HttpMethod.Delete, $"/api/tournaments/{tournamentId}/subscribe", player.Token);
+        var left = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{tournamentId}/subscribe", player.Token);
+        var again = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{tournamentId}/subscribe", player.Token);
 
         Assert.Equal(HttpStatusCode.OK, left.StatusCode);
         Assert.False((await Data(left)).GetProperty("isSubscribed").GetBoolean());
@@ -296,7 +271,7 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
         });
         var player = await Player("Removed Player");
         var partner = await Player("Doubles Partner");
-        await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token, new
+        await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token, new
         {
             entries = new object[]
             {
@@ -305,8 +280,8 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
             }
         });
 
-        var removed = await Send(HttpMethod.Delete, $"/api/tournaments/{tournamentId}/events/{eventId}/subscribers/{player.ProfileId}", organizer);
-        var unknownEvent = await Send(HttpMethod.Delete, $"/api/tournaments/{tournamentId}/events/{Guid.NewGuid()}/subscribers/{player.ProfileId}", organizer);
+        var removed = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{tournamentId}/events/{eventId}/subscribers/{player.ProfileId}", organizer);
+        var unknownEvent = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{tournamentId}/events/{Guid.NewGuid()}/subscribers/{player.ProfileId}", organizer);
 
         Assert.Equal(HttpStatusCode.OK, removed.StatusCode);
         Assert.Equal(Doubles, (await Subscribers(tournamentId)).Single().GetProperty("competitionCategory").GetString());
@@ -317,16 +292,16 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
     public async Task MergeTargetsAndMergeGuestPartner_AsAdmin()
     {
         var (tournamentId, _) = await OrganizerWithTournament();
-        var admin = await AdminToken();
+        var admin = await _client.AdminToken();
         var player = await Player("Host Player");
         var target = await Player("Zeta Target");
-        await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token,
+        await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribe", player.Token,
             new { entries = new[] { new { competitionCategory = Doubles, partnerGuestName = "Zeta  Guest" } } });
 
-        var targets = await Send(HttpMethod.Get, "/api/tournaments/subscriber-merge-targets?search=Zeta", admin);
-        var merged = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribers/merge-guest", admin,
+        var targets = await _client.Send(HttpMethod.Get, "/api/tournaments/subscriber-merge-targets?search=Zeta", admin);
+        var merged = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribers/merge-guest", admin,
             new { guestName = "zeta guest", targetUserId = target.UserId });
-        var noName = await Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribers/merge-guest", admin,
+        var noName = await _client.Send(HttpMethod.Post, $"/api/tournaments/{tournamentId}/subscribers/merge-guest", admin,
             new { guestName = " ", targetUserId = target.UserId });
 
         Assert.Equal(HttpStatusCode.OK, targets.StatusCode);
@@ -345,10 +320,10 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
         var url = $"/api/tournaments/{tournamentId}/age-categories";
 
         var categoryId = await CreateCategory(tournamentId, organizer, new { name = "Juniors", maxAge = 14, maxPlayers = 16 });
-        var badAges = await Send(HttpMethod.Post, url, organizer, new { name = "Odd", minAge = 20, maxAge = 10 });
-        var updated = await Send(HttpMethod.Put, $"{url}/{categoryId}", organizer, new { name = "Juniors", maxAge = 16, targetGender = "أنثى", maxPlayers = 8 });
-        var deleted = await Send(HttpMethod.Delete, $"{url}/{categoryId}", organizer);
-        var seeded = await Send(HttpMethod.Post, $"{url}/seed-defaults", organizer);
+        var badAges = await _client.Send(HttpMethod.Post, url, organizer, new { name = "Odd", minAge = 20, maxAge = 10 });
+        var updated = await _client.Send(HttpMethod.Put, $"{url}/{categoryId}", organizer, new { name = "Juniors", maxAge = 16, targetGender = "أنثى", maxPlayers = 8 });
+        var deleted = await _client.Send(HttpMethod.Delete, $"{url}/{categoryId}", organizer);
+        var seeded = await _client.Send(HttpMethod.Post, $"{url}/seed-defaults", organizer);
         var list = await _client.GetAsync(url);
 
         Assert.Equal(HttpStatusCode.BadRequest, badAges.StatusCode);

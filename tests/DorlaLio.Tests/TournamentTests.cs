@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using DorlaLio.Domain.Entities;
@@ -22,44 +20,14 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
 
     private record Organizer(string UserId, string Token);
 
-    private async Task<HttpResponseMessage> Send(HttpMethod method, string url, string? token = null, object? body = null)
-    {
-        var request = new HttpRequestMessage(method, url) { Content = body == null ? null : JsonContent.Create(body) };
-        if (token != null)
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return await _client.SendAsync(request);
-    }
-
-    private static async Task<JsonElement> Body(HttpResponseMessage response)
-        => await response.Content.ReadFromJsonAsync<JsonElement>();
-
-    private static async Task<JsonElement> Data(HttpResponseMessage response)
-        => (await Body(response)).GetProperty("data");
-
-    private async Task<string> Login(string email, string password)
-    {
-        var response = await _client.PostAsJsonAsync("/api/auth/login", new { email, password });
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return (await Data(response)).GetProperty("accessToken").GetString()!;
-    }
-
-    private Task<string> AdminToken() => Login(DorlaLioFactory.AdminEmail, DorlaLioFactory.AdminPassword);
-
     /// <summary>A registered user made organizer the way the code models it (Role and an OrganizerProfiles row), then logged in.</summary>
     private async Task<Organizer> NewOrganizer()
     {
         var email = $"{Guid.NewGuid():N}@example.com";
-        var response = await _client.PostAsJsonAsync("/api/auth/register", new { fullName = "منظم", email, password = "secret1" });
-        var userId = (await Data(response)).GetProperty("userId").GetString()!;
-        _factory.WithDb(db =>
-        {
-            var user = db.Users.Single(u => u.Id == userId);
-            user.Role = "Organizer";
-            user.PendingApproval = false;
-            db.OrganizerProfiles.Add(new OrganizerProfile { Id = Guid.NewGuid(), UserId = userId, CompanyName = "Org Co", CreatedAt = DateTime.UtcNow });
-            return db.SaveChanges();
-        });
-        return new Organizer(userId, await Login(email, "secret1"));
+        var userId = await _client.Register(email, "منظم");
+        _factory.Approve(userId);
+        _factory.MakeOrganizer(userId);
+        return new Organizer(userId, await _client.Token(email));
     }
 
     private static object Tournament(string name, string start, string? end = null, string category = "", int status = 1, string description = "وصف البطولة") => new
@@ -70,7 +38,7 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
 
     private async Task<Guid> Create(string token, object body)
     {
-        var response = await Send(HttpMethod.Post, "/api/tournaments", token, body);
+        var response = await _client.Send(HttpMethod.Post, "/api/tournaments", token, body);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return (await Data(response)).GetProperty("id").GetGuid();
     }
@@ -90,8 +58,8 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
     {
         var org = await NewOrganizer();
 
-        var created = await Send(HttpMethod.Post, "/api/tournaments", org.Token, Tournament("كأس الإنشاء", "2035-05-01", "2035-05-07", "فردي رجال + زوجي مختلط"));
-        var refused = await Send(HttpMethod.Post, "/api/tournaments", org.Token, Tournament("مقلوبة", "2035-05-07", "2035-05-01"));
+        var created = await _client.Send(HttpMethod.Post, "/api/tournaments", org.Token, Tournament("كأس الإنشاء", "2035-05-01", "2035-05-07", "فردي رجال + زوجي مختلط"));
+        var refused = await _client.Send(HttpMethod.Post, "/api/tournaments", org.Token, Tournament("مقلوبة", "2035-05-07", "2035-05-01"));
 
         var data = await Data(created);
         Assert.Equal(HttpStatusCode.OK, created.StatusCode);
@@ -105,7 +73,7 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
     [Fact]
     public async Task Create_WithoutCategory_UsesDefaultEvents()
     {
-        var id = await Create(await AdminToken(), Tournament("كأس الأدمن", "2035-06-01"));
+        var id = await Create(await _client.AdminToken(), Tournament("كأس الأدمن", "2035-06-01"));
 
         var events = await Events(id);
         var data = await Data(await _client.GetAsync($"/api/tournaments/{id}"));
@@ -122,10 +90,10 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
         var other = await NewOrganizer();
         var id = await Create(owner.Token, Tournament("قبل التعديل", "2035-07-01", "2035-07-03"));
 
-        var byOther = await Send(HttpMethod.Put, $"/api/tournaments/{id}", other.Token, Tournament("مسروقة", "2035-07-01", "2035-07-03"));
-        var badDates = await Send(HttpMethod.Put, $"/api/tournaments/{id}", owner.Token, Tournament("x", "2035-07-03", "2035-07-01"));
-        var byOwner = await Send(HttpMethod.Put, $"/api/tournaments/{id}", owner.Token, Tournament("بعد التعديل", "2035-07-01", "2035-07-05", status: 2));
-        var byAdmin = await Send(HttpMethod.Put, $"/api/tournaments/{id}", await AdminToken(), Tournament("تعديل الأدمن", "2035-07-01", "2035-07-05", status: 3));
+        var byOther = await _client.Send(HttpMethod.Put, $"/api/tournaments/{id}", other.Token, Tournament("مسروقة", "2035-07-01", "2035-07-03"));
+        var badDates = await _client.Send(HttpMethod.Put, $"/api/tournaments/{id}", owner.Token, Tournament("x", "2035-07-03", "2035-07-01"));
+        var byOwner = await _client.Send(HttpMethod.Put, $"/api/tournaments/{id}", owner.Token, Tournament("بعد التعديل", "2035-07-01", "2035-07-05", status: 2));
+        var byAdmin = await _client.Send(HttpMethod.Put, $"/api/tournaments/{id}", await _client.AdminToken(), Tournament("تعديل الأدمن", "2035-07-01", "2035-07-05", status: 3));
 
         Assert.Equal(HttpStatusCode.NotFound, byOther.StatusCode);
         Assert.Equal("Access denied.", (await Body(byOther)).GetProperty("message").GetString());
@@ -144,12 +112,12 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
         var other = await NewOrganizer();
         var mine = await Create(owner.Token, Tournament("للحذف", "2035-08-01"));
         var forAdmin = await Create(other.Token, Tournament("يحذفها الأدمن", "2035-08-01"));
-        var admin = await AdminToken();
+        var admin = await _client.AdminToken();
 
-        var byOther = await Send(HttpMethod.Delete, $"/api/tournaments/{mine}", other.Token);
-        var byOwner = await Send(HttpMethod.Delete, $"/api/tournaments/{mine}", owner.Token);
-        var byAdmin = await Send(HttpMethod.Delete, $"/api/tournaments/{forAdmin}", admin);
-        var unknown = await Send(HttpMethod.Delete, $"/api/tournaments/{UnknownId}", admin);
+        var byOther = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{mine}", other.Token);
+        var byOwner = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{mine}", owner.Token);
+        var byAdmin = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{forAdmin}", admin);
+        var unknown = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{UnknownId}", admin);
 
         Assert.Equal("Access denied.", (await Body(byOther)).GetProperty("message").GetString());
         Assert.Equal(HttpStatusCode.OK, byOwner.StatusCode);
@@ -165,9 +133,9 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
         var org = await NewOrganizer();
         await Create(org.Token, Tournament("قائمةعامة منشورة", "2035-09-01", "2035-09-03"));
         var draft = await Create(org.Token, Tournament("قائمةعامة مسودة", "2035-09-01"));
-        await Send(HttpMethod.Put, $"/api/tournaments/{draft}", org.Token, Tournament("قائمةعامة مسودة", "2035-09-01", status: 0));
+        await _client.Send(HttpMethod.Put, $"/api/tournaments/{draft}", org.Token, Tournament("قائمةعامة مسودة", "2035-09-01", status: 0));
         var done = await Create(org.Token, Tournament("قائمةعامة منتهية", "2036-01-01"));
-        await Send(HttpMethod.Put, $"/api/tournaments/{done}", org.Token, Tournament("قائمةعامة منتهية", "2036-01-01", status: 3));
+        await _client.Send(HttpMethod.Put, $"/api/tournaments/{done}", org.Token, Tournament("قائمةعامة منتهية", "2036-01-01", status: 3));
 
         Assert.Equal(["قائمةعامة منشورة", "قائمةعامة منتهية"], await ListNames("search=قائمةعامة"));
         Assert.Equal(["قائمةعامة منتهية"], await ListNames("search=قائمةعامة&status=Completed"));
@@ -214,10 +182,10 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
     {
         var org = await NewOrganizer();
         var draft = await Create(org.Token, Tournament("إدارة مسودة", "2035-11-01"));
-        await Send(HttpMethod.Put, $"/api/tournaments/{draft}", org.Token, Tournament("إدارة مسودة", "2035-11-01", status: 0));
+        await _client.Send(HttpMethod.Put, $"/api/tournaments/{draft}", org.Token, Tournament("إدارة مسودة", "2035-11-01", status: 0));
 
-        var asAdmin = await Data(await Send(HttpMethod.Get, "/api/tournaments/all?pageSize=100", await AdminToken()));
-        var asOrganizer = await Send(HttpMethod.Get, "/api/tournaments/all", org.Token);
+        var asAdmin = await Data(await _client.Send(HttpMethod.Get, "/api/tournaments/all?pageSize=100", await _client.AdminToken()));
+        var asOrganizer = await _client.Send(HttpMethod.Get, "/api/tournaments/all", org.Token);
 
         Assert.Contains(asAdmin.GetProperty("items").EnumerateArray(), t => t.GetProperty("id").GetGuid() == draft);
         Assert.Equal(HttpStatusCode.Forbidden, asOrganizer.StatusCode);
@@ -239,9 +207,9 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
             return db.SaveChanges();
         });
 
-        var mine = (await Data(await Send(HttpMethod.Get, "/api/tournaments/my", staff.Token))).EnumerateArray().Select(t => t.GetProperty("id").GetGuid()).ToList();
-        var editAssigned = await Send(HttpMethod.Post, $"/api/tournaments/{assigned}/events", staff.Token, new { name = "حدث الطاقم" });
-        var editPending = await Send(HttpMethod.Post, $"/api/tournaments/{pending}/events", staff.Token, new { name = "حدث الطاقم" });
+        var mine = (await Data(await _client.Send(HttpMethod.Get, "/api/tournaments/my", staff.Token))).EnumerateArray().Select(t => t.GetProperty("id").GetGuid()).ToList();
+        var editAssigned = await _client.Send(HttpMethod.Post, $"/api/tournaments/{assigned}/events", staff.Token, new { name = "حدث الطاقم" });
+        var editPending = await _client.Send(HttpMethod.Post, $"/api/tournaments/{pending}/events", staff.Token, new { name = "حدث الطاقم" });
 
         Assert.Equal([assigned, owned], mine);
         Assert.Equal(HttpStatusCode.OK, editAssigned.StatusCode);
@@ -256,16 +224,16 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
         var other = await NewOrganizer();
         var id = await Create(org.Token, Tournament("بطولة الأحداث", "2036-02-01", category: "فردي رجال"));
 
-        var created = await Send(HttpMethod.Post, $"/api/tournaments/{id}/events", org.Token, new { name = " زوجي رجال ", nameEn = "Men's Doubles" });
+        var created = await _client.Send(HttpMethod.Post, $"/api/tournaments/{id}/events", org.Token, new { name = " زوجي رجال ", nameEn = "Men's Doubles" });
         var createdData = await Data(created);
         var eventId = createdData.GetProperty("id").GetGuid();
-        var blank = await Send(HttpMethod.Post, $"/api/tournaments/{id}/events", org.Token, new { name = "  " });
-        var byOther = await Send(HttpMethod.Post, $"/api/tournaments/{id}/events", other.Token, new { name = "x" });
-        var updated = await Send(HttpMethod.Put, $"/api/tournaments/{id}/events/{eventId}", org.Token, new { name = "زوجي مفتوح", nameEn = "", sortOrder = 7 });
-        var unknownUpdate = await Send(HttpMethod.Put, $"/api/tournaments/{id}/events/{UnknownId}", org.Token, new { name = "a", sortOrder = 1 });
+        var blank = await _client.Send(HttpMethod.Post, $"/api/tournaments/{id}/events", org.Token, new { name = "  " });
+        var byOther = await _client.Send(HttpMethod.Post, $"/api/tournaments/{id}/events", other.Token, new { name = "x" });
+        var updated = await _client.Send(HttpMethod.Put, $"/api/tournaments/{id}/events/{eventId}", org.Token, new { name = "زوجي مفتوح", nameEn = "", sortOrder = 7 });
+        var unknownUpdate = await _client.Send(HttpMethod.Put, $"/api/tournaments/{id}/events/{UnknownId}", org.Token, new { name = "a", sortOrder = 1 });
         var afterUpdate = await Events(id);
-        var deleted = await Send(HttpMethod.Delete, $"/api/tournaments/{id}/events/{eventId}", org.Token);
-        var deletedAgain = await Send(HttpMethod.Delete, $"/api/tournaments/{id}/events/{eventId}", org.Token);
+        var deleted = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{id}/events/{eventId}", org.Token);
+        var deletedAgain = await _client.Send(HttpMethod.Delete, $"/api/tournaments/{id}/events/{eventId}", org.Token);
 
         Assert.Equal("زوجي رجال", createdData.GetProperty("name").GetString());
         Assert.Equal("Event name is required.", (await Body(blank)).GetProperty("message").GetString());
@@ -282,15 +250,15 @@ public class TournamentTests : IClassFixture<DorlaLioFactory>
     [Fact]
     public async Task Events_SeedDefaultsAndSyncFromCategories_SyncWithoutCategoriesFails()
     {
-        var admin = await AdminToken();
+        var admin = await _client.AdminToken();
         var withCategory = await Create(admin, Tournament("بطولة المزامنة", "2036-03-01", category: "فردي سيدات"));
         var noCategory = await Create(admin, Tournament("بدون فئات", "2036-03-01"));
-        await Send(HttpMethod.Post, $"/api/tournaments/{withCategory}/events", admin, new { name = "حدث زائد" });
-        await Send(HttpMethod.Put, $"/api/tournaments/{noCategory}", admin, Tournament("بدون فئات", "2036-03-01"));
+        await _client.Send(HttpMethod.Post, $"/api/tournaments/{withCategory}/events", admin, new { name = "حدث زائد" });
+        await _client.Send(HttpMethod.Put, $"/api/tournaments/{noCategory}", admin, Tournament("بدون فئات", "2036-03-01"));
 
-        var synced = await Send(HttpMethod.Post, $"/api/tournaments/{withCategory}/events/sync-from-categories", admin);
-        var seeded = await Send(HttpMethod.Post, $"/api/tournaments/{noCategory}/events/seed-defaults", admin);
-        var syncFails = await Send(HttpMethod.Post, $"/api/tournaments/{noCategory}/events/sync-from-categories", admin);
+        var synced = await _client.Send(HttpMethod.Post, $"/api/tournaments/{withCategory}/events/sync-from-categories", admin);
+        var seeded = await _client.Send(HttpMethod.Post, $"/api/tournaments/{noCategory}/events/seed-defaults", admin);
+        var syncFails = await _client.Send(HttpMethod.Post, $"/api/tournaments/{noCategory}/events/sync-from-categories", admin);
 
         Assert.Equal(["فردي سيدات"], (await Data(synced)).EnumerateArray().Select(e => e.GetProperty("name").GetString()));
         Assert.Equal(5, (await Data(seeded)).GetArrayLength());
