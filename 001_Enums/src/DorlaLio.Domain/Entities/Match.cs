@@ -14,7 +14,6 @@ public class Match
     public string Round { get; set; } = string.Empty;
     public string? DrawStage { get; set; }
     public string? GroupCode { get; set; }
-    // Null for non-knockout matches; callers use `?? 1` and `> 1`.
     public int? BracketRound { get; set; }
     public int SlotIndex { get; set; }
     public Guid? NextMatchId { get; set; }

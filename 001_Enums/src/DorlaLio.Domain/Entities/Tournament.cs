@@ -48,7 +48,6 @@ public class Tournament
     public DateTime? PredictionWinnersRecordedAt { get; set; }
     public int DisplaySortOrder { get; set; }
     public Guid? ActiveEventId { get; set; }
-    // Only passed through to MatchStageHelper; no caller fixes its type.
     public string? EliminationFormat { get; set; }
     // Managed draw recipes per competition (ManagedDrawService).
     public string? ManagedDrawJson { get; set; }

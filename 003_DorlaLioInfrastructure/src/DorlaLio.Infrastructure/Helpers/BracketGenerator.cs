@@ -45,13 +45,6 @@ internal static class BracketGenerator
     public static bool IsRoundRobin(string? type) =>
         string.Equals(type?.Trim(), "RoundRobin", StringComparison.OrdinalIgnoreCase);
 
-    public static int BracketSize(int players)
-    {
-        var size = 2;
-        while (size < players) size *= 2;
-        return size;
-    }
-
     public static List<ManagedDrawPlayer> ToEntrants(List<DrawPlayerRequest> players) => players
         .Where(x => (x.PlayerProfileId ?? Guid.Empty) != Guid.Empty || !string.IsNullOrWhiteSpace(x.GuestName))
         .Select(x => new ManagedDrawPlayer(x.PlayerProfileId, x.GuestName, x.ClubName, x.PositionInClub, x.PartnerPlayerProfileId, x.PartnerGuestName))
@@ -64,7 +57,7 @@ internal static class BracketGenerator
     /// </summary>
     public static List<ManagedDrawPlayer?> Seat(List<ManagedDrawPlayer> entrants, bool roundRobin, int? shuffleSeed, string? byeMode)
     {
-        var size = BracketSize(entrants.Count);
+        var size = MatchService.NextPowerOfTwo(entrants.Count);
         var randomByes = IsRandomByes(byeMode);
         var order = entrants;
         if (shuffleSeed.HasValue || randomByes)

@@ -21,11 +21,11 @@ internal static class DisplayOrderHelper
             ? query.OrderBy(p => p.DisplaySortOrder).ThenBy(p => p.Ranking)
             : query.OrderByDescending(p => p.CreatedAt);
 
-    private static bool IsManual(string? sortMode)
-        => string.Equals(sortMode?.Trim(), DisplaySettingsHelper.SortManual, StringComparison.OrdinalIgnoreCase);
-
     public static IOrderedQueryable<MediaAsset> ApplyMediaSort(IQueryable<MediaAsset> query, string sortMode)
         => IsManual(sortMode)
             ? query.OrderBy(m => m.DisplaySortOrder).ThenByDescending(m => m.UploadedAt)
             : query.OrderByDescending(m => m.UploadedAt);
+
+    private static bool IsManual(string? sortMode)
+        => string.Equals(sortMode?.Trim(), DisplaySettingsHelper.SortManual, StringComparison.OrdinalIgnoreCase);
 }

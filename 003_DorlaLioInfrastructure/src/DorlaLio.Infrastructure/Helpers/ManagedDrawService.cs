@@ -1,6 +1,7 @@
 using System.Text.Json;
 using DorlaLio.Application.DTOs.Matches;
 using DorlaLio.Domain.Entities;
+using DorlaLio.Infrastructure.Services;
 
 namespace DorlaLio.Infrastructure.Helpers;
 
@@ -31,7 +32,7 @@ internal static class ManagedDrawService
     {
         if (players.Count < 2)
             return "Add at least two players to the draw.";
-        var emptySeats = BracketGenerator.BracketSize(players.Count) - players.Count;
+        var emptySeats = MatchService.NextPowerOfTwo(players.Count) - players.Count;
         if (request.UseByes && (request.NumberOfByes < 0 || request.NumberOfByes > emptySeats))
             return $"The number of byes must be between 0 and {emptySeats} for {players.Count} players.";
 

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using DorlaLio.Domain.Enums;
 using DorlaLio.Infrastructure.Data;
 
 namespace DorlaLio.Infrastructure.Helpers;
@@ -7,8 +6,7 @@ namespace DorlaLio.Infrastructure.Helpers;
 /// <summary>يسمح للأدمن بكل البطولات، وللمنظّم ببطولاته وبالبطولات المعتمد عليها كطاقم.</summary>
 internal static class OrganizerAuthorization
 {
-    public static bool IsAdmin(string? userRole)
-        => string.Equals(userRole, UserRole.Admin.ToString(), StringComparison.OrdinalIgnoreCase);
+    public static bool IsAdmin(string? userRole) => CourtStaffAuthorization.IsAdmin(userRole);
 
     public static async Task<bool> CanAccessTournamentAsync(AppDbContext db, Guid tournamentId, string userId, string? userRole)
     {

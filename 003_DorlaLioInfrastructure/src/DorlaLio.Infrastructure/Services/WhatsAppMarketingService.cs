@@ -33,7 +33,9 @@ public class WhatsAppMarketingService : IWhatsAppMarketingService
 
     public async Task<WhatsAppSettingsDto> UpdateSettingsAsync(UpdateWhatsAppSettingsRequest request, CancellationToken cancellationToken = default)
     {
-        var settings = await WhatsAppSettingsRowAsync(cancellationToken);
+        var settings = await _db.WhatsAppSettings.FirstOrDefaultAsync(cancellationToken);
+        if (settings is null)
+            _db.WhatsAppSettings.Add(settings = new WhatsAppSettings());
         settings.IsEnabled = request.IsEnabled;
         settings.ApiBaseUrl = request.ApiBaseUrl?.Trim() ?? settings.ApiBaseUrl;
         settings.InstanceId = request.InstanceId?.Trim() ?? settings.InstanceId;
@@ -380,14 +382,6 @@ public class WhatsAppMarketingService : IWhatsAppMarketingService
 
     private static bool IsConfigured(WhatsAppSettings? settings)
         => settings is not null && settings.IsEnabled && !string.IsNullOrWhiteSpace(settings.InstanceId) && !string.IsNullOrWhiteSpace(settings.AccessToken);
-
-    private async Task<WhatsAppSettings> WhatsAppSettingsRowAsync(CancellationToken cancellationToken)
-    {
-        var settings = await _db.WhatsAppSettings.FirstOrDefaultAsync(cancellationToken);
-        if (settings is null)
-            _db.WhatsAppSettings.Add(settings = new WhatsAppSettings());
-        return settings;
-    }
 
     private async Task<string> TemplateBodyAsync(WhatsAppTemplateCategory category, string fallback, CancellationToken cancellationToken)
         => await _db.WhatsAppTemplates.Where(t => t.Category == category)

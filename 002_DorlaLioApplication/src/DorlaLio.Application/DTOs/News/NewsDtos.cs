@@ -38,19 +38,9 @@ public class NewsArticleLinkDto
     public string Url { get; set; } = string.Empty;
 }
 
-public class CreateNewsArticleRequest
+public class CreateNewsArticleRequest : UpdateNewsArticleRequest
 {
-    public Guid? CategoryId { get; set; }
     public string? Slug { get; set; }
-    public string Title { get; set; } = string.Empty;
-    public string? Summary { get; set; }
-    public string? Content { get; set; }
-    public List<MediaFileDto>? MediaFiles { get; set; }
-    public string? ImageUrl { get; set; }
-    public string? VideoUrl { get; set; }
-    public List<NewsArticleLinkDto>? Links { get; set; }
-    public bool IsPublished { get; set; }
-    public DateTime? PublishedAt { get; set; }
 }
 
 public class UpdateNewsArticleRequest

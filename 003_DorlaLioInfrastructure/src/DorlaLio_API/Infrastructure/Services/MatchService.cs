@@ -214,7 +214,7 @@ public partial class MatchService : IMatchService
         return PadOrTrimSlots(q, NextPowerOfTwo(Math.Max(size, 2)));
     }
 
-    private static int NextPowerOfTwo(int n)
+    internal static int NextPowerOfTwo(int n)
     {
         int s = 2;
         while (s < n) s *= 2;
