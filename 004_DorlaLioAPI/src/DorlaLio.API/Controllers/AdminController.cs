@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using DorlaLio.API.Extensions;
 using DorlaLio.Application.Common;
 using DorlaLio.Application.DTOs.Admin;
+using DorlaLio.Application.DTOs.Media;
 using DorlaLio.Application.Interfaces;
 using DorlaLio.Infrastructure.Data;
 
@@ -99,6 +100,23 @@ public class AdminController : ControllerBase
     [HttpDelete("users/{userId}")]
     public async Task<IActionResult> DeleteUser(string userId)
         => (await _adminService.DeleteUserAsync(userId, User.GetUserId())).ToActionResult(this);
+
+    [HttpGet("media")]
+    public async Task<IActionResult> GetMedia([FromQuery] int page = 1, [FromQuery] int pageSize = 20, [FromQuery] string? search = null,
+        [FromQuery] DateTime? fromDate = null, [FromQuery] DateTime? toDate = null, [FromQuery] bool deletedOnly = false)
+        => (await _adminService.GetAllMediaAsync(page, pageSize, search, fromDate, toDate, deletedOnly)).ToActionResult(this);
+
+    [HttpPost("media")]
+    public async Task<IActionResult> UploadMedia([FromBody] CreateMediaAssetRequest request)
+        => (await _adminService.UploadMediaAsync(request, User.GetUserId())).ToActionResult(this);
+
+    [HttpDelete("media/{id:guid}")]
+    public async Task<IActionResult> DeleteMedia(Guid id)
+        => (await _adminService.DeleteMediaAsync(id, User.GetUserId())).ToActionResult(this);
+
+    [HttpPost("media/{id:guid}/restore")]
+    public async Task<IActionResult> RestoreMedia(Guid id)
+        => (await _adminService.RestoreMediaAsync(id)).ToActionResult(this);
 
     [HttpPost("seed-demo")]
     public async Task<IActionResult> SeedDemoContent()
