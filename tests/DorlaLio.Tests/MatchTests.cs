@@ -390,31 +390,52 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
     }
 
     [Fact]
-    public async Task OrderOfPlay_SavePresetGetApply_RefusesOtherOrganizerAndApplyWithoutSheet()
+    public async Task OrderOfPlay_PresetAndMatchSheet_PlaceKnockoutOnCourts_RefuseOtherOrganizerAndEmptySheet()
     {
         var cup = await NewCup();
+        var courts = _factory.WithDb(db =>
+        {
+            var list = new[] { 1, 2, 6 }.Select(n => new Court { Id = Guid.NewGuid(), Name = $"Court {n}", Number = n, IsActive = true }).ToList();
+            db.Courts.AddRange(list);
+            db.SaveChanges();
+            return list.ToDictionary(c => c.Number, c => c.Id);
+        });
+        var firstQuarter = Id(At(await Knockout(cup, await Players(8)), 1, 0));
         var url = $"/api/matches/tournaments/{cup.Id}/events/{cup.Singles}/order-of-play";
+        async Task<JsonElement[]> Apply() => (await Data(await _client.Send(HttpMethod.Post, $"{url}/apply", cup.Token))).EnumerateArray().ToArray();
 
-        var preset = await _client.Send(HttpMethod.Post, $"{url}/preset/under30", cup.Token);
-        var noSheet = await _client.Send(HttpMethod.Post, $"{url}/apply", cup.Token);
+        var preset = await _client.Send(HttpMethod.Post, $"{url}/preset/plus30", cup.Token);
+        var afterPreset = await Apply();
         var other = await _client.Send(HttpMethod.Put, url, await NewOrganizer(), new { preset = "custom" });
-        var saved = await _client.Send(HttpMethod.Put, url, cup.Token, new
+        var sheet = await _client.Send(HttpMethod.Put, url, cup.Token, new
+        {
+            preset = "custom",
+            cells = new[] { new { matchId = firstQuarter, court = 2, time = "10:30", when = "start" } }
+        });
+        var afterSheet = await Apply();
+        var teamSheet = await _client.Send(HttpMethod.Put, url, cup.Token, new
         {
             preset = "custom",
             cells = new[] { new { round = 1, column = 0, kind = "match", matchCode = "SF1", scheduledAt = "2035-05-03T10:00:00" } }
         });
         var read = await _client.GetAsync(url);
-        var applied = await _client.Send(HttpMethod.Post, $"{url}/apply", cup.Token);
+        await _client.Send(HttpMethod.Put, url, cup.Token, new { preset = "custom" });
+        var empty = await _client.Send(HttpMethod.Post, $"{url}/apply", cup.Token);
 
         var presetData = await Data(preset);
-        Assert.Equal("under30", presetData.GetProperty("preset").GetString());
-        Assert.Equal(13, presetData.GetProperty("slots").GetArrayLength());
+        Assert.Equal("plus30", presetData.GetProperty("preset").GetString());
+        Assert.Equal(11, presetData.GetProperty("slots").GetArrayLength());
         Assert.Equal("2035-05-03", presetData.GetProperty("knockoutDate").GetString());
-        Assert.Equal("تعذر تطبيق المواعيد.", await Message(noSheet));
+        var secondQuarter = At(afterPreset, 1, 1);
+        Assert.Equal(new DateTime(2035, 5, 3, 13, 0, 0), secondQuarter.GetProperty("scheduledAt").GetDateTime());
+        Assert.Equal(courts[6], secondQuarter.GetProperty("courtId").GetGuid());
         Assert.Equal("Access denied.", await Message(other));
-        Assert.Equal("تم حفظ Order of Play. تم تطبيق شيت Order of Play (1 جولة).", await Message(saved));
+        Assert.Equal(HttpStatusCode.OK, sheet.StatusCode);
+        Assert.Equal(new DateTime(2035, 5, 3, 10, 30, 0), At(afterSheet, 1, 0).GetProperty("scheduledAt").GetDateTime());
+        Assert.Equal(courts[2], At(afterSheet, 1, 0).GetProperty("courtId").GetGuid());
+        Assert.Equal("تم حفظ Order of Play. تم تطبيق شيت Order of Play (1 جولة).", await Message(teamSheet));
         Assert.Equal("SF1", (await Data(read)).GetProperty("cells")[0].GetProperty("matchCode").GetString());
-        Assert.Equal(HttpStatusCode.OK, applied.StatusCode);
+        Assert.Equal("قالب المواعيد فاضي.", await Message(empty));
     }
 
     [Fact]

@@ -169,7 +169,7 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
     }
 
     [Fact]
-    public async Task Subscribers_ListAllAndByAgeCategory_AsVisitor()
+    public async Task Subscribers_ListAllAndByAgeCategory_WithGuestPartner_AsVisitor()
     {
         var (tournamentId, organizer) = await OrganizerWithTournament();
         var singlesId = await CreateCategory(tournamentId, organizer, new { name = Singles });
@@ -185,6 +185,9 @@ public class SubscriptionTests : IClassFixture<DorlaLioFactory>
         var unknown = await _client.GetAsync($"/api/tournaments/{Guid.NewGuid()}/subscribers");
 
         Assert.Equal(2, all.Length);
+        var guestPartner = all.Single(r => r.GetProperty("competitionCategory").GetString() == Doubles);
+        Assert.Equal("Guest", guestPartner.GetProperty("partnerName").GetString());
+        Assert.True(guestPartner.GetProperty("partnerIsGuest").GetBoolean());
         var row = Assert.Single(singles);
         Assert.Equal("Alpha Player", row.GetProperty("fullNameAr").GetString());
         Assert.Equal(a.ProfileId, row.GetProperty("playerProfileId").GetGuid());

@@ -380,10 +380,13 @@ public partial class MatchService : IMatchService
 
         await EnsureFullKnockoutTreeAsync(tournamentId, eventId, DateTime.UtcNow);
 
+        if (dto.Cells.Any(c => c.MatchId != null))
+            return await PlaceKnockoutOrderOfPlayOnCourtsAsync(tournamentId, eventId.Value, dto);
+
         if (ManualOrderSheet.HasAnyMatches(dto))
             return await ApplyManualOrderSheetAsync(tournamentId, eventId.Value, dto);
 
-        return (false, null);
+        return await CreateManualOrderSheetMatchesAsync(tournamentId, eventId, force);
     }
 
     /// <summary>Creates knockout bracket placeholders early (empty pairs only).</summary>

@@ -131,7 +131,12 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
             string? partnerName = null;
             string? partnerAvatar = null;
             bool?   partnerIsGuest = null;
-            if (r.PartnerPlayerProfileId is Guid pid)
+            if (!string.IsNullOrWhiteSpace(r.PartnerGuestName))
+            {
+                partnerName    = r.PartnerGuestName.Trim();
+                partnerIsGuest = true;
+            }
+            else if (r.PartnerPlayerProfileId is Guid pid)
             {
                 if (partnerMap.TryGetValue(pid, out var pp))
                 {
