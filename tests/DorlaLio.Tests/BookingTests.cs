@@ -19,8 +19,6 @@ public class BookingTests : IClassFixture<DorlaLioFactory>
         _client = factory.CreateClient();
     }
 
-    private static string Message(JsonElement body) => body.GetProperty("message").GetString()!;
-
     /// <summary>An approved self-registered player; returns its id and token.</summary>
     private async Task<(string Id, string Token)> Player()
     {

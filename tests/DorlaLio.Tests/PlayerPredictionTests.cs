@@ -29,8 +29,6 @@ public class PlayerPredictionTests : IClassFixture<DorlaLioFactory>
         return new Player(userId, me.GetProperty("id").GetGuid(), token);
     }
 
-    private static string Message(JsonElement body) => body.GetProperty("message").GetString()!;
-
     [Fact]
     public async Task CreateProfile_ForUserWithoutOne_RefusedForSelfRegisteredPlayer()
     {

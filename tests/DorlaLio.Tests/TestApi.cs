@@ -16,6 +16,8 @@ public static class TestApi
     public static async Task<JsonElement> Data(HttpResponseMessage response)
         => (await Body(response)).GetProperty("data");
 
+    public static string Message(JsonElement body) => body.GetProperty("message").GetString()!;
+
     /// <summary>Sends <paramref name="body"/> as JSON, with a bearer token when one is given.</summary>
     public static Task<HttpResponseMessage> Send(this HttpClient client, HttpMethod method, string url, string? token = null, object? body = null)
     {
