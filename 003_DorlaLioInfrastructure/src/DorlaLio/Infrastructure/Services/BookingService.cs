@@ -408,9 +408,10 @@ public class BookingService : IBookingService
             .Where(a => a.UserId == userId)
             .Select(a => a.CourtId)
             .ToListAsync();
+        var isAdmin = await _db.Users.AnyAsync(u => u.Id == userId && u.Role == UserRole.Admin.ToString());
 
         var courts = await _db.Courts
-            .Where(c => courtIds.Contains(c.Id) && c.IsActive)
+            .Where(c => (isAdmin || courtIds.Contains(c.Id)) && c.IsActive)
             .OrderBy(c => c.Name)
             .ToListAsync();
 
