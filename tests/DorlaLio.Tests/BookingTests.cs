@@ -174,6 +174,54 @@ public class BookingTests : IClassFixture<DorlaLioFactory>
     }
 
     [Fact]
+    public async Task PlayerMadeCourtStaff_ManagesTheirCourt_AndStillCancelsTheirOwnBookingElsewhere()
+    {
+        var admin = await _client.AdminToken();
+        var own = await Court(admin, "Scoped Court");
+        var other = await Court(admin, "Unscoped Court");
+        var (staffId, _) = await Player();
+        var (userId, player) = await Player();
+        var scope = await _client.Send(HttpMethod.Post, $"/api/admin/users/{staffId}/staff-scope", admin, new { role = "CourtStaff", courtIds = new[] { own } });
+        Assert.Equal(HttpStatusCode.OK, scope.StatusCode);
+        var staff = await _client.Token(_factory.WithDb(db => db.Users.Single(u => u.Id == staffId).Email)!);
+        var booked = (await Data(await Book(player, own, 9, 10))).GetProperty("id").GetString();
+        var ownBooking = (await Data(await Book(staff, other, 9, 10))).GetProperty("id").GetString();
+
+        var forUser = await _client.Send(HttpMethod.Post, Bk + "for-user", staff, new { courtId = own, userId, startTime = At(11), endTime = At(12) });
+        var status = await _client.Send(HttpMethod.Patch, Bk + $"{booked}/status", staff, new { status = (int)BookingStatus.Confirmed });
+        var schedule = await Data(await _client.Send(HttpMethod.Get, Bk + $"courts/{own}/schedule?date=2030-05-01", staff));
+        var otherSchedule = await _client.Send(HttpMethod.Get, Bk + $"courts/{other}/schedule?date=2030-05-01", staff);
+        var otherForUser = await _client.Send(HttpMethod.Post, Bk + "for-user", staff, new { courtId = other, userId, startTime = At(11), endTime = At(12) });
+        var cancel = await _client.Send(HttpMethod.Patch, Bk + $"{ownBooking}/status", staff, new { status = (int)BookingStatus.Cancelled });
+
+        Assert.Equal(HttpStatusCode.OK, forUser.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, status.StatusCode);
+        Assert.Equal(2, schedule.GetProperty("bookings").GetArrayLength());
+        Assert.Equal("Access denied.", Message(await Body(otherSchedule)));
+        Assert.Equal("Access denied for this court.", Message(await Body(otherForUser)));
+        Assert.Equal(HttpStatusCode.OK, cancel.StatusCode);
+    }
+
+    [Fact]
+    public async Task StaffCourts_AdminGetsEveryActiveCourt_CourtStaffOnlyTheirs()
+    {
+        var admin = await _client.AdminToken();
+        var first = await Court(admin, "Admin Court A");
+        var second = await Court(admin, "Admin Court B");
+        var closed = await Court(admin, "Admin Court C");
+        await _client.Send(HttpMethod.Put, Bk + $"courts/{closed}", admin, new { name = "Admin Court C", isActive = false });
+        var staff = await Staff(admin, second);
+
+        var all = (await Data(await _client.Send(HttpMethod.Get, Bk + "staff-courts", admin))).EnumerateArray().Select(c => c.GetProperty("id").GetGuid()).ToList();
+        var theirs = await Data(await _client.Send(HttpMethod.Get, Bk + "staff-courts", staff));
+
+        Assert.Contains(first, all);
+        Assert.Contains(second, all);
+        Assert.DoesNotContain(closed, all);
+        Assert.Equal(second, theirs.EnumerateArray().Single().GetProperty("id").GetGuid());
+    }
+
+    [Fact]
     public async Task Organizer_CreatesReadsAndUpdatesItsProfile()
     {
         var (userId, _) = await Player();

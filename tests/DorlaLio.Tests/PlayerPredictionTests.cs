@@ -124,16 +124,32 @@ public class PlayerPredictionTests : IClassFixture<DorlaLioFactory>
     }
 
     [Fact]
-    public async Task ProfileSummary_ForLoggedInPlayer()
+    public async Task ProfileSummary_ForLoggedInPlayer_CarriesTheirRecord()
     {
         var player = await NewPlayer("Summary Player");
+        var opponent = await NewPlayer("Summary Opponent");
+        var admin = await _client.AdminToken();
+        var cup = (await Data(await _client.Send(HttpMethod.Post, "/api/tournaments", admin,
+            new { name = "Summary Cup", description = "d", startDate = "2035-06-01", location = "Giza", tournamentType = "فردي", category = Singles }))).GetProperty("id").GetGuid();
+        var match = (await Data(await _client.Send(HttpMethod.Post, "/api/matches", admin, new
+        {
+            tournamentId = cup, round = "Round 1", scheduledAt = "2035-06-01T10:00:00",
+            players = new[] { new { playerProfileId = player.ProfileId, side = 1 }, new { playerProfileId = opponent.ProfileId, side = 2 } }
+        }))).GetProperty("id").GetGuid();
+        var result = await _client.Send(HttpMethod.Post, $"/api/matches/{match}/result", admin, new { winnerPlayerProfileId = player.ProfileId, score = "6-3", setsWonSide1 = 1 });
+        Assert.Equal(HttpStatusCode.OK, result.StatusCode);
 
         var summary = await Data(await _client.Send(HttpMethod.Get, "/api/profile/summary", player.Token));
+        var adminSummary = await Data(await _client.Send(HttpMethod.Get, "/api/profile/summary", admin));
         var anonymous = await _client.GetAsync("/api/profile/summary");
+        var profile = summary.GetProperty("playerProfile");
 
         Assert.Equal(player.UserId, summary.GetProperty("user").GetProperty("id").GetString());
-        Assert.Equal(player.ProfileId, summary.GetProperty("playerProfile").GetProperty("id").GetGuid());
+        Assert.Equal(player.ProfileId, profile.GetProperty("id").GetGuid());
+        Assert.Equal((1, 0), (profile.GetProperty("wins").GetInt32(), profile.GetProperty("losses").GetInt32()));
+        Assert.Equal(match, profile.GetProperty("recentResults").EnumerateArray().Single().GetProperty("matchId").GetGuid());
         Assert.Equal(JsonValueKind.Null, summary.GetProperty("organizerProfile").ValueKind);
+        Assert.Equal(JsonValueKind.Null, adminSummary.GetProperty("playerProfile").ValueKind);
         Assert.Equal(0, summary.GetProperty("followingCount").GetInt32());
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
     }

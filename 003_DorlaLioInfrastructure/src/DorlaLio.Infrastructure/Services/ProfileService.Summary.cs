@@ -13,13 +13,13 @@ public partial class ProfileService
         if (user == null)
             return ApiResponse<UserProfileSummaryDto>.Fail("User not found.");
 
-        var player = await _db.PlayerProfiles.AsNoTracking().FirstOrDefaultAsync(p => p.UserId == userId);
+        var player = await _playerService.GetPlayerByUserIdAsync(userId);
         var organizer = await _db.OrganizerProfiles.AsNoTracking().FirstOrDefaultAsync(o => o.UserId == userId);
 
         return ApiResponse<UserProfileSummaryDto>.Ok(new UserProfileSummaryDto
         {
             User = user.ToDto(await UserRoleResolver.ResolveAsync(_db, user)),
-            PlayerProfile = player?.ToDto(user.FullName),
+            PlayerProfile = player.Success ? player.Data : null,
             OrganizerProfile = organizer?.ToDto(user.FullName),
             FollowingCount = await _db.UserFavorites.CountAsync(f => f.UserId == userId),
             UnreadNotificationCount = await _db.Notifications.CountAsync(n => n.UserId == userId && !n.IsRead)

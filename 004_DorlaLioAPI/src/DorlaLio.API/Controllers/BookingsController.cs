@@ -54,12 +54,12 @@ public class BookingsController : ControllerBase
     [HttpPost("for-user")]
     [Authorize(Roles = "CourtStaff,Admin")]
     public async Task<IActionResult> CreateForUser([FromBody] AdminCreateBookingRequest request)
-        => (await _bookingService.CreateBookingForUserAsync(request, User.GetUserId(), User.GetUserRole())).ToActionResult(this);
+        => (await _bookingService.CreateBookingForUserAsync(request, User.GetUserId(), User.GetCourtStaffRole())).ToActionResult(this);
 
     [HttpGet("bookable-users")]
     [Authorize(Roles = "CourtStaff,Admin")]
     public async Task<IActionResult> GetBookableUsers()
-        => (await _bookingService.GetBookableUsersAsync(User.GetUserId(), User.GetUserRole())).ToActionResult(this);
+        => (await _bookingService.GetBookableUsersAsync(User.GetUserId(), User.GetCourtStaffRole())).ToActionResult(this);
 
     [HttpGet("mine")]
     public async Task<IActionResult> GetMine()
@@ -67,12 +67,12 @@ public class BookingsController : ControllerBase
 
     [HttpPatch("{id:guid}/status")]
     public async Task<IActionResult> UpdateStatus(Guid id, [FromBody] UpdateBookingStatusRequest request)
-        => (await _bookingService.UpdateBookingStatusAsync(id, request, User.GetUserId(), User.GetUserRole())).ToActionResult(this);
+        => (await _bookingService.UpdateBookingStatusAsync(id, request, User.GetUserId(), User.GetCourtStaffRole())).ToActionResult(this);
 
     [HttpGet("courts/{courtId:guid}/schedule")]
     [Authorize(Roles = "CourtStaff,Admin")]
     public async Task<IActionResult> GetSchedule(Guid courtId, [FromQuery] DateOnly date)
-        => (await _bookingService.GetCourtDayScheduleAsync(courtId, date, User.GetUserId(), User.GetUserRole())).ToActionResult(this);
+        => (await _bookingService.GetCourtDayScheduleAsync(courtId, date, User.GetUserId(), User.GetCourtStaffRole())).ToActionResult(this);
 
     [HttpGet("staff-courts")]
     [Authorize(Roles = "CourtStaff,Admin")]

@@ -24,6 +24,10 @@ public static class ControllerExtensions
 
     public static string GetUserRole(this ClaimsPrincipal user)
         => UserRoleResolver.PickPrimary(user.FindAll(ClaimTypes.Role).Select(c => c.Value).ToList());
+
+    // A player approved as court staff keeps Player as primary role; the booking service checks for "CourtStaff".
+    public static string GetCourtStaffRole(this ClaimsPrincipal user)
+        => !user.IsInRole("Admin") && user.IsInRole("CourtStaff") ? "CourtStaff" : user.GetUserRole();
 }
 
 public static class RequestClientInfo

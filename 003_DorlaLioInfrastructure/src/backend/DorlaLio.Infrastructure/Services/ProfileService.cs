@@ -9,10 +9,12 @@ public partial class ProfileService : IProfileService
 {
     private readonly AppDbContext _db;
     private readonly UserManager<ApplicationUser> _userManager;
+    private readonly IPlayerService _playerService;
 
-    public ProfileService(AppDbContext db, UserManager<ApplicationUser> userManager)
+    public ProfileService(AppDbContext db, UserManager<ApplicationUser> userManager, IPlayerService playerService)
     {
         _db = db;
         _userManager = userManager;
+        _playerService = playerService;
     }
 }
