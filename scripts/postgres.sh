@@ -16,3 +16,5 @@ psql_admin "SELECT 1 FROM pg_roles WHERE rolname='dorlalio'" | grep -q 1 \
   || psql_admin "CREATE ROLE dorlalio LOGIN CREATEDB PASSWORD 'dorlalio'"
 psql_admin "SELECT 1 FROM pg_database WHERE datname='dorlalio'" | grep -q 1 \
   || psql_admin "CREATE DATABASE dorlalio OWNER dorlalio"
+# The tests drop their databases WITH (FORCE), which must also end an autovacuum worker there.
+psql_admin "GRANT pg_signal_backend TO dorlalio" >/dev/null 2>&1
