@@ -311,6 +311,27 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
     }
 
     [Fact]
+    public async Task GenerateDraw_AgainWithoutAPlayer_DropsTheirSubscription()
+    {
+        var cup = await NewCup();
+        var entrants = new List<Guid>();
+        for (var i = 1; i <= 3; i++)
+        {
+            var (_, profileId, token) = await Register($"Entrant{i}");
+            entrants.Add(profileId);
+            await _client.Send(HttpMethod.Post, $"/api/tournaments/{cup.Id}/subscribe", token, new { entries = new[] { new { competitionCategory = Singles } } });
+        }
+        await Knockout(cup, entrants);
+
+        var again = await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
+            new { type = "Knockout", eventId = cup.Singles, replaceExisting = true, players = DrawPlayers(entrants.Take(2)) });
+
+        Assert.Equal(HttpStatusCode.OK, again.StatusCode);
+        var subscribers = await Data(await _client.GetAsync($"/api/tournaments/{cup.Id}/subscribers"));
+        Assert.Equal(["Entrant1", "Entrant2"], subscribers.EnumerateArray().Select(x => x.GetProperty("fullNameAr").GetString()));
+    }
+
+    [Fact]
     public async Task EnrollDrawPlayers_SubscribesPlayersGuestsAndPartners_DoublesDrawShowsTeams_RefusesMissingEventAndHalfTeam()
     {
         var cup = await NewCup();
@@ -372,6 +393,37 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         Assert.Equal([(1, b)], Seats(At(draw, 1, 0)));
         Assert.Equal([(1, a)], Seats(At(draw, 1, 3)));
         Assert.Equal("أول مجموعة 1", At(draw, 1, 0).GetProperty("side1Label").GetString());
+    }
+
+    [Fact]
+    public async Task KnockoutFromGroups_ThreeWayTieGoesToGameDifference_AndClearingAGroupResultKeepsTheBracket()
+    {
+        var cup = await NewCup();
+        var p = await Players(4);
+        var (a, b, c, d) = (p[0], p[1], p[2], p[3]);
+        var groups = (await Data(await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
+            new { type = "RoundRobin", eventId = cup.Singles, players = DrawPlayers(p) }))).EnumerateArray()
+            .Where(m => m.GetProperty("drawStage").GetString() == "group").ToList();
+        await _client.Send(HttpMethod.Put, $"/api/matches/tournaments/{cup.Id}/events/{cup.Singles}/order-of-play", cup.Token,
+            new { preset = "custom", slots = new[] { new { bracketRound = 1, slotIndex = 0, time = "10:00", courtNumber = 1 } } });
+        // A, B and C beat each other in a circle and all beat D; A has the best game difference, then C.
+        var results = new Dictionary<(Guid, Guid), (Guid Winner, int Games, int Lost)>
+        {
+            [(a, b)] = (a, 6, 0), [(b, c)] = (b, 6, 4), [(a, c)] = (c, 6, 4),
+            [(a, d)] = (a, 6, 4), [(b, d)] = (b, 6, 4), [(c, d)] = (c, 6, 4),
+        };
+        foreach (var match in groups)
+        {
+            var seats = Seats(match);
+            var (winner, games, lost) = results.TryGetValue((seats[0].Player, seats[1].Player), out var r) ? r : results[(seats[1].Player, seats[0].Player)];
+            await Result(cup.Token, Id(match), winner, winner == seats[0].Player ? $"{games}-{lost}" : $"{lost}-{games}");
+        }
+
+        var built = await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw/knockout-from-groups?eventId={cup.Singles}", cup.Token);
+        await _client.Send(HttpMethod.Delete, $"/api/matches/{Id(groups[0])}/result", cup.Token);
+
+        Assert.Equal([(1, a), (2, c)], Seats(At((await Data(built)).EnumerateArray().ToArray(), 1, 0)));
+        Assert.Equal([(1, a), (2, c)], Seats(At(await Draw(cup, cup.Singles), 1, 0)));
     }
 
     [Fact]
@@ -498,5 +550,10 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         Assert.Equal("W/O", data.GetProperty("result").GetProperty("score").GetString());
         Assert.Equal(p[4], data.GetProperty("result").GetProperty("winnerPlayerProfileId").GetGuid());
         Assert.Equal([(1, p[0]), (2, p[4])], Seats(At(await Draw(cup, cup.Singles), 2, 0)));
+
+        // A walkover whose next match was deleted goes into the new match made for it.
+        await _client.Send(HttpMethod.Delete, $"/api/matches/{Id(At(await Draw(cup, cup.Singles), 2, 1))}", cup.Token);
+        await _client.Send(HttpMethod.Post, $"/api/matches/{Id(At(await Draw(cup, cup.Singles), 1, 3))}/availability", cup.Token, new { playerProfileId = p[5], availability = "NoShow" });
+        Assert.Equal([(2, p[2])], Seats(At(await Draw(cup, cup.Singles), 2, 1)));
     }
 }

@@ -196,6 +196,8 @@ public partial class MatchService : IMatchService
             await TryAutoBuildKnockoutFromGroupsAsync(tournamentId, eventId);
 
         var (applied, applyMsg) = await TryApplyOrderOfPlayAsync(tournamentId, eventId, force: true);
+        if (!applied && applyMsg != null)
+            return ApiResponse<KnockoutOrderOfPlayDto>.Fail(applyMsg);
         var msg = applied && !string.IsNullOrWhiteSpace(applyMsg)
             ? "تم حفظ Order of Play. " + applyMsg
             : "تم حفظ مواعيد Order of Play.";
@@ -255,6 +257,7 @@ public partial class MatchService : IMatchService
             .Include(m => m.Players)
             .Where(m => m.TournamentId == tournamentId && m.EventId == eventId && m.DrawStage == "team_participation")
             .ToDictionaryAsync(m => m.Id);
+        var labeled = new HashSet<Guid>();
 
         for (var ri = 0; ri < rounds.Count; ri++)
         {
@@ -297,6 +300,7 @@ public partial class MatchService : IMatchService
                         side2Display: "Bye",
                         side1Guest: label,
                         side2Guest: "Bye");
+                    labeled.Add(team.ParentId);
                     continue;
                 }
 
@@ -333,6 +337,7 @@ public partial class MatchService : IMatchService
                         side2Display: $"{TeamName(match, MatchSide.Two)} (ج{br}-{col + 1})",
                         side1Guest: $"ف1 ج{br}",
                         side2Guest: $"ف2 ج{br}");
+                    labeled.Add(team.ParentId);
                 }
             }
         }
@@ -340,7 +345,7 @@ public partial class MatchService : IMatchService
         foreach (var t in byTeam)
         {
             var parent = parents.GetValueOrDefault(t.Key);
-            if (parent == null) continue;
+            if (parent == null || labeled.Contains(t.Key)) continue;
             await SetTeamLabelsAsync(
                 t.Key,
                 side1Display: TeamName(parent, MatchSide.One),

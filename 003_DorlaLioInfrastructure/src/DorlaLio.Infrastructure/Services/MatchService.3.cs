@@ -164,6 +164,8 @@ public partial class MatchService : IMatchService
         {
             _db.MatchResults.Remove(match.Result);
             match.Result = null;
+            foreach (var prediction in await _db.Predictions.Where(p => p.MatchId == id).ToListAsync())
+                prediction.PointsEarned = null;
         }
 
         // Back to a fresh round: players who were marked out come back.

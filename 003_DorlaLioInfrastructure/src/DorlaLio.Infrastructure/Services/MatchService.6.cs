@@ -26,10 +26,10 @@ public partial class MatchService : IMatchService
         {
             subs = subs.Where(s => s.CompetitionCategory == category).ToList();
         }
-        // First, point the partner of every FROM subscription to TO's PlayerProfileId.
-        foreach (var s in subs.Where(s => s.UserId == fromUser))
+        // First, point every subscription partnered with FROM (other than TO's own) to TO's PlayerProfileId.
+        foreach (var s in subs.Where(s => s.PartnerPlayerProfileId == fromId && s.UserId != toUser))
         {
-            s.PartnerPlayerProfileId = toId; // Ensure FROM's partner is TO's profile
+            s.PartnerPlayerProfileId = toId; // FROM's partners now partner TO
         }
 
         // Then, consolidate or remove the duplicate subscription

@@ -27,6 +27,15 @@ public partial class MatchService : IMatchService
         if (t == null) return ApiResponse<IEnumerable<MatchDto>>.Fail("Tournament not found.");
         var isFinals = string.Equals(request.Type, "Finals", StringComparison.OrdinalIgnoreCase);
         var eventId = request.EventId;
+        var previousEventId = eventId ?? t.ActiveEventId;
+        var previousProfileIds = previousEventId != null
+            ? await _db.Matches
+                .Where(m => m.TournamentId == tournamentId && m.EventId == previousEventId)
+                .SelectMany(m => m.Players)
+                .Select(mp => mp.PlayerProfileId)
+                .Distinct()
+                .ToListAsync()
+            : new List<Guid>();
 
         if (eventId.HasValue && eventId != Guid.Empty && await OrganizerDataReset.ShouldResetBeforeDrawAsync(_db, eventId.Value, isFinals, request.ScheduleAllStages))
         {
@@ -143,15 +152,6 @@ public partial class MatchService : IMatchService
                 request.ByeMode = recipe.ByeMode;
             }
         }
-        var previousProfileIds = eventId != null
-            ? await _db.Matches
-                .Where(m => m.TournamentId == tournamentId && m.EventId == eventId)
-                .SelectMany(m => m.Players)
-                .Select(mp => mp.PlayerProfileId)
-                .Distinct()
-                .ToListAsync()
-            : new List<Guid>();
-
         var (newMatches, drawWarning) = isFinals
             ? await FinalsDrawGenerator.BuildForTournamentAsync(_db, t, request.Type, request.Players ?? new(), request.ShuffleSeed)
             : await BracketGenerator.BuildForTournamentAsync(_db, t, request.Type, request.Players ?? new(), request.ShuffleSeed, eventId, request.ScheduleAllStages, request.UseByes, request.NumberOfByes, request.ByeMode);

@@ -26,8 +26,7 @@ public partial class MatchService : IMatchService
             var nextRound = match.BracketRound + 1;
 
             var laterRound = matches.FirstOrDefault(m =>
-                m.BracketRound == nextRound && winnerId != null &&
-                m.Players.Any(p => p.PlayerProfileId == winnerId));
+                m.BracketRound == nextRound && (match.NextMatchId != null ? m.Id == match.NextMatchId : m.SlotIndex == match.SlotIndex / 2));
 
             if (laterRound != null)
             {

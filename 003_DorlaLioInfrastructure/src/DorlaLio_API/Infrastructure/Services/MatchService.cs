@@ -70,19 +70,6 @@ public partial class MatchService : IMatchService
             var koAllEmptySlots = existingKo.All(m => m.Players.All(p => p.PlayerProfileId == Guid.Empty));
             if (!replaceExisting && !koAllEmptySlots)
                 return (false, "شجرة الخروج المغلوب موجودة بالفعل.");
-            // Clear links BEFORE deleting — otherwise self-references will
-            // cause a constraint violation when EF tries to delete all rows.
-            foreach (var m in existingKo)
-            {
-                m.NextMatchId = null;
-                m.NextSide    = null;
-            }
-            await _db.SaveChangesAsync();   // persist the nulled links first
-            _db.Matches.RemoveRange(existingKo);
-            await _db.SaveChangesAsync();
-            // Clear the change tracker so the following Add() doesn't conflict
-            // with entities that are still tracked in the deleted state.
-            _db.ChangeTracker.Clear();
         }
 
         // Only groups whose matches are all completed count toward qualification
@@ -100,6 +87,23 @@ public partial class MatchService : IMatchService
         // At least two qualifying players are required unless a pairing map is saved
         if (qualifiers.Count(q => q.Item1 != Guid.Empty) < 2 && !hasPairing)
             return (false, "لا يوجد متأهلون كافون لبناء الخروج المغلوب (يلزم لاعبان على الأقل)، أو احفظ خريطة الأدوار أولًا.");
+
+        if (existingKo.Count > 0)
+        {
+            // Clear links BEFORE deleting — otherwise self-references will
+            // cause a constraint violation when EF tries to delete all rows.
+            foreach (var m in existingKo)
+            {
+                m.NextMatchId = null;
+                m.NextSide    = null;
+            }
+            await _db.SaveChangesAsync();   // persist the nulled links first
+            _db.Matches.RemoveRange(existingKo);
+            await _db.SaveChangesAsync();
+            // Clear the change tracker so the following Add() doesn't conflict
+            // with entities that are still tracked in the deleted state.
+            _db.ChangeTracker.Clear();
+        }
 
         // Determine bracket start date
         var t     = await _db.Tournaments.FirstAsync(x => x.Id == tournamentId);
@@ -306,8 +310,8 @@ public partial class MatchService : IMatchService
             // 1. Wins (descending)
             var ca = map[a]; var cb = map[b];
             int c = cb.W.CompareTo(ca.W); if (c != 0) return c;
-            // 2. Head-to-head among tied teams
-            int h2h = HeadToHeadOrder(a, b, completed);
+            // 2. Head-to-head when exactly two are tied
+            int h2h = map.Values.Count(v => v.W == ca.W) == 2 ? HeadToHeadOrder(a, b, completed) : 0;
             if (h2h != 0) return h2h;
             // 3. Game difference (descending)
             int da = ca.GW - ca.GL; int db = cb.GW - cb.GL;

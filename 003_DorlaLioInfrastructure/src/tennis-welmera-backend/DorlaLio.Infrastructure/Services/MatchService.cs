@@ -99,7 +99,8 @@ namespace DorlaLio.Infrastructure.Services
             if (nextMatchId.HasValue)
             {
                 var nid = nextMatchId.Value;
-                var nextStatus = await _db.Matches
+                var nextStatus = _db.Matches.Local.Where(m => m.Id == nid).Select(m => (MatchStatus?)m.Status).FirstOrDefault()
+                    ?? await _db.Matches
                     .AsNoTracking()
                     .Where(m => m.Id == nid)
                     .Select(m => (MatchStatus?)m.Status)
