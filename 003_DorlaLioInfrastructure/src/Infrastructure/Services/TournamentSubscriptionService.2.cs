@@ -65,6 +65,8 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
 
         if (ageCategoryId.HasValue)
             rowList = rowList.Where(r => r.AgeCategoryId == ageCategoryId.Value).ToList();
+        if (!includeGuests)
+            rowList = rowList.Where(r => !r.IsGuest).ToList();
 
         // بروفايلات المشتركين (لعرض الاسم والصورة الصحيحة)
         var userIds = rowList.Select(r => r.UserId).Distinct().ToList();
@@ -151,7 +153,7 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
                 UserId:               r.UserId,
                 FullNameAr:           fullName,
                 AvatarUrl:            avatar,
-                Country:              null,
+                Country:              prof?.Country,
                 AgeCategoryId:        r.AgeCategoryId,
                 AgeCategoryName:      r.AgeCategoryId is Guid catId ? cats.GetValueOrDefault(catId) : null,
                 DrawType:             null,

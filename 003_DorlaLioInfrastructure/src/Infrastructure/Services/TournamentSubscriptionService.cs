@@ -66,7 +66,7 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
             select new
             {
                 UserId = u.Id,
-                ProfileId = profile.Id,
+                ProfileId = (Guid?)profile.Id,
                 Country = profile.Country,
                 FullNameAr = profile.FullNameAr,
                 AvatarUrl = profile.AvatarUrl
