@@ -123,7 +123,7 @@ internal static class EntityMappers
             {
                 Id = p.Id,
                 PlayerProfileId = p.PlayerProfileId,
-                PlayerName = ResolveName(playerNames, p.PlayerProfileId) ?? p.PlayerProfile?.Country ?? string.Empty,
+                PlayerName = ResolveName(playerNames, p.PlayerProfileId) ?? p.PlayerProfile?.FullNameEn ?? p.PlayerProfile?.FullNameAr ?? string.Empty,
                 Country = p.PlayerProfile?.Country ?? string.Empty,
                 Seed = p.Seed,
                 Side = p.Side,
@@ -164,7 +164,7 @@ internal static class EntityMappers
         Id = result.Id,
         WinnerPlayerProfileId = result.WinnerPlayerProfileId,
         WinnerName = result.WinnerPlayerProfileId is { } winnerId
-            ? ResolveName(playerNames, winnerId) ?? result.WinnerPlayerProfile?.Country
+            ? ResolveName(playerNames, winnerId) ?? result.WinnerPlayerProfile?.FullNameEn ?? result.WinnerPlayerProfile?.FullNameAr
             : null,
         Score = result.Score,
         SetsWonSide1 = result.SetsWonSide1,
@@ -214,7 +214,7 @@ internal static class EntityMappers
         TournamentName = prediction.Tournament?.Name ?? string.Empty,
         Category = prediction.Category,
         PredictedWinnerPlayerProfileId = prediction.PredictedWinnerPlayerProfileId,
-        PredictedWinnerName = predictedWinnerName ?? prediction.PredictedWinnerPlayerProfile?.Country ?? string.Empty,
+        PredictedWinnerName = predictedWinnerName ?? prediction.PredictedWinnerPlayerProfile?.FullNameEn ?? prediction.PredictedWinnerPlayerProfile?.FullNameAr ?? string.Empty,
         PredictedEntryId = prediction.PredictedEntryId,
         PredictedTeamName = teamName ?? prediction.PredictedEntry?.TeamName ?? string.Empty,
         CreatedAt = prediction.CreatedAt,
