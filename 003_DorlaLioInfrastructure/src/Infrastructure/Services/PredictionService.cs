@@ -379,7 +379,7 @@ public class PredictionService : IPredictionService
         }
         if (categories.Count == 0)
             return ApiResponse<ExternalPredictionCreatedDto>.Fail("اختَر فئة واحدة على الأقل.");
-        if (categories.Any(c => c.IndexOfAny(['+', ',', '،', '|']) >= 0))
+        if (categories.Any(c => c.IndexOfAny(['+', ',', '،', '|', '/']) >= 0))
             return ApiResponse<ExternalPredictionCreatedDto>.Fail("كل فئة تُكتب لوحدها — مثال: فردي رجال.");
 
         // حماية من تركيبة غير منطقية: لا يجوز خليط فردي + زوجي معاً.

@@ -39,7 +39,7 @@ public class ShareController : ControllerBase
         }
 
         var t = res.Data;
-        var isAr = lang != "en";
+        var isAr = !string.Equals(lang, "en", StringComparison.OrdinalIgnoreCase);
         var name = string.IsNullOrWhiteSpace(t.Name) ? "ECLIPSE Tennis Platform" : t.Name.Trim();
 
         var description = BuildDescription(t.Description, t.Location, t.StartDate, t.EndDate, lang);
@@ -131,7 +131,7 @@ public class ShareController : ControllerBase
         var culture = ar ? CultureInfo.GetCultureInfo("ar-EG") : CultureInfo.GetCultureInfo("en-GB");
         var fmt = ar ? "d MMMM yyyy" : "d MMM yyyy";
         var s = start.ToString(fmt, culture);
-        if (end == default || end.Date == start.Date) return s;
+        if (end == default || end.Date == start.Date) return ar ? ToEasternDigits(s) : s;
         var e = end.ToString(fmt, culture);
         if (!ar) return s + " – " + e;
         return ToEasternDigits(s) + " – " + ToEasternDigits(e);

@@ -332,7 +332,7 @@ public class ProductService : IProductService
         if (request.SalePrice is < 0) return "Sale price cannot be negative.";
         if (request.DiscountPercent is < 0 or > 100) return "Discount percent must be between 0 and 100.";
         if (request.Stock < 0) return "Stock cannot be negative.";
-        if (!AllowedCategories.Contains(NormalizeCategory(request.Category))) return "Invalid product category.";
+        if (!string.IsNullOrWhiteSpace(request.Category) && !AllowedCategories.Contains(request.Category.Trim())) return "Invalid product category.";
         return null;
     }
 
