@@ -117,12 +117,14 @@ public class BookingTests : IClassFixture<DorlaLioFactory>
         var after = await Book(second, court, 12, 13);
         await _client.Send(HttpMethod.Patch, Bk + $"{id}/status", first, new { status = (int)BookingStatus.Cancelled });
         var freed = await Book(second, court, 10, 11);
+        var revived = await _client.Send(HttpMethod.Patch, Bk + $"{id}/status", admin, new { status = (int)BookingStatus.Pending });
 
         Assert.Equal(HttpStatusCode.BadRequest, over.StatusCode);
         Assert.Equal("Court is not available for the selected time.", Message(await Body(over)));
         Assert.Equal(HttpStatusCode.BadRequest, inside.StatusCode);
         Assert.Equal(HttpStatusCode.OK, after.StatusCode);
         Assert.Equal(HttpStatusCode.OK, freed.StatusCode);
+        Assert.Equal("Court is not available for the selected time.", Message(await Body(revived)));
     }
 
     [Fact]

@@ -333,6 +333,16 @@ public class BookingService : IBookingService
             }
         }
 
+        if (booking.Status == BookingStatus.Cancelled && request.Status != BookingStatus.Cancelled
+            && await _db.Bookings.AnyAsync(b =>
+                b.CourtId == booking.CourtId &&
+                b.Status != BookingStatus.Cancelled &&
+                b.StartTime < booking.EndTime &&
+                b.EndTime > booking.StartTime))
+        {
+            return ApiResponse<BookingDto>.Fail("Court is not available for the selected time.");
+        }
+
         booking.Status = request.Status;
         await _db.SaveChangesAsync();
 
