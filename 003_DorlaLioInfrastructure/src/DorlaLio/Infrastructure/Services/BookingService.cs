@@ -406,7 +406,7 @@ public class BookingService : IBookingService
             Date = date,
             OpenHour = open,
             CloseHour = close,
-            SlotMinutes = court.SlotMinutes >= 15 ? court.SlotMinutes : 60,
+            SlotMinutes = court.SlotMinutes is >= 15 and <= 240 ? court.SlotMinutes : 60,
             Slots = slots,
             Bookings = bookingDtos
         });
