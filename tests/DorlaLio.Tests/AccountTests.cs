@@ -194,5 +194,8 @@ public class AccountTests : IClassFixture<DorlaLioFactory>
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
         Assert.Equal(HttpStatusCode.OK, right.StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await _client.Login("changer@example.com", "secret2")).StatusCode);
+        for (var i = 0; i < 5; i++)
+            await _client.Login("changer@example.com", "wrong");
+        Assert.Equal(HttpStatusCode.BadRequest, (await _client.Login("changer@example.com", "secret2")).StatusCode);
     }
 }

@@ -79,8 +79,15 @@ public class AuthService : IAuthService
     public async Task<ApiResponse<AuthResponse>> LoginAsync(LoginRequest request, string? ipAddress = null, string? userAgent = null)
     {
         var user = await FindByEmailOrPhoneAsync((request.Email ?? string.Empty).Trim());
+        if (user != null && await _userManager.IsLockedOutAsync(user))
+            return ApiResponse<AuthResponse>.Fail("Too many failed sign-in attempts. Try again later.");
         if (user == null || !await _userManager.CheckPasswordAsync(user, request.Password ?? string.Empty))
+        {
+            if (user != null)
+                await _userManager.AccessFailedAsync(user);
             return ApiResponse<AuthResponse>.Fail("Invalid email or password.");
+        }
+        await _userManager.ResetAccessFailedCountAsync(user);
         if (user.PendingApproval)
             return ApiResponse<AuthResponse>.Fail("Your account is awaiting admin approval.");
         if (!user.IsActive)
