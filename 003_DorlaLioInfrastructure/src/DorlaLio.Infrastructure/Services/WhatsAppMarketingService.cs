@@ -315,6 +315,7 @@ public class WhatsAppMarketingService : IWhatsAppMarketingService
 
         // No password is stored in plain text, so a new temporary one is set and sent.
         var password = Convert.ToHexString(RandomNumberGenerator.GetBytes(5)).ToLowerInvariant();
+        var previousHash = user.PasswordHash;
         var reset = await _userManager.ResetPasswordAsync(user, await _userManager.GeneratePasswordResetTokenAsync(user), password);
         if (!reset.Succeeded)
             return ApiResponse<bool>.Fail("Could not set a temporary password.", reset.Errors.Select(e => e.Description));
@@ -343,6 +344,8 @@ public class WhatsAppMarketingService : IWhatsAppMarketingService
             }
         }
 
+        if (!sent)
+            user.PasswordHash = previousHash; // nothing reached the user, so the old password stays
         await _db.SaveChangesAsync(cancellationToken);
         return sent ? ApiResponse<bool>.Ok(true, "Login credentials sent.") : ApiResponse<bool>.Fail("Login credentials could not be sent.");
     }
