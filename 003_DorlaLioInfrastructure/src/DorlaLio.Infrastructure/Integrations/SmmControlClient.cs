@@ -150,6 +150,11 @@ public class SmmControlClient : ISmmControlClient
         }
 
         var normalized = message.ToLowerInvariant();
+        if (normalized.Contains("disconnected") || normalized.Contains("not connected") || normalized.Contains("غير متصل"))
+        {
+            return false;
+        }
+
         return normalized.Contains("logged")
             || normalized.Contains("connected")
             || normalized.Contains("already")
