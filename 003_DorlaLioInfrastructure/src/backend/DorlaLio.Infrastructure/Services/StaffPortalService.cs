@@ -81,7 +81,7 @@ public class StaffPortalService : IStaffPortalService
             User = user.ToDto(),
             CompanyName = profile?.CompanyName,
             AssignedTournaments = assignments.Count,
-            ApprovedTournaments = assignments.Count(a => a.IsApproved) + ownedIds.Count,
+            ApprovedTournaments = allTournamentIds.Count,
             UpcomingMatches = upcomingMatches,
             TournamentNames = tournamentNames
         });
