@@ -333,6 +333,16 @@ public class BookingService : IBookingService
             }
         }
 
+        if (booking.Status == BookingStatus.Cancelled && request.Status != BookingStatus.Cancelled
+            && await _db.Bookings.AnyAsync(b =>
+                b.CourtId == booking.CourtId &&
+                b.Status != BookingStatus.Cancelled &&
+                b.StartTime < booking.EndTime &&
+                b.EndTime > booking.StartTime))
+        {
+            return ApiResponse<BookingDto>.Fail("Court is not available for the selected time.");
+        }
+
         booking.Status = request.Status;
         await _db.SaveChangesAsync();
 
@@ -396,7 +406,7 @@ public class BookingService : IBookingService
             Date = date,
             OpenHour = open,
             CloseHour = close,
-            SlotMinutes = court.SlotMinutes >= 15 ? court.SlotMinutes : 60,
+            SlotMinutes = court.SlotMinutes is >= 15 and <= 240 ? court.SlotMinutes : 60,
             Slots = slots,
             Bookings = bookingDtos
         });
