@@ -77,7 +77,8 @@ public class ContentTests : IClassFixture<DorlaLioFactory>
         await OkData(HttpMethod.Patch, $"/api/news/{first}/featured", admin, true);
         var featured = await OkData(HttpMethod.Patch, $"/api/news/{second}/featured", admin, true);
         var featureDraft = await _client.Send(HttpMethod.Patch, $"/api/news/{draft}/featured", admin, true);
-        var updated = await OkData(HttpMethod.Put, $"/api/news/{draft}", admin, new { title = "Draft Out", isPublished = true });
+        var moveTo = (await OkData(HttpMethod.Post, "/api/news/categories", admin, new { name = "Club News" })).GetProperty("id").GetGuid();
+        var updated = await OkData(HttpMethod.Put, $"/api/news/{draft}", admin, new { title = "Draft Out", isPublished = true, categoryId = moveTo });
         var unknownCategory = await _client.Send(HttpMethod.Put, $"/api/news/{first}", admin, new { title = "x", categoryId = UnknownId });
         await OkData(HttpMethod.Delete, $"/api/news/{second}", admin);
         var deleteAgain = await _client.Send(HttpMethod.Delete, $"/api/news/{second}", admin);
@@ -86,6 +87,7 @@ public class ContentTests : IClassFixture<DorlaLioFactory>
         Assert.False((await OkData(HttpMethod.Get, $"/api/news/{first}", null)).GetProperty("isFeatured").GetBoolean());
         Assert.Equal("Only published articles can be featured.", (await Body(featureDraft)).GetProperty("message").GetString());
         Assert.True(updated.GetProperty("isPublished").GetBoolean());
+        Assert.Equal("Club News", updated.GetProperty("categoryName").GetString());
         Assert.Equal("Draft Out", (await OkData(HttpMethod.Get, $"/api/news/{draft}", null)).GetProperty("title").GetString());
         Assert.Equal("Category not found.", (await Body(unknownCategory)).GetProperty("message").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await _client.Send(HttpMethod.Get, $"/api/news/{second}", null)).StatusCode);

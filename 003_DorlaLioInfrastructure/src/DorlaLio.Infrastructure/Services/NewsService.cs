@@ -207,6 +207,7 @@ public class NewsService : INewsService
         await _translator.TranslateNewsArticleAsync(article);
 
         await _db.SaveChangesAsync();
+        await _db.Entry(article).Reference(a => a.Category).LoadAsync();
         return ApiResponse<NewsArticleDto>.Ok(article.ToDto(), "Article updated.");
     }
 
