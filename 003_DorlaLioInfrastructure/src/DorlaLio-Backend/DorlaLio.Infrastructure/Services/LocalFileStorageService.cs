@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using DorlaLio.Application.Common;
@@ -153,11 +154,9 @@ public class LocalFileStorageService : IFileStorageService
         if (!fullPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase) || !File.Exists(fullPath))
             return Task.FromResult<(Stream, string)?>(null);
 
-        var contentType = path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png"
-            : path.EndsWith(".webp", StringComparison.OrdinalIgnoreCase) ? "image/webp"
-            : path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase) ? "image/gif"
-            : path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? "application/pdf"
-            : "image/jpeg";
+        var contentType = new FileExtensionContentTypeProvider().TryGetContentType(path, out var knownType)
+            ? knownType
+            : "application/octet-stream";
 
         Stream stream = File.OpenRead(fullPath);
         return Task.FromResult<(Stream, string)?>((stream, contentType));
