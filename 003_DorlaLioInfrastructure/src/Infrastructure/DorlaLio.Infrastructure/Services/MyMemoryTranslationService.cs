@@ -77,7 +77,7 @@ public class MyMemoryTranslationService : IContentTranslationService
                 $"https://translate.googleapis.com/translate_a/single?client=gtx&sl=ar&tl=en&dt=t&q={Uri.EscapeDataString(text)}";
             await using var stream = await _http.GetStreamAsync(url, cancellationToken);
             using var json = await System.Text.Json.JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
-            return json.RootElement[0][0][0].GetString()?.Trim();
+            return string.Concat(json.RootElement[0].EnumerateArray().Select(segment => segment[0].GetString())).Trim();
         }
         catch (Exception ex)
         {
