@@ -54,15 +54,25 @@ public class FilesResource
             _fileId = fileId;
         }
 
+        public bool? SupportsAllDrives { get; set; }
+
         public Task<File> ExecuteAsync(CancellationToken cancellationToken) =>
             Task.FromResult(_store.Load(_fileId).File);
 
+        // Like the real downloader, a failure is reported in the returned progress, not thrown.
         public async Task<IDownloadProgress> DownloadAsync(Stream stream, CancellationToken cancellationToken)
         {
-            _store.Load(_fileId);
-            await using var content = System.IO.File.OpenRead(_store.ContentPath(_fileId));
-            await content.CopyToAsync(stream, cancellationToken);
-            return new DownloadProgress(content.Length);
+            try
+            {
+                _store.Load(_fileId);
+                await using var content = System.IO.File.OpenRead(_store.ContentPath(_fileId));
+                await content.CopyToAsync(stream, cancellationToken);
+                return new DownloadProgress(DownloadStatus.Completed, content.Length, null);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                return new DownloadProgress(DownloadStatus.Failed, 0, ex);
+            }
         }
     }
 
@@ -116,11 +126,7 @@ public class FilesResource
 
     private sealed record UploadProgress(UploadStatus Status, long BytesSent, Exception? Exception) : IUploadProgress;
 
-    private sealed record DownloadProgress(long BytesDownloaded) : IDownloadProgress
-    {
-        public DownloadStatus Status => DownloadStatus.Completed;
-        public Exception? Exception => null;
-    }
+    private sealed record DownloadProgress(DownloadStatus Status, long BytesDownloaded, Exception? Exception) : IDownloadProgress;
 }
 
 public class PermissionsResource

@@ -55,7 +55,7 @@ public class StorageTests : IClassFixture<DriveFactory>
         return new MultipartFormDataContent { { png, "file", name } };
     }
 
-    private async Task AssertDriveHolds(HttpResponseMessage uploaded)
+    private async Task<string> AssertDriveHolds(HttpResponseMessage uploaded)
     {
         Assert.Equal(HttpStatusCode.OK, uploaded.StatusCode);
         var url = (await uploaded.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").GetProperty("url").GetString()!;
@@ -66,6 +66,7 @@ public class StorageTests : IClassFixture<DriveFactory>
         Assert.Equal("image/png", held.Value.ContentType);
         Assert.Equal(Png, ((MemoryStream)held.Value.Stream).ToArray());
         Assert.True(_factory.WithDb(db => db.MediaAssets.Any(a => a.Url == url)));
+        return url;
     }
 
     [Fact]
@@ -97,7 +98,13 @@ public class StorageTests : IClassFixture<DriveFactory>
         var refused = await _client.PostAsync("/api/auth/upload-avatar",
             new MultipartFormDataContent { { new StringContent("hello"), "file", "notes.txt" } });
 
-        await AssertDriveHolds(uploaded);
+        var url = await AssertDriveHolds(uploaded);
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+
+        // A download that fails (here the stored content is gone) is no file, not an empty one.
+        var stubDir = Environment.GetEnvironmentVariable("GOOGLE_DRIVE_STUB_DIR");
+        File.Delete(Path.Combine(string.IsNullOrWhiteSpace(stubDir) ? Path.Combine(Path.GetTempPath(), "google-drive-stub") : stubDir, url.Split('/')[^1]));
+        using var scope = _factory.Services.CreateScope();
+        Assert.Null(await scope.ServiceProvider.GetRequiredService<IFileStorageService>().OpenReadAsync(url));
     }
 }

@@ -92,10 +92,18 @@ public class GoogleDriveFileStorageService : IFileStorageService
 
         try
         {
-            var metadata = await _drive.Value.Files.Get(fileId).ExecuteAsync(cancellationToken);
+            var metadataRequest = _drive.Value.Files.Get(fileId);
+            metadataRequest.SupportsAllDrives = true;
+            var metadata = await metadataRequest.ExecuteAsync(cancellationToken);
             var download = _drive.Value.Files.Get(fileId);
+            download.SupportsAllDrives = true;
             var memory = new MemoryStream();
-            await download.DownloadAsync(memory, cancellationToken);
+            var progress = await download.DownloadAsync(memory, cancellationToken);
+            if (progress.Status != Google.Apis.Download.DownloadStatus.Completed)
+            {
+                _logger.LogWarning(progress.Exception, "Failed to download Drive file {FileId}", fileId);
+                return null;
+            }
             memory.Position = 0;
             var contentType = string.IsNullOrWhiteSpace(metadata.MimeType)
                 ? "application/octet-stream"
