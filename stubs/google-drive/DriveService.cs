@@ -41,6 +41,8 @@ public class FilesResource
 
     public GetRequest Get(string fileId) => new(_store, fileId);
 
+    public DeleteRequest Delete(string fileId) => new(_store, fileId);
+
     public CreateMediaUpload Create(File body, Stream stream, string contentType) => new(_store, body, stream, contentType);
 
     public class GetRequest
@@ -73,6 +75,26 @@ public class FilesResource
             {
                 return new DownloadProgress(DownloadStatus.Failed, 0, ex);
             }
+        }
+    }
+
+    public class DeleteRequest
+    {
+        private readonly LocalDriveStore _store;
+        private readonly string _fileId;
+
+        internal DeleteRequest(LocalDriveStore store, string fileId)
+        {
+            _store = store;
+            _fileId = fileId;
+        }
+
+        public bool? SupportsAllDrives { get; set; }
+
+        public Task<string> ExecuteAsync()
+        {
+            _store.Delete(_fileId);
+            return Task.FromResult(string.Empty);
         }
     }
 
@@ -186,4 +208,11 @@ internal sealed class LocalDriveStore(string root)
 
     public void Save(StoredFile stored) =>
         System.IO.File.WriteAllText(MetadataPath(stored.File.Id), JsonSerializer.Serialize(stored));
+
+    public void Delete(string fileId)
+    {
+        Load(fileId);
+        System.IO.File.Delete(ContentPath(fileId));
+        System.IO.File.Delete(MetadataPath(fileId));
+    }
 }

@@ -149,6 +149,7 @@ public class GoogleDriveFileStorageService : IFileStorageService
         var ext = Path.GetExtension(file.FileName).ToLowerInvariant();
         var driveFileName = $"{DateTime.UtcNow:yyyy}/{DateTime.UtcNow:MM}/{Guid.NewGuid():N}{ext}";
         var contentType = string.IsNullOrWhiteSpace(file.ContentType) ? "application/octet-stream" : file.ContentType;
+        string? uploadedId = null;
 
         try
         {
@@ -172,6 +173,7 @@ public class GoogleDriveFileStorageService : IFileStorageService
             }
 
             var driveFile = createRequest.ResponseBody;
+            uploadedId = driveFile.Id;
             await MakeAnyoneWithLinkReaderAsync(driveFile.Id);
 
             var publicUrl = BuildPublicUrl(driveFile.Id, isImage, kind);
@@ -202,6 +204,19 @@ public class GoogleDriveFileStorageService : IFileStorageService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Google Drive upload error");
+            if (uploadedId is not null)
+            {
+                try
+                {
+                    var delete = _drive.Value.Files.Delete(uploadedId);
+                    delete.SupportsAllDrives = true;
+                    await delete.ExecuteAsync();
+                }
+                catch (Exception cleanupEx)
+                {
+                    _logger.LogWarning(cleanupEx, "Failed to remove Drive file {FileId} after a failed upload", uploadedId);
+                }
+            }
             return ApiResponse<FileUploadResultDto>.Fail(
                 "Google Drive upload failed. Confirm the folder is shared with the service account as Editor.");
         }
