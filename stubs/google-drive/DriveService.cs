@@ -41,6 +41,8 @@ public class FilesResource
 
     public GetRequest Get(string fileId) => new(_store, fileId);
 
+    public DeleteRequest Delete(string fileId) => new(_store, fileId);
+
     public CreateMediaUpload Create(File body, Stream stream, string contentType) => new(_store, body, stream, contentType);
 
     public class GetRequest
@@ -54,15 +56,45 @@ public class FilesResource
             _fileId = fileId;
         }
 
+        public bool? SupportsAllDrives { get; set; }
+
         public Task<File> ExecuteAsync(CancellationToken cancellationToken) =>
             Task.FromResult(_store.Load(_fileId).File);
 
+        // Like the real downloader, a failure is reported in the returned progress, not thrown.
         public async Task<IDownloadProgress> DownloadAsync(Stream stream, CancellationToken cancellationToken)
         {
-            _store.Load(_fileId);
-            await using var content = System.IO.File.OpenRead(_store.ContentPath(_fileId));
-            await content.CopyToAsync(stream, cancellationToken);
-            return new DownloadProgress(content.Length);
+            try
+            {
+                _store.Load(_fileId);
+                await using var content = System.IO.File.OpenRead(_store.ContentPath(_fileId));
+                await content.CopyToAsync(stream, cancellationToken);
+                return new DownloadProgress(DownloadStatus.Completed, content.Length, null);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                return new DownloadProgress(DownloadStatus.Failed, 0, ex);
+            }
+        }
+    }
+
+    public class DeleteRequest
+    {
+        private readonly LocalDriveStore _store;
+        private readonly string _fileId;
+
+        internal DeleteRequest(LocalDriveStore store, string fileId)
+        {
+            _store = store;
+            _fileId = fileId;
+        }
+
+        public bool? SupportsAllDrives { get; set; }
+
+        public Task<string> ExecuteAsync()
+        {
+            _store.Delete(_fileId);
+            return Task.FromResult(string.Empty);
         }
     }
 
@@ -116,11 +148,7 @@ public class FilesResource
 
     private sealed record UploadProgress(UploadStatus Status, long BytesSent, Exception? Exception) : IUploadProgress;
 
-    private sealed record DownloadProgress(long BytesDownloaded) : IDownloadProgress
-    {
-        public DownloadStatus Status => DownloadStatus.Completed;
-        public Exception? Exception => null;
-    }
+    private sealed record DownloadProgress(DownloadStatus Status, long BytesDownloaded, Exception? Exception) : IDownloadProgress;
 }
 
 public class PermissionsResource
@@ -180,4 +208,11 @@ internal sealed class LocalDriveStore(string root)
 
     public void Save(StoredFile stored) =>
         System.IO.File.WriteAllText(MetadataPath(stored.File.Id), JsonSerializer.Serialize(stored));
+
+    public void Delete(string fileId)
+    {
+        Load(fileId);
+        System.IO.File.Delete(ContentPath(fileId));
+        System.IO.File.Delete(MetadataPath(fileId));
+    }
 }

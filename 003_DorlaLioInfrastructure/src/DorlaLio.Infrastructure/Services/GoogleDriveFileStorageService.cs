@@ -92,10 +92,18 @@ public class GoogleDriveFileStorageService : IFileStorageService
 
         try
         {
-            var metadata = await _drive.Value.Files.Get(fileId).ExecuteAsync(cancellationToken);
+            var metadataRequest = _drive.Value.Files.Get(fileId);
+            metadataRequest.SupportsAllDrives = true;
+            var metadata = await metadataRequest.ExecuteAsync(cancellationToken);
             var download = _drive.Value.Files.Get(fileId);
+            download.SupportsAllDrives = true;
             var memory = new MemoryStream();
-            await download.DownloadAsync(memory, cancellationToken);
+            var progress = await download.DownloadAsync(memory, cancellationToken);
+            if (progress.Status != Google.Apis.Download.DownloadStatus.Completed)
+            {
+                _logger.LogWarning(progress.Exception, "Failed to download Drive file {FileId}", fileId);
+                return null;
+            }
             memory.Position = 0;
             var contentType = string.IsNullOrWhiteSpace(metadata.MimeType)
                 ? "application/octet-stream"
@@ -141,6 +149,7 @@ public class GoogleDriveFileStorageService : IFileStorageService
         var ext = Path.GetExtension(file.FileName).ToLowerInvariant();
         var driveFileName = $"{DateTime.UtcNow:yyyy}/{DateTime.UtcNow:MM}/{Guid.NewGuid():N}{ext}";
         var contentType = string.IsNullOrWhiteSpace(file.ContentType) ? "application/octet-stream" : file.ContentType;
+        string? uploadedId = null;
 
         try
         {
@@ -164,6 +173,7 @@ public class GoogleDriveFileStorageService : IFileStorageService
             }
 
             var driveFile = createRequest.ResponseBody;
+            uploadedId = driveFile.Id;
             await MakeAnyoneWithLinkReaderAsync(driveFile.Id);
 
             var publicUrl = BuildPublicUrl(driveFile.Id, isImage, kind);
@@ -194,6 +204,19 @@ public class GoogleDriveFileStorageService : IFileStorageService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Google Drive upload error");
+            if (uploadedId is not null)
+            {
+                try
+                {
+                    var delete = _drive.Value.Files.Delete(uploadedId);
+                    delete.SupportsAllDrives = true;
+                    await delete.ExecuteAsync();
+                }
+                catch (Exception cleanupEx)
+                {
+                    _logger.LogWarning(cleanupEx, "Failed to remove Drive file {FileId} after a failed upload", uploadedId);
+                }
+            }
             return ApiResponse<FileUploadResultDto>.Fail(
                 "Google Drive upload failed. Confirm the folder is shared with the service account as Editor.");
         }
