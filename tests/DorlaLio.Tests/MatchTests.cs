@@ -361,15 +361,29 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
             final.GetProperty("doublesTeamNames").EnumerateArray().Select(n => n.GetString()).OrderBy(n => n!.StartsWith("Player1")));
     }
 
+    private async Task<List<JsonElement>> GroupDraw(Cup cup, List<Guid> players)
+        => (await Data(await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
+            new { type = "RoundRobin", eventId = cup.Singles, players = DrawPlayers(players) }))).EnumerateArray()
+            .Where(m => m.GetProperty("drawStage").GetString() == "group").ToList();
+
+    /// <summary>Records each group match's result from <paramref name="results"/>, keyed by either order of its two players.</summary>
+    private async Task PlayGroup(Cup cup, List<JsonElement> groups, Dictionary<(Guid, Guid), (Guid Winner, int Games, int Lost)> results)
+    {
+        foreach (var match in groups)
+        {
+            var seats = Seats(match);
+            var (winner, games, lost) = results.TryGetValue((seats[0].Player, seats[1].Player), out var r) ? r : results[(seats[1].Player, seats[0].Player)];
+            await Result(cup.Token, Id(match), winner, winner == seats[0].Player ? $"{games}-{lost}" : $"{lost}-{games}");
+        }
+    }
+
     [Fact]
     public async Task KnockoutFromGroups_SeatsGroupWinnerByHeadToHead_RefusedWhileGroupsUnfinished()
     {
         var cup = await NewCup();
         var p = await Players(4);
         var (a, b, c, d) = (p[0], p[1], p[2], p[3]);
-        var groups = (await Data(await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
-            new { type = "RoundRobin", eventId = cup.Singles, players = DrawPlayers(p) }))).EnumerateArray()
-            .Where(m => m.GetProperty("drawStage").GetString() == "group").ToList();
+        var groups = await GroupDraw(cup, p);
         var url = $"/api/matches/tournaments/{cup.Id}/draw/knockout-from-groups?eventId={cup.Singles}";
         // A and B both win twice; B beat A, though A has the better game difference.
         var results = new Dictionary<(Guid, Guid), (Guid Winner, int Games, int Lost)>
@@ -379,13 +393,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         };
 
         var unfinished = await _client.Send(HttpMethod.Post, url, cup.Token);
-        foreach (var match in groups)
-        {
-            var seats = Seats(match);
-            var (winner, games, lost) = results.TryGetValue((seats[0].Player, seats[1].Player), out var r) ? r : results[(seats[1].Player, seats[0].Player)];
-            var score = winner == seats[0].Player ? $"{games}-{lost}" : $"{lost}-{games}";
-            await Result(cup.Token, Id(match), winner, score);
-        }
+        await PlayGroup(cup, groups, results);
         var built = await _client.Send(HttpMethod.Post, url, cup.Token);
 
         Assert.Equal("ما زالت هناك مباريات مجموعات لم تنتهِ. أكمل كل المجموعات أولًا.", await Message(unfinished));
@@ -401,9 +409,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
         var cup = await NewCup();
         var p = await Players(4);
         var (a, b, c, d) = (p[0], p[1], p[2], p[3]);
-        var groups = (await Data(await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw", cup.Token,
-            new { type = "RoundRobin", eventId = cup.Singles, players = DrawPlayers(p) }))).EnumerateArray()
-            .Where(m => m.GetProperty("drawStage").GetString() == "group").ToList();
+        var groups = await GroupDraw(cup, p);
         await _client.Send(HttpMethod.Put, $"/api/matches/tournaments/{cup.Id}/events/{cup.Singles}/order-of-play", cup.Token,
             new { preset = "custom", slots = new[] { new { bracketRound = 1, slotIndex = 0, time = "10:00", courtNumber = 1 } } });
         // A, B and C beat each other in a circle and all beat D; A has the best game difference, then C.
@@ -412,12 +418,7 @@ public class MatchTests : IClassFixture<DorlaLioFactory>
             [(a, b)] = (a, 6, 0), [(b, c)] = (b, 6, 4), [(a, c)] = (c, 6, 4),
             [(a, d)] = (a, 6, 4), [(b, d)] = (b, 6, 4), [(c, d)] = (c, 6, 4),
         };
-        foreach (var match in groups)
-        {
-            var seats = Seats(match);
-            var (winner, games, lost) = results.TryGetValue((seats[0].Player, seats[1].Player), out var r) ? r : results[(seats[1].Player, seats[0].Player)];
-            await Result(cup.Token, Id(match), winner, winner == seats[0].Player ? $"{games}-{lost}" : $"{lost}-{games}");
-        }
+        await PlayGroup(cup, groups, results);
 
         var built = await _client.Send(HttpMethod.Post, $"/api/matches/tournaments/{cup.Id}/draw/knockout-from-groups?eventId={cup.Singles}", cup.Token);
         await _client.Send(HttpMethod.Delete, $"/api/matches/{Id(groups[0])}/result", cup.Token);
