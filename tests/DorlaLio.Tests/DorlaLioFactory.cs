@@ -17,7 +17,7 @@ public class DorlaLioFactory : WebApplicationFactory<Program>
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.UseContentRoot(Path.Combine(RepositoryRoot, "004_DorlaLioAPI/src/DorlaLio.API"));
+        builder.UseContentRoot(Path.Combine(RepositoryRoot, "src/DorlaLio.API"));
         builder.UseSetting("ConnectionStrings:DefaultConnection",
             $"Host=127.0.0.1;Port=5432;Database={_database};Username=dorlalio;Password=dorlalio");
         builder.UseSetting("Admin:Password", AdminPassword);
