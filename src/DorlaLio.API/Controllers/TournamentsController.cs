@@ -135,7 +135,7 @@ public class TournamentsController : ControllerBase
             var ms = new MemoryStream();
             await file.CopyToAsync(ms);
             ms.Position = 0;
-            var ct = string.IsNullOrWhiteSpace(file.ContentType)
+            var contentType = string.IsNullOrWhiteSpace(file.ContentType)
                 ? extension switch
                 {
                     ".png" => "image/png",
@@ -147,7 +147,7 @@ public class TournamentsController : ControllerBase
             uploadFile = new FormFile(ms, 0, ms.Length, "file", $"receipt{extension}")
             {
                 Headers = new HeaderDictionary(),
-                ContentType = ct
+                ContentType = contentType
             };
         }
 
