@@ -1335,8 +1335,8 @@ public class AdminService : IAdminService
             return ApiResponse<AdminUserOverviewDto>.Fail("الحساب الهدف مفيهوش بروفايل لاعب.");
         }
 
-        var sourceId = sourceProfile.Id;
-        var targetId = targetProfile.Id;
+        var sourceProfileId = sourceProfile.Id;
+        var targetProfileId = targetProfile.Id;
 
         if (string.IsNullOrWhiteSpace(targetProfile.AvatarUrl) && !string.IsNullOrWhiteSpace(sourceProfile.AvatarUrl))
         {
@@ -1374,10 +1374,10 @@ public class AdminService : IAdminService
         }
 
         var sourceMatchPlayers = await _db.MatchPlayers
-            .Where(mp => mp.PlayerProfileId == sourceId)
+            .Where(mp => mp.PlayerProfileId == sourceProfileId)
             .ToListAsync();
         var targetMatchIds = (await _db.MatchPlayers
-            .Where(mp => mp.PlayerProfileId == targetId)
+            .Where(mp => mp.PlayerProfileId == targetProfileId)
             .Select(mp => mp.MatchId)
             .ToListAsync())
             .ToHashSet();
@@ -1390,40 +1390,40 @@ public class AdminService : IAdminService
             }
             else
             {
-                mp.PlayerProfileId = targetId;
+                mp.PlayerProfileId = targetProfileId;
             }
         }
 
-        foreach (var result in await _db.MatchResults.Where(r => r.WinnerPlayerProfileId == sourceId).ToListAsync())
+        foreach (var result in await _db.MatchResults.Where(r => r.WinnerPlayerProfileId == sourceProfileId).ToListAsync())
         {
-            result.WinnerPlayerProfileId = targetId;
+            result.WinnerPlayerProfileId = targetProfileId;
         }
 
-        foreach (var prediction in await _db.Predictions.Where(p => p.PredictedWinnerPlayerProfileId == sourceId).ToListAsync())
+        foreach (var prediction in await _db.Predictions.Where(p => p.PredictedWinnerPlayerProfileId == sourceProfileId).ToListAsync())
         {
-            prediction.PredictedWinnerPlayerProfileId = targetId;
+            prediction.PredictedWinnerPlayerProfileId = targetProfileId;
         }
 
         var sourcePredEntries = await _db.TournamentPredictionEntryPlayers
-            .Where(p => p.PlayerProfileId == sourceId)
+            .Where(p => p.PlayerProfileId == sourceProfileId)
             .ToListAsync();
         foreach (var entry in sourcePredEntries)
         {
             var clash = await _db.TournamentPredictionEntryPlayers.AnyAsync(
-                x => x.EntryId == entry.EntryId && x.PlayerProfileId == targetId);
+                x => x.EntryId == entry.EntryId && x.PlayerProfileId == targetProfileId);
             if (clash)
             {
                 _db.TournamentPredictionEntryPlayers.Remove(entry);
             }
             else
             {
-                entry.PlayerProfileId = targetId;
+                entry.PlayerProfileId = targetProfileId;
             }
         }
 
-        foreach (var tournament in await _db.Tournaments.Where(t => t.PredictionChampionPlayerProfileId == sourceId).ToListAsync())
+        foreach (var tournament in await _db.Tournaments.Where(t => t.PredictionChampionPlayerProfileId == sourceProfileId).ToListAsync())
         {
-            tournament.PredictionChampionPlayerProfileId = targetId;
+            tournament.PredictionChampionPlayerProfileId = targetProfileId;
         }
 
         var sourceFavs = await _db.UserFavorites.Where(f => f.UserId == source.Id).ToListAsync();
