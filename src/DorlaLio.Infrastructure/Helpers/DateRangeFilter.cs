@@ -15,12 +15,12 @@ public static class DateRangeFilter
         DateTime? from,
         DateTime? to)
     {
-        DateTime? fMs = from is null
-            ? (DateTime?)null
+        DateTime? fromUtc = from is null
+            ? null
             : DateTime.SpecifyKind(from.Value.Date, DateTimeKind.Utc);
-        DateTime? fMe = to is null
-            ? (DateTime?)null
+        DateTime? toExclusive = to is null
+            ? null
             : DateTime.SpecifyKind(to.Value.Date.AddDays(1), DateTimeKind.Utc);
-        return (fMs, fMe);
+        return (fromUtc, toExclusive);
     }
 }
