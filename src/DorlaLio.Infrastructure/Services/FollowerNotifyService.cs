@@ -42,7 +42,7 @@ public class FollowerNotifyService : IFollowerNotifyService
 
         var links = await _db.UserFavorites
             .AsNoTracking()
-            .Where(f => (int)f.EntityType == 1 && ids.Contains(f.EntityId))
+            .Where(f => f.EntityType == FavoriteEntityType.Player && ids.Contains(f.EntityId))
             .Select(f => new { f.UserId, PlayerId = f.EntityId })
             .ToListAsync();
 
