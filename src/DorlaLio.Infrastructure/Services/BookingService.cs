@@ -397,7 +397,7 @@ public class BookingService : IBookingService
         var slots = BuildSlots(court, date, bookings, userNames, isPrivileged);
         var bookingDtos = isPrivileged
             ? bookings.Select(b => b.ToDto(userNames.GetValueOrDefault(b.UserId)))
-            : (IEnumerable<BookingDto>)Array.Empty<BookingDto>();
+            : Array.Empty<BookingDto>();
 
         return ApiResponse<CourtDayScheduleDto>.Ok(new CourtDayScheduleDto
         {
