@@ -27,9 +27,9 @@ public class AnalyticsService : IAnalyticsService
 
         var now = DateTime.UtcNow;
         var recentCutoff = now - VisitDedupWindow;
-        var recentSamePage = await _db.SiteVisits.AnyAsync(
+        var visitedRecently = await _db.SiteVisits.AnyAsync(
             v => v.VisitorKey == visitorKey && v.OccurredAt >= recentCutoff);
-        if (recentSamePage)
+        if (visitedRecently)
         {
             return;
         }
