@@ -24,11 +24,11 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
         if (!await OrganizerAuthorization.CanAccessTournamentAsync(_db, tournamentId, actorUserId, actorRole))
             return ApiResponse<bool>.Fail("Access denied.");
 
-        var tournament = await _db.TournamentEvents
+        var tournamentEvent = await _db.TournamentEvents
             .AsNoTracking()
             .FirstOrDefaultAsync(e => e.Id == eventId && e.TournamentId == tournamentId);
 
-        if (tournament is null)
+        if (tournamentEvent is null)
             return ApiResponse<bool>.Fail("المسابقة غير موجودة.");
 
         var profile = await _db.PlayerProfiles
@@ -40,7 +40,7 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
         if (profile is null)
             return ApiResponse<bool>.Fail("اللاعب غير موجود.");
 
-        var category = (tournament.Name ?? string.Empty).Trim();
+        var category = (tournamentEvent.Name ?? string.Empty).Trim();
         var subscriptions = (await _db.TournamentSubscriptions
                 .Where(s => s.TournamentId == tournamentId)
                 .ToListAsync())
