@@ -187,11 +187,11 @@ public partial class TournamentSubscriptionService : ITournamentSubscriptionServ
                 }
             }
 
-            var champ = await _db.Tournaments
+            var tournament = await _db.Tournaments
                 .FirstOrDefaultAsync(t => t.Id == tournamentId);
-            if (champ?.PredictionChampionPlayerProfileId is Guid cid
+            if (tournament?.PredictionChampionPlayerProfileId is Guid cid
                 && guestProfileIds.Contains(cid))
-                champ.PredictionChampionPlayerProfileId = targetProfile.Id;
+                tournament.PredictionChampionPlayerProfileId = targetProfile.Id;
         }
 
         if (changes == 0)
