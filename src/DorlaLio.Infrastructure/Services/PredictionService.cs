@@ -549,11 +549,11 @@ public class PredictionService : IPredictionService
             and not TournamentStatus.InProgress)
             return false;
 
-        var today = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
         if (tournament.PredictionClosesAt.HasValue)
-            return tournament.PredictionClosesAt.Value > today;
+            return tournament.PredictionClosesAt.Value > now;
 
-        return tournament.EndDate.Date >= today.Date;
+        return tournament.EndDate.Date >= now.Date;
     }
 
     /// <summary>يحدّد لو فئة معيّنة تخص الزوجي (أو خليط). مستخدم لإمكان رفض
@@ -1000,13 +1000,11 @@ public class PredictionService : IPredictionService
 
         // احترام الترتيب اللي اتسجّل في PredictionCategoriesJson، مع استبعاد
         // أي فئة مش موجودة في فئات البطولة.
-        var ordered = explicitList
+        return explicitList
             .Select(c => all.FirstOrDefault(a => string.Equals(a, c, StringComparison.OrdinalIgnoreCase)) ?? c)
             .Where(c => all.Any(a => string.Equals(a, c, StringComparison.OrdinalIgnoreCase)))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-
-        return ordered;
     }
 
     private static string PredictionKey(Guid tournamentId, string category) =>
