@@ -232,8 +232,7 @@ public class TournamentEventService(AppDbContext db) : ITournamentEventService
 
         if (categories.Count > 0)
         {
-            var added = await SyncEventsFromAgeCategoriesAsync(db, tournamentId, categories);
-            return added;
+            return await SyncEventsFromAgeCategoriesAsync(db, tournamentId, categories);
         }
 
         var tournament = await db.Tournaments.AsNoTracking()
@@ -255,7 +254,7 @@ public class TournamentEventService(AppDbContext db) : ITournamentEventService
         var existingMax = existingEvents.Count == 0 ? -1 : existingEvents.Max(e => e.SortOrder);
 
         var now = DateTime.UtcNow;
-        var added2 = 0;
+        var added = 0;
 
         for (var i = 0; i < arNames.Count; i++)
         {
@@ -276,13 +275,13 @@ public class TournamentEventService(AppDbContext db) : ITournamentEventService
                 SortOrder = ++existingMax,
                 CreatedAt = now
             });
-            added2++;
+            added++;
         }
 
-        if (added2 > 0)
+        if (added > 0)
             await db.SaveChangesAsync();
 
-        return added2;
+        return added;
     }
 
     /// <summary>
