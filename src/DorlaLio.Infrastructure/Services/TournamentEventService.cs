@@ -303,30 +303,30 @@ public class TournamentEventService(AppDbContext db) : ITournamentEventService
         {
             var cat = ageCategories[i];
             var name = cat.Name.Trim();
-            TournamentEvent? match = existingEvents.FirstOrDefault(e =>
+            TournamentEvent? ev = existingEvents.FirstOrDefault(e =>
                 !usedEventIds.Contains(e.Id) &&
                 CompetitionCategories.NamesMatch(e.Name, name));
 
-            if (match is null)
+            if (ev is null)
             {
-                match = new TournamentEvent
+                ev = new TournamentEvent
                 {
                     Id = Guid.NewGuid(),
                     TournamentId = tournamentId,
                     CreatedAt = now
                 };
-                db.TournamentEvents.Add(match);
-                existingEvents.Add(match);
+                db.TournamentEvents.Add(ev);
+                existingEvents.Add(ev);
                 added++;
             }
 
-            match.Name = name;
-            match.NameEn = string.IsNullOrWhiteSpace(cat.NameEn)
+            ev.Name = name;
+            ev.NameEn = string.IsNullOrWhiteSpace(cat.NameEn)
                 ? string.Empty
                 : cat.NameEn.Trim();
-            match.SortOrder = cat.SortOrder;
+            ev.SortOrder = cat.SortOrder;
 
-            usedEventIds.Add(match.Id);
+            usedEventIds.Add(ev.Id);
         }
 
         var stale = existingEvents.Where(e => !usedEventIds.Contains(e.Id)).ToList();
