@@ -232,8 +232,7 @@ public class TournamentEventService(AppDbContext db) : ITournamentEventService
 
         if (categories.Count > 0)
         {
-            var added = await SyncEventsFromAgeCategoriesAsync(db, tournamentId, categories);
-            return added;
+            return await SyncEventsFromAgeCategoriesAsync(db, tournamentId, categories);
         }
 
         var tournament = await db.Tournaments.AsNoTracking()
@@ -255,7 +254,7 @@ public class TournamentEventService(AppDbContext db) : ITournamentEventService
         var existingMax = existingEvents.Count == 0 ? -1 : existingEvents.Max(e => e.SortOrder);
 
         var now = DateTime.UtcNow;
-        var added2 = 0;
+        var added = 0;
 
         for (var i = 0; i < arNames.Count; i++)
         {
@@ -276,13 +275,13 @@ public class TournamentEventService(AppDbContext db) : ITournamentEventService
                 SortOrder = ++existingMax,
                 CreatedAt = now
             });
-            added2++;
+            added++;
         }
 
-        if (added2 > 0)
+        if (added > 0)
             await db.SaveChangesAsync();
 
-        return added2;
+        return added;
     }
 
     /// <summary>
@@ -304,30 +303,30 @@ public class TournamentEventService(AppDbContext db) : ITournamentEventService
         {
             var cat = ageCategories[i];
             var name = cat.Name.Trim();
-            TournamentEvent? match = existingEvents.FirstOrDefault(e =>
+            TournamentEvent? ev = existingEvents.FirstOrDefault(e =>
                 !usedEventIds.Contains(e.Id) &&
                 CompetitionCategories.NamesMatch(e.Name, name));
 
-            if (match is null)
+            if (ev is null)
             {
-                match = new TournamentEvent
+                ev = new TournamentEvent
                 {
                     Id = Guid.NewGuid(),
                     TournamentId = tournamentId,
                     CreatedAt = now
                 };
-                db.TournamentEvents.Add(match);
-                existingEvents.Add(match);
+                db.TournamentEvents.Add(ev);
+                existingEvents.Add(ev);
                 added++;
             }
 
-            match.Name = name;
-            match.NameEn = string.IsNullOrWhiteSpace(cat.NameEn)
+            ev.Name = name;
+            ev.NameEn = string.IsNullOrWhiteSpace(cat.NameEn)
                 ? string.Empty
                 : cat.NameEn.Trim();
-            match.SortOrder = cat.SortOrder;
+            ev.SortOrder = cat.SortOrder;
 
-            usedEventIds.Add(match.Id);
+            usedEventIds.Add(ev.Id);
         }
 
         var stale = existingEvents.Where(e => !usedEventIds.Contains(e.Id)).ToList();
