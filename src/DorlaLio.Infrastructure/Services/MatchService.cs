@@ -40,7 +40,7 @@ public partial class MatchService : IMatchService
         if (eventId.HasValue && eventId != Guid.Empty && await OrganizerDataReset.ShouldResetBeforeDrawAsync(_db, eventId.Value, isFinals, request.ScheduleAllStages))
         {
             await OrganizerDataReset.ResetCategoryForDrawAsync(_db, eventId.Value, isFinals);
-            ((DbContext)_db).ChangeTracker.Clear();
+            _db.ChangeTracker.Clear();
             t = await _db.Tournaments.FirstOrDefaultAsync(x => x.Id == tournamentId);
             if (t == null) return ApiResponse<IEnumerable<MatchDto>>.Fail("Tournament not found.");
         }
@@ -59,8 +59,8 @@ public partial class MatchService : IMatchService
             if (toRemove.Count > 0)
             {
                 _db.Matches.RemoveRange(toRemove);
-                await ((DbContext)_db).SaveChangesAsync();
-                ((DbContext)_db).ChangeTracker.Clear();
+                await _db.SaveChangesAsync();
+                _db.ChangeTracker.Clear();
                 t = await _db.Tournaments.FirstOrDefaultAsync(x => x.Id == tournamentId);
                 if (t == null) return ApiResponse<IEnumerable<MatchDto>>.Fail("Tournament not found.");
             }
@@ -164,7 +164,7 @@ public partial class MatchService : IMatchService
             _db.Matches.Add(match);
         }
 
-        await ((DbContext)_db).SaveChangesAsync();
+        await _db.SaveChangesAsync();
         if (eventId != null && !isFinals)
             await CompleteKnockoutByesAsync(tournamentId, eventId);
 
@@ -349,7 +349,7 @@ public partial class MatchService : IMatchService
             return;
 
         _db.TournamentSubscriptions.RemoveRange(subs);
-        await ((DbContext)_db).SaveChangesAsync();
+        await _db.SaveChangesAsync();
     }
     public async Task<ApiResponse<bool>> EnrollDrawPlayersAsync(
         Guid tournamentId,
@@ -441,8 +441,8 @@ public partial class MatchService : IMatchService
 
             var winnerId = target.Players.First().PlayerProfileId;
             await CompleteWalkoverAsync(target, winnerId, "BYE");
-            await ((DbContext)_db).SaveChangesAsync();
-            ((DbContext)_db).ChangeTracker.Clear();
+            await _db.SaveChangesAsync();
+            _db.ChangeTracker.Clear();
         }
 
         await SyncKnockoutWinnerPlacementsAsync(tournamentId, eventId);
@@ -509,7 +509,7 @@ public partial class MatchService : IMatchService
             }
         }
 
-        await ((DbContext)_db).SaveChangesAsync();
+        await _db.SaveChangesAsync();
     }
 
     public Task<ApiResponse<IEnumerable<MatchDto>>> GetDrawAsync(Guid tournamentId, Guid? eventId = null)
