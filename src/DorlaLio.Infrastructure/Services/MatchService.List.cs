@@ -38,9 +38,9 @@ public partial class MatchService : IMatchService
         query = query.Where(m => m.DrawStage != "knockout" || m.Players.Any());
 
         if (status.HasValue)
-            query = query.Where(m => (int)m.Status == (int)status.Value);
+            query = query.Where(m => m.Status == status.Value);
         if (excludeStatus.HasValue)
-            query = query.Where(m => (int)m.Status != (int)excludeStatus.Value);
+            query = query.Where(m => m.Status != excludeStatus.Value);
 
         // Search term — match against tournament name, court name, or player's name
         if (!string.IsNullOrWhiteSpace(search))
