@@ -47,12 +47,11 @@ public partial class MatchService : IMatchService
             .Where(s => s.TournamentId == tournamentId && userIds.Contains(s.UserId))
             .ToListAsync();
 
-        var tourney = await _db.Tournaments
+        var unitFee = await _db.Tournaments
             .AsNoTracking()
             .Where(t => t.Id == tournamentId)
             .Select(t => t.RegistrationFee)
             .FirstOrDefaultAsync();
-        var unitFee = tourney;
 
         var wantedPartners = partners?.Values.Where(id => id != Guid.Empty).Distinct().ToList()
                               ?? new List<Guid>();
@@ -72,7 +71,7 @@ public partial class MatchService : IMatchService
             partners?.TryGetValue(p.Id, out requested);
             Guid? chosen = requested != Guid.Empty && validPartnerIds.Contains(requested)
                 ? requested
-                : (Guid?)null;
+                : null;
 
             var existing = subs.FirstOrDefault(s => s.UserId == p.UserId && CompetitionCategories.NamesMatch(s.CompetitionCategory, category));
             if (existing == null)
