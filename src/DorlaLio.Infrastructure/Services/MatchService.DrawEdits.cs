@@ -97,8 +97,8 @@ public partial class MatchService : IMatchService
 
         if (!request.Clear && !request.IsBye && request.PlayerProfileId is { } pid && pid != Guid.Empty)
         {
-            var player = await _db.PlayerProfiles.AnyAsync(p => p.Id == pid);
-            if (!player)
+            var playerExists = await _db.PlayerProfiles.AnyAsync(p => p.Id == pid);
+            if (!playerExists)
                 return ApiResponse<IEnumerable<MatchDto>>.Fail("اللاعب غير موجود.");
 
             if (match.Players.Any(p => p.PlayerProfileId == pid && p.Side != side)) return ApiResponse<IEnumerable<MatchDto>>.Fail("اللاعب موجود بالفعل في الجانب الآخر من المباراة.");
@@ -136,8 +136,8 @@ public partial class MatchService : IMatchService
 
         await _db.SaveChangesAsync();
 
-        if (!request.Clear && !request.IsBye && request.PlayerProfileId is { } pid2 && pid2 != Guid.Empty)
-            await EnsureDrawSubscriptionsAsync(match.TournamentId, match.EventId, new List<Guid> { pid2 });
+        if (!request.Clear && !request.IsBye && request.PlayerProfileId is { } placedId && placedId != Guid.Empty)
+            await EnsureDrawSubscriptionsAsync(match.TournamentId, match.EventId, new List<Guid> { placedId });
 
         // Removing or adding a player may have broken or fixed a structural-empty condition.
         // Keep the bracket in sync with the actual registration state automatically.
@@ -175,8 +175,7 @@ public partial class MatchService : IMatchService
         if (request.EventId is { } eid)
             matchesQuery = matchesQuery.Where(m => m.EventId == eid);
 
-        var all = await matchesQuery.Select(m => m.Id).ToListAsync();
-        var matchIds = all;
+        var matchIds = await matchesQuery.Select(m => m.Id).ToListAsync();
         if (matchIds.Count == 0)
             return ApiResponse<IEnumerable<MatchDto>>.Fail("مفيش مباريات في البطولة/المسابقة دي.");
 
