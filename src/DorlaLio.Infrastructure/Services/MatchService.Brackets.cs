@@ -48,12 +48,12 @@ public partial class MatchService : IMatchService
             var s = schedByNo.GetValueOrDefault(gNum);
             var scheduled = s?.ScheduledAt ?? start;
             var courtId = s?.CourtId;
-            // Step 1: كل الأزواج الممكنة داخل المجموعة (round-robin)
+            // كل الأزواج الممكنة داخل المجموعة (round-robin)
             var pairs = new List<(Guid p1, Guid p2)>();
             for (int x = 0; x < arr.Count; x++)
                 for (int y = x + 1; y < arr.Count; y++)
                     pairs.Add((arr[x], arr[y]));
-            // Step 2: مباراة لكل زوج بنفس موعد وملعب المجموعة
+            // مباراة لكل زوج بنفس موعد وملعب المجموعة
             int slot = 0;
             foreach (var (p1, p2) in pairs)
             {
