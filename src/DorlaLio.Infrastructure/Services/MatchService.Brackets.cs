@@ -95,11 +95,11 @@ public partial class MatchService : IMatchService
         if (playerSlots.Count == 0 && bracketSize is 4 or 8 or 16 or 32) bracket = bracketSize;
 
         // نحط اللاعبين في خانات الـ bracket بالترتيب — الزيادة عن الحجم تتجاهل، والخانة الفاضية بدون seed.
-        var p = new (Guid? p1, int? Seed)[bracket];
+        var seats = new (Guid? PlayerId, int? Seed)[bracket];
         for (int i = 0; i < playerSlots.Count && i < bracket; i++)
         {
             var (pid, seed) = playerSlots[i];
-            p[i] = pid == Guid.Empty ? (null, null) : (pid, seed);
+            seats[i] = pid == Guid.Empty ? (null, null) : (pid, seed);
         }
 
         // بناء شجرة الدور القياسية Round of N → ... → Final — كل player يظهر مرة واحدة فقط.
@@ -109,18 +109,18 @@ public partial class MatchService : IMatchService
         {
             var n = roundBracket / 2; // عدد المباريات في هذا الدور = مشاركون / 2
             var matchesInRound = new List<Match>();
-            for (int m_ = 0; m_ < n; m_++)
+            for (int slot = 0; slot < n; slot++)
             {
                 Guid? rp1 = null, rp2 = null;
                 int? rs1 = null, rs2 = null;
                 // رقم الدور بـ 1 هو الأول — بيسحب اللاعبين. أدوار لاحقة فارغة.
                 if (round == 1 && !emptySlots)
                 {
-                    rp1 = p[m_ * 2].p1; rs1 = p[m_ * 2].Item2;
-                    rp2 = p[m_ * 2 + 1].p1; rs2 = p[m_ * 2 + 1].Item2;
+                    rp1 = seats[slot * 2].PlayerId; rs1 = seats[slot * 2].Seed;
+                    rp2 = seats[slot * 2 + 1].PlayerId; rs2 = seats[slot * 2 + 1].Seed;
                 }
                 var match = NewMatch(tournamentId, eventId, "knockout", null,
-                    round, m_, start.AddDays(round - 1),
+                    round, slot, start.AddDays(round - 1),
                     KnockoutRoundName(roundBracket), rp1, rp2,
                     seed1: rs1, seed2: rs2);
                 matchesInRound.Add(match);
