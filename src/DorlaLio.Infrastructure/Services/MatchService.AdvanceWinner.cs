@@ -64,18 +64,18 @@ namespace DorlaLio.Infrastructure.Services
                 }
                 else
                 {
-                    var bracketSize = await _db.Matches
+                    var roundMatchCount = await _db.Matches
                         .CountAsync(m =>
                             m.TournamentId == match.TournamentId &&
                             m.EventId == match.EventId &&
                             m.DrawStage == "knockout" &&
                             m.BracketRound == match.BracketRound);
-                    var matchesInRound = Math.Max(bracketSize, 1) * 2;
+                    var playersInRound = Math.Max(roundMatchCount, 1) * 2;
 
-                    if (matchesInRound <= 2)
+                    if (playersInRound <= 2)
                         return;
 
-                    var nextRoundMatches = Math.Max(matchesInRound / 2, 2);
+                    var playersInNextRound = Math.Max(playersInRound / 2, 2);
                     var nextMatch = NewMatch(
                         match.TournamentId,
                         match.EventId,
@@ -84,7 +84,7 @@ namespace DorlaLio.Infrastructure.Services
                         nextRound,
                         nextSlot,
                         match.ScheduledAt.AddDays(1),
-                        KnockoutRoundName(nextRoundMatches),
+                        KnockoutRoundName(playersInNextRound),
                         null,
                         null);
 
