@@ -25,10 +25,10 @@ public partial class MatchService : IMatchService
             var winnerId = match.Result!.WinnerPlayerProfileId!.Value;
             var nextRound = match.BracketRound + 1;
 
-            var laterRound = matches.FirstOrDefault(m =>
+            var nextMatch = matches.FirstOrDefault(m =>
                 m.BracketRound == nextRound && (match.NextMatchId != null ? m.Id == match.NextMatchId : m.SlotIndex == match.SlotIndex / 2));
 
-            if (laterRound != null)
+            if (nextMatch != null)
             {
                 foreach (var later in matches.Where(m => m.BracketRound > nextRound))
                 {
@@ -40,17 +40,17 @@ public partial class MatchService : IMatchService
                     }
                 }
 
-                if (laterRound.Status == MatchStatus.Completed ||
-                    laterRound.Players.Any(p => p.PlayerProfileId == winnerId))
+                if (nextMatch.Status == MatchStatus.Completed ||
+                    nextMatch.Players.Any(p => p.PlayerProfileId == winnerId))
                     continue;
 
-                var nextSlot = match.NextSide ?? (match.SlotIndex % 2) + 1;
+                var nextSide = match.NextSide ?? (match.SlotIndex % 2) + 1;
                 var matchWithNext = new Match
                 {
                     Id = match.Id, TournamentId = match.TournamentId, EventId = match.EventId,
                     DrawStage = match.DrawStage, BracketRound = match.BracketRound,
                     SlotIndex = match.SlotIndex, Round = match.Round,
-                    NextMatchId = laterRound.Id, NextSide = nextSlot,
+                    NextMatchId = nextMatch.Id, NextSide = nextSide,
                     ScheduledAt = match.ScheduledAt, Status = match.Status
                 };
                 await AdvanceWinnerAsync(matchWithNext, winnerId);
