@@ -29,9 +29,9 @@ public partial class MatchService : IMatchService
             var side = match.NextSide ?? (match.SlotIndex % 2) + 1;
             var nextId = match.NextMatchId!.Value;
 
-            var next = await _db.Matches.AsNoTracking().Where(m => m.Id == nextId).Select(m => (MatchStatus?)m.Status)
+            var nextStatus = await _db.Matches.AsNoTracking().Where(m => m.Id == nextId).Select(m => (MatchStatus?)m.Status)
                 .FirstOrDefaultAsync();
-            if (next is null || next == MatchStatus.Completed) continue;
+            if (nextStatus is null || nextStatus == MatchStatus.Completed) continue;
 
             var existing = await _db.MatchPlayers.FirstOrDefaultAsync(p => p.MatchId == nextId && p.PlayerProfileId == winnerId);
             if (existing is not null)
