@@ -13,8 +13,8 @@ public partial class MatchService : IMatchService
         // Try to find the event name if eventId is provided
         if (eventId.HasValue)
         {
-            var ev = await _db.TournamentEvents.AsNoTracking().Where(e => e.Id == eventId && e.TournamentId == tournamentId).Select(e => e.Name).FirstOrDefaultAsync();
-            if (ev != null) category = ev;
+            var eventName = await _db.TournamentEvents.AsNoTracking().Where(e => e.Id == eventId && e.TournamentId == tournamentId).Select(e => e.Name).FirstOrDefaultAsync();
+            if (eventName != null) category = eventName;
         }
         // Get user IDs from player profiles
         var fromUser = await _db.PlayerProfiles.AsNoTracking().Where(p => p.Id == fromId).Select(p => p.UserId).FirstOrDefaultAsync();
