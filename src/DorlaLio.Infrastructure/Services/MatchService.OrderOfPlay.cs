@@ -74,9 +74,9 @@ public partial class MatchService : IMatchService
         firstRound = eventId.HasValue
             ? firstRound.Where(m => m.EventId == eventId)
             : firstRound.Where(m => m.EventId == null);
-        var sheet = await firstRound.ToListAsync();
+        var firstRoundMatches = await firstRound.ToListAsync();
 
-        foreach (var match in sheet)
+        foreach (var match in firstRoundMatches)
         {
             if (match.Status == MatchStatus.Completed)
                 continue;
