@@ -37,7 +37,7 @@ public partial class MatchService : IMatchService
             .ToListAsync();
 
         var courtNext = new Dictionary<int, DateTime>();
-        var noonFallback = new TimeSpan(9, 0, 0);
+        var fallbackStartTime = new TimeSpan(9, 0, 0);
         var defaultDuration = dto.DefaultDurationMinutes > 0 ? dto.DefaultDurationMinutes : 60;
         var placed = 0;
 
@@ -65,7 +65,7 @@ public partial class MatchService : IMatchService
             else if (TimeSpan.TryParse(cell.Time, out var whenStart))
                 start = DateTime.SpecifyKind(day.Add(whenStart), DateTimeKind.Unspecified);
             else
-                start = DateTime.SpecifyKind(day.Add(noonFallback), DateTimeKind.Unspecified);
+                start = DateTime.SpecifyKind(day.Add(fallbackStartTime), DateTimeKind.Unspecified);
 
             if (delay > 0)
                 start = start.Add(TimeSpan.FromMinutes(delay));
