@@ -22,12 +22,11 @@ public partial class MatchService : IMatchService
             .Where(m => eventId.HasValue ? m.EventId == eventId : m.EventId == null)
             .ToListAsync();
 
-        var eid = eventId;
         KnockoutOrderOfPlayDto? oop = null;
-        if (eid.HasValue)
+        if (eventId.HasValue)
         {
             var evRow = await _db.TournamentEvents.AsNoTracking()
-                .FirstOrDefaultAsync(e => e.Id == eid.Value && e.TournamentId == tournamentId);
+                .FirstOrDefaultAsync(e => e.Id == eventId.Value && e.TournamentId == tournamentId);
             oop = KnockoutOrderOfPlayDefaults.Deserialize(evRow?.OrderOfPlayJson);
         }
         var hasPairing = oop?.Pairing is { Count: > 0 };
@@ -49,8 +48,8 @@ public partial class MatchService : IMatchService
             .Include(m => m.Players)
             .Include(m => m.Result)
             .Where(m => m.TournamentId == tournamentId && m.DrawStage == "knockout");
-        if (eid.HasValue)
-            existingKoQuery = existingKoQuery.Where(m => m.EventId == eid);
+        if (eventId.HasValue)
+            existingKoQuery = existingKoQuery.Where(m => m.EventId == eventId);
         else
             existingKoQuery = existingKoQuery.Where(m => m.EventId == null);
 
@@ -63,7 +62,7 @@ public partial class MatchService : IMatchService
             if (koStarted)
             {
                 // Still sync the open first-round slots if groups changed
-                await SyncOpenFirstRoundSlotsAsync(tournamentId, eid, activeGroupMatches);
+                await SyncOpenFirstRoundSlotsAsync(tournamentId, eventId, activeGroupMatches);
                 return (true, null);
             }
 
