@@ -146,14 +146,14 @@ public partial class MatchService : IMatchService
         {
             if (!int.TryParse(g.Key, out int groupNo) || groupNo <= 0) continue;
             var matches = g.ToList();
-            if (!matches.Any(Consider)) continue;
+            if (!matches.Any(IsCompletedWithResult)) continue;
             var ranked = GroupStandings(matches);
             if (ranked.Count == 0) continue;
             first[groupNo] = ranked[0];
             if (ranked.Count > 1)
                 second[groupNo] = ranked[1];
         }
-        var g1 = first.Count;
+        var groupCount = first.Count;
 
         if (pairing is { Count: > 0 })
         {
@@ -166,9 +166,9 @@ public partial class MatchService : IMatchService
             return PadOrTrimSlots(fromPairing, n);
         }
 
-        if (g1 is 0) return [];
+        if (groupCount is 0) return [];
 
-        var template = g1 switch
+        var template = groupCount switch
         {
             7 => new[]
             {
@@ -203,12 +203,12 @@ public partial class MatchService : IMatchService
                 ("1st", 5), ("2nd", 4), ("1st", 6), ("2nd", 3),
                 ("1st", 7), ("2nd", 2), ("1st", 8), ("2nd", 1),
             },
-            _ => BuildGenericSixteenTemplate(g1),
+            _ => BuildGenericSixteenTemplate(groupCount),
         };
 
         var ids = template.Select(tsl => tsl switch {
-            ("1st", var x) => first.TryGetValue(x, out var g1x) ? g1x : (Guid?)null,
-            ("2nd", var y) => second.TryGetValue(y, out var g2y) ? g2y : (Guid?)null,
+            ("1st", var x) => first.TryGetValue(x, out var firstId) ? firstId : (Guid?)null,
+            ("2nd", var y) => second.TryGetValue(y, out var secondId) ? secondId : (Guid?)null,
             _ => null,
         }).ToList();
 
@@ -323,7 +323,7 @@ public partial class MatchService : IMatchService
         return result;
     }
 
-    private static bool Consider(Match m) => m.Status == MatchStatus.Completed && m.Result is not null;
+    private static bool IsCompletedWithResult(Match m) => m.Status == MatchStatus.Completed && m.Result is not null;
 
     private static int HeadToHeadOrder(Guid a, Guid b, List<(Guid A, Guid B, Guid Winner)> completed)
     {
