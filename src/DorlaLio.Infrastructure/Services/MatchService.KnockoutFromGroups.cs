@@ -261,7 +261,7 @@ public partial class MatchService : IMatchService
     // Returns player IDs ordered by their group standing
     private static List<Guid> GroupStandings(List<Match> matches)
     {
-        var map = new Dictionary<Guid, (int W, int L, int GW, int GL)>();
+        var map = new Dictionary<Guid, (int Points, int Wins, int GW, int GL)>();
         var completed = new List<(Guid A, Guid B, Guid Winner)>();
         foreach (var m in matches)
         {
@@ -280,12 +280,12 @@ public partial class MatchService : IMatchService
                 if (sideA is not null)
                 {
                     var e = map[sideA.PlayerProfileId];
-                    map[sideA.PlayerProfileId] = (e.W, e.L, e.GW + gA, e.GL + gB);
+                    map[sideA.PlayerProfileId] = (e.Points, e.Wins, e.GW + gA, e.GL + gB);
                 }
                 if (sideB is not null)
                 {
                     var e = map[sideB.PlayerProfileId];
-                    map[sideB.PlayerProfileId] = (e.W, e.L, e.GW + gB, e.GL + gA);
+                    map[sideB.PlayerProfileId] = (e.Points, e.Wins, e.GW + gB, e.GL + gA);
                 }
 
                 if (m.Result.WinnerPlayerProfileId is Guid winner)
@@ -293,7 +293,7 @@ public partial class MatchService : IMatchService
                     if (map.ContainsKey(winner))
                     {
                         var e = map[winner];
-                        map[winner] = (e.W + 3, e.L + 1, e.GW, e.GL);
+                        map[winner] = (e.Points + 3, e.Wins + 1, e.GW, e.GL);
                     }
                 }
 
@@ -308,9 +308,9 @@ public partial class MatchService : IMatchService
         {
             // 1. Wins (descending)
             var ca = map[a]; var cb = map[b];
-            int c = cb.W.CompareTo(ca.W); if (c != 0) return c;
+            int c = cb.Points.CompareTo(ca.Points); if (c != 0) return c;
             // 2. Head-to-head when exactly two are tied
-            int h2h = map.Values.Count(v => v.W == ca.W) == 2 ? HeadToHeadOrder(a, b, completed) : 0;
+            int h2h = map.Values.Count(v => v.Points == ca.Points) == 2 ? HeadToHeadOrder(a, b, completed) : 0;
             if (h2h != 0) return h2h;
             // 3. Game difference (descending)
             int da = ca.GW - ca.GL; int db = cb.GW - cb.GL;
