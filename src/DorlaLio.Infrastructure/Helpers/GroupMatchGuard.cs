@@ -13,7 +13,7 @@ internal static class GroupMatchGuard
     public static Task<bool> ExistsGroupMatchAsync(AppDbContext db, Guid eventId)
         => db.Matches.AnyAsync(m => m.EventId == eventId && m.DrawStage == "group");
 
-    public static Task<bool> HasGroupStarterCurrentAsync(AppDbContext db, Guid eventId)
+    public static Task<bool> HasStartedGroupMatchAsync(AppDbContext db, Guid eventId)
         => db.Matches.AnyAsync(m => m.EventId == eventId && m.DrawStage == "group"
             && (m.Status == MatchStatus.InProgress || m.Status == MatchStatus.Completed));
 }

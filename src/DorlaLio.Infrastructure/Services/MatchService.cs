@@ -78,7 +78,7 @@ public partial class MatchService : IMatchService
                     return ApiResponse<IEnumerable<MatchDto>>.Fail(GroupMatchGuard.RegenerationBlockedMessage);
             }
             else if (string.Equals(request.Type, "Knockout", StringComparison.OrdinalIgnoreCase)
-                && await GroupMatchGuard.HasGroupStarterCurrentAsync(_db, eventId.Value))
+                && await GroupMatchGuard.HasStartedGroupMatchAsync(_db, eventId.Value))
             {
                 return ApiResponse<IEnumerable<MatchDto>>.Fail(GroupMatchGuard.RegenerationBlockedMessage);
             }
