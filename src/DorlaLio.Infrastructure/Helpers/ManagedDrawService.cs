@@ -50,7 +50,7 @@ internal static class ManagedDrawService
     }
 
     /// <summary>Seats the entrants: knockout first-round seats (null = empty seat) or the group-stage order.</summary>
-    public static List<ManagedDrawPlayer?> BuildPreviewMatches(Tournament t, Guid eventId, bool isFinals, List<ManagedDrawPlayer> players, GenerateDrawRequest request, bool scheduleAllStages)
+    public static List<ManagedDrawPlayer?> BuildPreviewSeats(Tournament t, Guid eventId, bool isFinals, List<ManagedDrawPlayer> players, GenerateDrawRequest request, bool scheduleAllStages)
         => BracketGenerator.Seat(players, BracketGenerator.IsRoundRobin(isFinals ? t.EliminationFormat : request.Type), request.ShuffleSeed, request.ByeMode);
 
     public static void ApplyToTournament(Tournament t, Guid eventId, bool isFinals, List<ManagedDrawPlayer?> seats)

@@ -140,7 +140,7 @@ public partial class MatchService : IMatchService
                 var error = ManagedDrawService.UpdateRecipe(t, eventId.Value, isFinals, request, asDraw);
                 if (error != null)
                     return ApiResponse<IEnumerable<MatchDto>>.Fail(error);
-                var previewDraw = ManagedDrawService.BuildPreviewMatches(t, eventId.Value, isFinals, asDraw, request, request.ScheduleAllStages);
+                var previewDraw = ManagedDrawService.BuildPreviewSeats(t, eventId.Value, isFinals, asDraw, request, request.ScheduleAllStages);
                 ManagedDrawService.ApplyToTournament(t, eventId.Value, isFinals, previewDraw);
                 await _db.SaveChangesAsync();
                 t = await _db.Tournaments.FirstOrDefaultAsync(x => x.Id == tournamentId) ?? t;
