@@ -42,7 +42,7 @@ public partial class MatchService : IMatchService
                 .ToList();
         }
 
-        foreach (var (gNum, arr) in groupChunks)
+        foreach (var (gNum, memberIds) in groupChunks)
         {
             var groupCode = gNum.ToString();
             var s = schedByNo.GetValueOrDefault(gNum);
@@ -50,9 +50,9 @@ public partial class MatchService : IMatchService
             var courtId = s?.CourtId;
             // كل الأزواج الممكنة داخل المجموعة (round-robin)
             var pairs = new List<(Guid p1, Guid p2)>();
-            for (int x = 0; x < arr.Count; x++)
-                for (int y = x + 1; y < arr.Count; y++)
-                    pairs.Add((arr[x], arr[y]));
+            for (int x = 0; x < memberIds.Count; x++)
+                for (int y = x + 1; y < memberIds.Count; y++)
+                    pairs.Add((memberIds[x], memberIds[y]));
             // مباراة لكل زوج بنفس موعد وملعب المجموعة
             int slot = 0;
             foreach (var (p1, p2) in pairs)
