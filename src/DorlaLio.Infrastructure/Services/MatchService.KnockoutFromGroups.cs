@@ -22,12 +22,11 @@ public partial class MatchService : IMatchService
             .Where(m => eventId.HasValue ? m.EventId == eventId : m.EventId == null)
             .ToListAsync();
 
-        var eid = eventId;
         KnockoutOrderOfPlayDto? oop = null;
-        if (eid.HasValue)
+        if (eventId.HasValue)
         {
             var evRow = await _db.TournamentEvents.AsNoTracking()
-                .FirstOrDefaultAsync(e => e.Id == eid.Value && e.TournamentId == tournamentId);
+                .FirstOrDefaultAsync(e => e.Id == eventId.Value && e.TournamentId == tournamentId);
             oop = KnockoutOrderOfPlayDefaults.Deserialize(evRow?.OrderOfPlayJson);
         }
         var hasPairing = oop?.Pairing is { Count: > 0 };
@@ -49,8 +48,8 @@ public partial class MatchService : IMatchService
             .Include(m => m.Players)
             .Include(m => m.Result)
             .Where(m => m.TournamentId == tournamentId && m.DrawStage == "knockout");
-        if (eid.HasValue)
-            existingKoQuery = existingKoQuery.Where(m => m.EventId == eid);
+        if (eventId.HasValue)
+            existingKoQuery = existingKoQuery.Where(m => m.EventId == eventId);
         else
             existingKoQuery = existingKoQuery.Where(m => m.EventId == null);
 
@@ -63,7 +62,7 @@ public partial class MatchService : IMatchService
             if (koStarted)
             {
                 // Still sync the open first-round slots if groups changed
-                await SyncOpenFirstRoundSlotsAsync(tournamentId, eid, activeGroupMatches);
+                await SyncOpenFirstRoundSlotsAsync(tournamentId, eventId, activeGroupMatches);
                 return (true, null);
             }
 
@@ -147,14 +146,14 @@ public partial class MatchService : IMatchService
         {
             if (!int.TryParse(g.Key, out int groupNo) || groupNo <= 0) continue;
             var matches = g.ToList();
-            if (!matches.Any(Consider)) continue;
+            if (!matches.Any(IsCompletedWithResult)) continue;
             var ranked = GroupStandings(matches);
             if (ranked.Count == 0) continue;
             first[groupNo] = ranked[0];
             if (ranked.Count > 1)
                 second[groupNo] = ranked[1];
         }
-        var g1 = first.Count;
+        var groupCount = first.Count;
 
         if (pairing is { Count: > 0 })
         {
@@ -167,9 +166,9 @@ public partial class MatchService : IMatchService
             return PadOrTrimSlots(fromPairing, n);
         }
 
-        if (g1 is 0) return [];
+        if (groupCount is 0) return [];
 
-        var template = g1 switch
+        var template = groupCount switch
         {
             7 => new[]
             {
@@ -204,12 +203,12 @@ public partial class MatchService : IMatchService
                 ("1st", 5), ("2nd", 4), ("1st", 6), ("2nd", 3),
                 ("1st", 7), ("2nd", 2), ("1st", 8), ("2nd", 1),
             },
-            _ => BuildGenericSixteenTemplate(g1),
+            _ => BuildGenericSixteenTemplate(groupCount),
         };
 
         var ids = template.Select(tsl => tsl switch {
-            ("1st", var x) => first.TryGetValue(x, out var g1x) ? g1x : (Guid?)null,
-            ("2nd", var y) => second.TryGetValue(y, out var g2y) ? g2y : (Guid?)null,
+            ("1st", var x) => first.TryGetValue(x, out var firstId) ? firstId : (Guid?)null,
+            ("2nd", var y) => second.TryGetValue(y, out var secondId) ? secondId : (Guid?)null,
             _ => null,
         }).ToList();
 
@@ -262,7 +261,7 @@ public partial class MatchService : IMatchService
     // Returns player IDs ordered by their group standing
     private static List<Guid> GroupStandings(List<Match> matches)
     {
-        var map = new Dictionary<Guid, (int W, int L, int GW, int GL)>();
+        var map = new Dictionary<Guid, (int Points, int Wins, int GW, int GL)>();
         var completed = new List<(Guid A, Guid B, Guid Winner)>();
         foreach (var m in matches)
         {
@@ -281,12 +280,12 @@ public partial class MatchService : IMatchService
                 if (sideA is not null)
                 {
                     var e = map[sideA.PlayerProfileId];
-                    map[sideA.PlayerProfileId] = (e.W, e.L, e.GW + gA, e.GL + gB);
+                    map[sideA.PlayerProfileId] = (e.Points, e.Wins, e.GW + gA, e.GL + gB);
                 }
                 if (sideB is not null)
                 {
                     var e = map[sideB.PlayerProfileId];
-                    map[sideB.PlayerProfileId] = (e.W, e.L, e.GW + gB, e.GL + gA);
+                    map[sideB.PlayerProfileId] = (e.Points, e.Wins, e.GW + gB, e.GL + gA);
                 }
 
                 if (m.Result.WinnerPlayerProfileId is Guid winner)
@@ -294,7 +293,7 @@ public partial class MatchService : IMatchService
                     if (map.ContainsKey(winner))
                     {
                         var e = map[winner];
-                        map[winner] = (e.W + 3, e.L + 1, e.GW, e.GL);
+                        map[winner] = (e.Points + 3, e.Wins + 1, e.GW, e.GL);
                     }
                 }
 
@@ -309,9 +308,9 @@ public partial class MatchService : IMatchService
         {
             // 1. Wins (descending)
             var ca = map[a]; var cb = map[b];
-            int c = cb.W.CompareTo(ca.W); if (c != 0) return c;
+            int c = cb.Points.CompareTo(ca.Points); if (c != 0) return c;
             // 2. Head-to-head when exactly two are tied
-            int h2h = map.Values.Count(v => v.W == ca.W) == 2 ? HeadToHeadOrder(a, b, completed) : 0;
+            int h2h = map.Values.Count(v => v.Points == ca.Points) == 2 ? HeadToHeadOrder(a, b, completed) : 0;
             if (h2h != 0) return h2h;
             // 3. Game difference (descending)
             int da = ca.GW - ca.GL; int db = cb.GW - cb.GL;
@@ -324,7 +323,7 @@ public partial class MatchService : IMatchService
         return result;
     }
 
-    private static bool Consider(Match m) => m.Status == MatchStatus.Completed && m.Result is not null;
+    private static bool IsCompletedWithResult(Match m) => m.Status == MatchStatus.Completed && m.Result is not null;
 
     private static int HeadToHeadOrder(Guid a, Guid b, List<(Guid A, Guid B, Guid Winner)> completed)
     {
